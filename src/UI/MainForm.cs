@@ -26,6 +26,8 @@ namespace VelsaLia.UI
             _toolStrip.Items.Add(new ToolStripLabel("Project Explorer"));
             SplitContainer split = new SplitContainer();
             split.Dock = DockStyle.Fill;
+            split.FixedPanel = FixedPanel.Panel1;
+            Controls.Add(split);
             split.SplitterDistance = 280;
             _tabControl = new TabControl();
             _tabControl.Dock = DockStyle.Fill;
@@ -33,7 +35,6 @@ namespace VelsaLia.UI
             _browser = new WebBrowser();
             _browser.Dock = DockStyle.Fill;
             split.Panel2.Controls.Add(_browser);
-            Controls.Add(split);
             Controls.Add(_toolStrip);
         }
 
