@@ -16,7 +16,7 @@ namespace VelsaLia.Generator
     {
         // number of miliseconds for session log entry gets posted
         private int _sessionLoggingFrequency;
-        private string Today;
+        private string Today = DateTime.Today.ToShortDateString();
         public string SessionID { get; set; }
         public long LastSessionLogTime { get; set; }
         public int SessionIndex { get; set; }
