@@ -68,8 +68,11 @@ namespace VelsaLia.Designer {
                 }
                 string action = instruction.GetAttribute("action", string.Empty);
                 XPathNavigator argument = instruction.SelectSingleNode("*[local-name()='node']");
-                LastAction = action;
-                NewIdentifier = null;
+                // The references step follows another action and leaves that action's state.
+                if (action != "references") {
+                    LastAction = action;
+                    NewIdentifier = null;
+                }
                 if (Perform(action, instruction.GetAttribute("target", string.Empty),
                     argument == null ? string.Empty : argument.GetAttribute("path", string.Empty),
                     argument == null ? string.Empty : argument.GetAttribute("text", string.Empty))) {
@@ -197,13 +200,14 @@ namespace VelsaLia.Designer {
         /// </summary>
         private bool Place(XPathNavigator source, XPathNavigator target, string action, bool copy) {
             string kind = source.LocalName;
+            string sourcePagePath = PagePath(source);
             if (!copy && (source.IsSamePosition(target) || source.IsDescendant(target))) {
                 return false;
             }
             // A page moved or copied into a page goes under it in the page hierarchy.
             bool intoPage = kind == "page" && target.LocalName == "page" && (action == "move" || action == "copy");
             bool beside = !intoPage && (action == "after" || action == "before" || target.LocalName == kind);
-            if (intoPage && NormalizePagePath(PagePath(target), false).StartsWith(NormalizePagePath(PagePath(source), false))) {
+            if (intoPage && NormalizePagePath(PagePath(target), false).StartsWith(NormalizePagePath(sourcePagePath, false))) {
                 return false;
             }
             XPathNavigator parent;
@@ -256,7 +260,7 @@ namespace VelsaLia.Designer {
                 SetAttribute(placed, "container", target.GetAttribute("id", string.Empty));
             }
             if (kind == "page") {
-                string leaf = PathOfPageWithoutParent(PagePath(source));
+                string leaf = PathOfPageWithoutParent(sourcePagePath);
                 if (copy && newId != id) {
                     leaf = leaf + " " + newId.Substring(id.Length);
                 }
