@@ -23,6 +23,7 @@ namespace VelsaLia
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             ProjectContext.Current = new ProjectContext();
+            Monitor.Start();
             Application.Run(ProjectContext.Current.MainForm);
             return 0;
         }

@@ -43,5 +43,26 @@ namespace VelsaLia.Properties {
                 return ((string)(this["VelsaLia_SupportSite_Updates"]));
             }
         }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string Subscriptions {
+            get {
+                return ((string)(this["Subscriptions"]));
+            }
+            set {
+                this["Subscriptions"] = value;
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://localhost:8092/activation")]
+        public string ServerAddressOfVelsaLia {
+            get {
+                return ((string)(this["ServerAddressOfVelsaLia"]));
+            }
+        }
     }
 }

@@ -34,6 +34,7 @@ namespace VelsaLia.UI
             split.Panel1.Controls.Add(_tabControl);
             _browser = new WebBrowser();
             _browser.Dock = DockStyle.Fill;
+            _browser.ObjectForScripting = new MyContext();
             split.Panel2.Controls.Add(_browser);
             Controls.Add(_toolStrip);
         }
