@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Threading;
 using System.Xml.Xsl;
+using VelsaLia.Generator;
 
 namespace VelsaLia.UI
 {
@@ -44,10 +45,9 @@ namespace VelsaLia.UI
             get { return UIProgressStatic; }
         }
 
-        private static string DocumentsRoot(string name)
+        private static string PublishRoot
         {
-            // The product folder holds the Library, Projects and Publish.
-            return Path.Combine(Path.GetDirectoryName(LibraryManager.Current.LibraryRoot.Replace('\\', '/')), name);
+            get { return Path.Combine(ProjectBuilder.Root, "Publish"); }
         }
 
         public DomDocumentLite CreateDocument()
@@ -57,7 +57,7 @@ namespace VelsaLia.UI
 
         public string SystemTransform(DomDocumentLite document, string path)
         {
-            return Transform(document, Path.Combine(LibraryManager.Current.LibraryRoot, "_System", path));
+            return Transform(document, Path.Combine(ProjectBuilder.LibraryRoot, "_System", path));
         }
 
         public string Transform(DomDocumentLite document, string path)
@@ -73,12 +73,12 @@ namespace VelsaLia.UI
 
         public void SaveToProjectsRoot(string path, DomDocumentLite document)
         {
-            Save(DocumentsRoot("Projects"), path, document);
+            Save(ProjectBuilder.ProjectsRoot, path, document);
         }
 
         public void SaveToPublishRoot(string path, DomDocumentLite document)
         {
-            Save(DocumentsRoot("Publish"), path, document);
+            Save(PublishRoot, path, document);
         }
 
         private static void Save(string root, string path, DomDocumentLite document)
@@ -99,7 +99,7 @@ namespace VelsaLia.UI
             Thread thread = new Thread(FTPPublisher.PerformOperations);
             thread.IsBackground = true;
             thread.Start(new string[] { url, userName, password, manifest,
-                Path.Combine(DocumentsRoot("Publish"), folder.Replace('\\', Path.DirectorySeparatorChar)) });
+                Path.Combine(PublishRoot, folder.Replace('\\', Path.DirectorySeparatorChar)) });
         }
     }
 }

@@ -21,12 +21,12 @@ namespace VelsaLia.Tests
 
         internal static string ProductFolder
         {
-            get { return Path.GetDirectoryName(LibraryManager.Current.LibraryRoot.Replace('\\', '/')); }
+            get { return Generator.ProjectBuilder.Root; }
         }
 
         private static string LibraryFile(string path, string text)
         {
-            string file = Path.Combine(ProductFolder, "Library", path);
+            string file = Path.Combine(Generator.ProjectBuilder.LibraryRoot, path);
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             File.WriteAllText(file, text);
             return file;

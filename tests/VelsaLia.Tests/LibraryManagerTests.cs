@@ -16,11 +16,7 @@ namespace VelsaLia.Tests
 
         internal static SettingsBase Settings
         {
-            get
-            {
-                return (SettingsBase)typeof(LibraryManager).Assembly.GetType("VelsaLia.Properties.Settings")
-                    .GetProperty("Default").GetValue(null);
-            }
+            get { return Properties.Settings.Default; }
         }
 
         private static string Resolve(string setting)

@@ -15,8 +15,7 @@ namespace VelsaLia.Tests
             string releases = Path.Combine(Path.GetTempPath(), "releases-" + Guid.NewGuid().ToString("N"));
             foreach (string release in new[] { "Data Aquarium/8.9.2.0", "Data Aquarium/8.10.0.0", "_System/1.0" })
                 Directory.CreateDirectory(Path.Combine(releases, release));
-            // CodeBase: the runner runs a shadow copy of this assembly.
-            string bin = Path.GetDirectoryName(new Uri(typeof(UpdatesTests).Assembly.CodeBase).LocalPath);
+            string bin = Path.GetDirectoryName(typeof(UpdatesTests).Assembly.Location);
             string repo = bin;
             while (!Directory.Exists(Path.Combine(repo, "stubs")))
                 repo = Path.GetDirectoryName(repo);
