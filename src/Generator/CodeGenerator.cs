@@ -176,6 +176,8 @@ namespace VelsaLia.Generator {
 		}
 
 		private static string RefineCode(ProjectBuilder builder, string text, string fileName) {
+			// The refinements expect CRLF line ends, which the providers write only on Windows.
+			text = ProjectBuilder.NormalizeCrLf(text);
 			switch (builder.ProviderName) {
 				case "CSharp":
 					return RefineCSharpCode(builder, text);
