@@ -120,7 +120,7 @@ namespace VelsaLia.Generator
 
 			// get all zip files and put them in buckets according to the date (yyyyMMdd)
 			var zipBuckets = new SortedDictionary<string, List<string>>();
-			foreach (var zipFile in Directory.GetFiles(path, "*.zip"))
+			foreach (var zipFile in Directory.GetFiles(path, "*.zip").OrderBy(f => f, StringComparer.Ordinal))
 			{
 				DateTime date;
 				// Only archives named exactly as a timestamp, such as 20240131T153000.zip, are

@@ -41,6 +41,7 @@ namespace VelsaLia.UI
         protected override void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
+            Generator.ProjectBuilderCleanup.Start();
             string startPage = Path.Combine(LibraryManager.Current.LibraryRoot, @"_System\StartPage.htm");
             if (File.Exists(startPage))
                 _browser.Navigate(startPage);
