@@ -273,8 +273,8 @@ namespace VelsaLia.Generator
 
 			string programPath = System.Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
 			// When the given Program Files path does not exist, the 32-bit Program Files folder is
-			// tried by inserting " (x86)".
-			if (fileName.StartsWith(programPath) && !File.Exists(fileName))
+			// tried by inserting " (x86)". Mono names no Program Files folder.
+			if (programPath.Length > 0 && fileName.StartsWith(programPath) && !File.Exists(fileName))
 			{
 				fileName = fileName.Replace(programPath, programPath + " (x86)");
 			}

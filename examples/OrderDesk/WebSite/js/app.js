@@ -1,0 +1,1 @@
+var app = { loading: "^Loading^Loading...^Loading^", save: "^SaveOrder^Save the order^SaveOrder^" };

@@ -1,0 +1,3 @@
+function site() {
+    return "site";
+}
