@@ -134,7 +134,11 @@ namespace VelsaLia.Tests
                 Assert.Contains("The order list does not compile.", output);
             }
             string session = Path.Combine(Path.GetDirectoryName(Installed.LibraryRoot), "Sessions");
-            Assert.Contains("retract path=\"Errors.xml\"", File.ReadAllText(Path.Combine(session, "retracted-done.txt")));
+            Assert.True(File.Exists(Path.Combine(session, "retracted-done.txt")));
+            string trace = string.Empty;
+            foreach (string file in Directory.GetFiles(session, "retracted-*.txt"))
+                trace += File.ReadAllText(file);
+            Assert.Contains("retract path=\"Errors.xml\"", trace);
             Assert.False(File.Exists(Path.Combine(project, "WebSite", "Bin", "OrderDesk.snk")));
         }
 
@@ -144,6 +148,24 @@ namespace VelsaLia.Tests
             Installed.Example("Step Checks", "Broken", "<project " + Ns + "><delete/></project>");
             Assert.Equal(1, Main(out string output, "/projectId:Step Checks", "/projectName:Broken"));
             Assert.Contains("Error: Element 'delete' requires 'path' attribute.", output);
+        }
+
+        [Fact]
+        public void ExecuteWithoutWaitingStartsACommandLineOnlyOnce()
+        {
+            Installed.Example("Step Checks", "Twice", "<project " + Ns + ">" +
+                "<execute fileName='/bin/sleep' arguments='9.25'/><execute fileName='/bin/sleep' arguments='9.25'/></project>");
+            Assert.Equal(0, Main(out string output, "/projectId:Step Checks", "/projectName:Twice"));
+            int started = 0;
+            foreach (Process process in Process.GetProcessesByName("sleep"))
+            {
+                if (File.ReadAllText("/proc/" + process.Id + "/cmdline") == "/bin/sleep\09.25\0")
+                {
+                    started++;
+                    process.Kill();
+                }
+            }
+            Assert.Equal(1, started);
         }
 
         private static ProjectBuilder Build(string script, StringWriter trace)
