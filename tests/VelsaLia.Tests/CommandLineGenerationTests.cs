@@ -136,8 +136,8 @@ namespace VelsaLia.Tests
             string session = Path.Combine(Path.GetDirectoryName(Installed.LibraryRoot), "Sessions");
             Assert.True(File.Exists(Path.Combine(session, "retracted-done.txt")));
             string trace = string.Empty;
-            foreach (string file in Directory.GetFiles(session, "retracted-*.txt"))
-                trace += File.ReadAllText(file);
+            foreach (string part in Directory.GetFiles(session, "retracted-*.txt"))
+                trace += File.ReadAllText(part);
             Assert.Contains("retract path=\"Errors.xml\"", trace);
             Assert.False(File.Exists(Path.Combine(project, "WebSite", "Bin", "OrderDesk.snk")));
         }
