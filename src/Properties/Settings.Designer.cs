@@ -58,7 +58,7 @@ namespace VelsaLia.Properties {
         
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("http://localhost:8092/activation")]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://localhost:7110/activation")]
         public string ServerAddressOfVelsaLia {
             get {
                 return ((string)(this["ServerAddressOfVelsaLia"]));

@@ -42,6 +42,8 @@ namespace VelsaLia.UI
         protected override void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
+            Generator.ProjectBuilderCleanup.Start();
+            Monitor.Start();
             string startPage = Path.Combine(LibraryManager.Current.LibraryRoot, @"_System\StartPage.htm");
             if (File.Exists(startPage))
                 _browser.Navigate(startPage);
