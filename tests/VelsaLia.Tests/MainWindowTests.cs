@@ -11,7 +11,7 @@ namespace VelsaLia.Tests
         {
             Ui.Run(() =>
             {
-                ProjectContext context = new ProjectContext();
+                ProjectContext context = ProjectContext.Current = new ProjectContext();
                 MainForm form = context.MainForm;
                 form.Show();
                 Application.DoEvents();
