@@ -64,5 +64,14 @@ namespace VelsaLia.Properties {
                 return ((string)(this["ServerAddressOfVelsaLia"]));
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string DevEnvFileName {
+            get {
+                return ((string)(this["DevEnvFileName"]));
+            }
+        }
     }
 }

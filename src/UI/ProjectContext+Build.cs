@@ -72,7 +72,7 @@ namespace VelsaLia.UI
         }
 
         /// <summary>
-        /// Opens a solution, by default the project's own, with the program that handles it.
+        /// Opens a file or solution, by default the project's own, in Visual Studio.
         /// </summary>
         public void ShowSolution(string path)
         {
@@ -85,7 +85,11 @@ namespace VelsaLia.UI
                 }
                 path = solutions[0];
             }
-            Process.Start(path);
+            ProjectBuilder builder = ProjectBuilder.Current;
+            if (builder.CheckDevEnv())
+            {
+                Process.Start(builder.DevEnvFileName, "\"" + path + "\"");
+            }
         }
 
         #region Data models

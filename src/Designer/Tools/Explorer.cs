@@ -89,7 +89,7 @@ namespace VelsaLia.Designer.Tools {
 
         public static string ImageLibraryPath {
             get {
-                return Path.Combine(ProjectBuilder.LibraryRoot, @"_Explorer\Images");
+                return Path.Combine(ProjectBuilder.LibraryRoot, "_Explorer", "Images");
             }
         }
 
