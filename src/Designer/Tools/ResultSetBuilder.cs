@@ -563,7 +563,9 @@ namespace VelsaLia.Designer.Tools
                 connection.Open();
                 DbCommand command = connection.CreateCommand();
                 command.CommandText = commandText;
-                DbDataReader reader = command.ExecuteReader();
+                // Key information makes every provider fill the nullability and key columns
+                // that CreateDataModel reads.
+                DbDataReader reader = command.ExecuteReader(CommandBehavior.KeyInfo);
                 resultSet = reader.GetSchemaTable();
                 if (ProjectBuilder.DevelopmentMode)
                 {
