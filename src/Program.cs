@@ -100,6 +100,9 @@ namespace VelsaLia
                 {
                     if (mode != null)
                         builder.WriteVariable("$Mode", mode);
+                    // A team's project gets its shared logs from the users' sync logs first.
+                    if (ProjectBuilder.RequiresSync)
+                        Designer.SyncClient.DoRefresh(null);
                     builder.Execute();
                 }
             }
