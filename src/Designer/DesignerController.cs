@@ -96,6 +96,17 @@ namespace VelsaLia.Designer {
                 }
                 result = cmd.ExecuteNonQuery();
             }
+            XmlBuilder.Persist(true);
+            return result;
+        }
+
+        /// <summary>
+        /// A change is saved when its action is done; a team's project also records it in the
+        /// user's sync log.
+        /// </summary>
+        public override ActionResult Execute(string controller, string view, ActionArgs args) {
+            ActionResult result = base.Execute(controller, view, args);
+            XmlBuilder.Persist(true);
             return result;
         }
 
