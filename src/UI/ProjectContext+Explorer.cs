@@ -26,6 +26,10 @@ namespace VelsaLia.UI
         public void OpenProject(string projectId, string projectName)
         {
             new ProjectBuilder(projectId, projectName);
+            if (ProjectBuilder.RequiresSync)
+            {
+                SyncClient.Init(ProjectBuilder.ProjectPath);
+            }
             XmlBuilder.Clear();
             XmlBuilder.ClearCache();
             XmlBuilder.ConnectToControllers();

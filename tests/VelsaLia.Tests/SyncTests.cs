@@ -119,10 +119,9 @@ namespace VelsaLia.Tests
         }
 
         [Fact]
-        public void InTheMainWindowInitWritesTheUsersLogEditsAppendToItAndRefreshComposesTheSharedOne()
+        public void OpeningInTheMainWindowWritesTheUsersLogEditsAppendToItAndRefreshComposesTheSharedOne()
         {
             ProjectBuilder.BuildMode = false;
-            new ProjectBuilder("Web Site Factory", "TeamDesk");
             File.WriteAllText(Path.Combine(_project, "Controllers.Log.xml"), string.Format("<log xmlns=\"{0}\" xmlns:a=\"urn:schemas-velsalia-com:data-aquarium\">{1}</log>",
                 XmlBuilder.DefaultNamespace, Field("2024-05-01T10:00:00Z", "Phone")));
             string mine = Path.Combine(_project, SyncClient.GetLogFileName());
@@ -136,7 +135,7 @@ namespace VelsaLia.Tests
                 Trace.Listeners.Add(observer);
                 try
                 {
-                    SyncClient.Init(_project);
+                    context.OpenProject("Web Site Factory", "TeamDesk");
                     composed = File.ReadAllLines(mine);
                     ActionArgs args = new ActionArgs { CommandName = "Insert", Values = new[] { new FieldValue("Controller", "Customers"), new FieldValue("Name", "Fax") } };
                     Assert.Empty(((IDataController)new DesignerController()).Execute("Fields", "grid1", args).Errors);
