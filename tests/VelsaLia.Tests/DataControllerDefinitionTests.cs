@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -7,10 +8,10 @@ using System.Reflection;
 using System.Windows.Forms;
 using System.Xml;
 using System.Xml.XPath;
-using VelsaLia.Data;
 using VelsaLia.Designer;
 using VelsaLia.Designer.Tools;
 using VelsaLia.Generator;
+using VelsaLia.UI;
 using Xunit;
 
 namespace VelsaLia.Tests
@@ -79,7 +80,8 @@ namespace VelsaLia.Tests
         }
 
         /// <summary>
-        /// Runs the action on the UI thread, answering each message box it shows; returns their texts.
+        /// Runs the action on the UI thread, answering each message box it shows with Yes or OK;
+        /// returns their texts.
         /// </summary>
         private static List<string> Answering(Action action)
         {
@@ -93,7 +95,8 @@ namespace VelsaLia.Tests
                         foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToArray())
                         {
                             messages.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
-                            box.Close();
+                            MessageBoxButtons buttons = (MessageBoxButtons)box.GetType().GetField("msgbox_buttons", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
+                            box.DialogResult = buttons == MessageBoxButtons.YesNo ? DialogResult.Yes : DialogResult.OK;
                         }
                     };
                     timer.Start();
@@ -101,6 +104,33 @@ namespace VelsaLia.Tests
                 }
             });
             return messages;
+        }
+
+        /// <summary>
+        /// The example opened in the main window as the start page opens it, and the item of the
+        /// controller's context menu chosen.
+        /// </summary>
+        private static List<string> ExplorerAction(string controller, string item)
+        {
+            return Answering(() =>
+            {
+                ProjectContext.Current = new ProjectContext();
+                MainForm form = ProjectContext.Current.MainForm;
+                form.Show();
+                try
+                {
+                    ProjectContext.Current.OpenProject("Web Site Factory", "OrderDesk");
+                    form.TabControl.SelectedIndex = 0;
+                    TreeView tree = form.SelectedTreeView;
+                    tree.SelectedNode = tree.Nodes.Cast<TreeNode>().First(n => n.Text == controller);
+                    typeof(ContextMenuStrip).GetMethod("OnOpening", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tree.ContextMenuStrip, new object[] { new CancelEventArgs() });
+                    tree.ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == item).PerformClick();
+                }
+                finally
+                {
+                    form.Close();
+                }
+            });
         }
 
         private XPathNavigator Controller(string xml)
@@ -114,25 +144,13 @@ namespace VelsaLia.Tests
             return navigator.Select(xpath, _nm).Cast<XPathNavigator>().Select(n => n.Value).ToArray();
         }
 
-        /// <summary>
-        /// The explorer's GenerateFromFields: the definition from the controller's fields, applied
-        /// with the generate node set as the explorer applies it.
-        /// </summary>
-        private int GenerateFromFields(string name)
-        {
-            XPathNavigator fields = XmlBuilder.ConnectToControllers().Navigator.SelectSingleNode($"/c:dataControllerCollection/c:dataController[@name='{name}']/c:fields", _nm);
-            string xml = ResultSetBuilder.GetControllerDefinitionFromFields(fields, name);
-            ActionArgs args = new ActionArgs { Controller = "Controllers", CommandName = "NodeSet", CommandArgument = NodeSet.ActionToString("generate", "/dataController/" + name, xml) };
-            return new DesignerController().ExecuteCustomCommand(args, null, XPathOperationYield.NodeSet);
-        }
-
         [Fact]
-        public void GenerateFromFieldsReplacesTheControllerInControllersXmlAndItsLog()
+        public void DefineFromFieldsReplacesTheControllerInControllersXmlAndItsLog()
         {
             const string customers = "/c:dataControllerCollection/c:dataController[@name='Customers']";
             string[] names = Values(XmlBuilder.ConnectToControllers().Navigator, customers + "/c:fields/c:field/@name");
             int controllers = Values(XmlBuilder.ConnectToControllers().Navigator, "//c:dataController").Length;
-            Assert.Equal(1, GenerateFromFields("Customers"));
+            Assert.Equal(new[] { "This will replace the controller definition. \n\nContinue?", "Controller 'Customers' has been generated." }, ExplorerAction("Customers", "Define from Fields"));
             XmlBuilder.ClearCache();
             XmlBuilder.Clear();
             XPathNavigator loaded = XmlBuilder.ConnectToControllers().Navigator;
@@ -145,6 +163,15 @@ namespace VelsaLia.Tests
             Assert.Equal(new[] { "GetData", "Insert", "Update", "Delete" }, Values(controller, "c:businessRules/c:rule[@type='Code']/@id"));
             Assert.Equal(controllers, Values(loaded, "//c:dataController").Length);
             Assert.Single(new XPathDocument(Path.Combine(_project, "Controllers.Log.xml")).CreateNavigator().Select("/*/*"));
+        }
+
+        [Fact]
+        public void DefineFromSqlEndsAtTheWarningForAProviderOtherThanSqlServer()
+        {
+            string file = Path.Combine(_project, "DataAquarium.Project.xml");
+            File.WriteAllText(file, File.ReadAllText(file).Replace("<namespace>", $"<providerName>Npgsql</providerName><connectionString>{PostgreSql.ConnectionString}</connectionString><namespace>"));
+            Assert.Equal(new[] { "'Define Data Controller' utility is only fully supported with Microsoft SQL Server." }, ExplorerAction("Customers", "Define from SQL"));
+            Assert.False(File.Exists(Path.Combine(_project, "Controllers.Log.xml")));
         }
 
         [Fact]

@@ -12,6 +12,10 @@ namespace VelsaLia.Tests
         static Installed()
         {
             LibraryManager.MyDocuments = Environment.GetEnvironmentVariable("HOME");
+            // The data providers of the configuration (Npgsql) are read once, before a project's
+            // designer starts System.Web's cache, which under Mono puts the web's configuration
+            // in place of the test's.
+            System.Data.Common.DbProviderFactories.GetFactoryClasses();
             string path = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(path, "examples")))
                 path = Path.GetDirectoryName(path);
