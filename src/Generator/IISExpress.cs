@@ -190,7 +190,8 @@ namespace VelsaLia.Generator
                         Thread.Sleep(100);
                     }
                 }
-                Process.Start(str);
+                // Mono's shell execute hands a URL to no program: there the desktop's opener takes it.
+                Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", "\"" + str + "\"") : new ProcessStartInfo(str));
             }
             else if (preview == "UMA")
             {

@@ -20,8 +20,8 @@ namespace VelsaLia.Generator {
             IISExpressStartInfo result = IISExpress.Enabled ? new IISExpressStartInfo() : null;
             if (result != null) {
                 // Sites under a TestBench folder get a "Preview" suffix, which keeps them apart
-                // from the main site name.
-                result.Name = ProjectBuilder.ProjectName + (path.Contains(@"\TestBench\") ? "Preview" : string.Empty);
+                // from the main site name. The folder is found whichever separator the path uses.
+                result.Name = ProjectBuilder.ProjectName + (path.Replace('/', '\\').Contains(@"\TestBench\") ? "Preview" : string.Empty);
                 result.Path = path;
                 result.Port = port;
                 result.Framework = framework;

@@ -62,6 +62,11 @@ namespace AspNetHost
             _body = body;
         }
 
+        // The whole path names the file: pages in subfolders are served, and there is no path info.
+        public override string GetUriPath() { return _context.Request.Url.AbsolutePath; }
+        public override string GetFilePath() { return GetUriPath(); }
+        public override string GetPathInfo() { return string.Empty; }
+        public override string GetFilePathTranslated() { return Path.Combine(GetAppPathTranslated(), Uri.UnescapeDataString(GetUriPath()).TrimStart('/')); }
         public override string GetHttpVerbName() { return _context.Request.HttpMethod; }
         public override string GetKnownRequestHeader(int index) { return _context.Request.Headers[GetKnownRequestHeaderName(index)]; }
         public override string GetUnknownRequestHeader(string name) { return _context.Request.Headers[name]; }
@@ -91,6 +96,17 @@ namespace AspNetHost
         }
 
         public override void SendResponseFromMemory(byte[] data, int length) { _context.Response.OutputStream.Write(data, 0, length); }
+        // Static files (the site's pages, scripts and styles) are sent by the runtime from their file.
+        public override void SendResponseFromFile(string filename, long offset, long length)
+        {
+            using (FileStream file = File.OpenRead(filename))
+            {
+                file.Position = offset;
+                byte[] data = new byte[length < 0 ? file.Length - offset : length];
+                int read = file.Read(data, 0, data.Length);
+                SendResponseFromMemory(data, read);
+            }
+        }
         public override void FlushResponse(bool finalFlush) { _context.Response.OutputStream.Flush(); }
         public override void EndOfRequest() { _context.Response.Close(); }
     }
