@@ -27,6 +27,8 @@ namespace VelsaLia
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             ProjectContext.Current = new ProjectContext();
+            // The trace, such as a preview's generation, goes to the project's log.
+            OnTimeTraceListener.Start();
             Application.Run(ProjectContext.Current.MainForm);
             return 0;
         }

@@ -16,6 +16,8 @@ namespace VelsaLia.Tests
             while (!Directory.Exists(Path.Combine(path, "examples")))
                 path = Path.GetDirectoryName(path);
             Repo = path;
+            // The program runs from its folder: the preview finds IIS Express and VelsaLia.exe there.
+            Environment.CurrentDirectory = Path.Combine(path, "bin");
         }
 
         public static string Repo { get; }
