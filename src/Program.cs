@@ -27,6 +27,8 @@ namespace VelsaLia
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             ProjectContext.Current = new ProjectContext();
+            // The trace, such as a preview's generation, goes to the project's log.
+            OnTimeTraceListener.Start();
             Application.Run(ProjectContext.Current.MainForm);
             return 0;
         }
@@ -100,6 +102,9 @@ namespace VelsaLia
                 {
                     if (mode != null)
                         builder.WriteVariable("$Mode", mode);
+                    // A team's project gets its shared logs from the users' sync logs first.
+                    if (ProjectBuilder.RequiresSync)
+                        Designer.SyncClient.DoRefresh(null);
                     builder.Execute();
                 }
             }
