@@ -330,6 +330,9 @@ namespace VelsaLia.Tests
             Properties.Settings.Default["DevEnvFileName"] = Path.Combine(Installed.Repo, "stubs", "devenv", "devenv");
             Open(form =>
             {
+                // The project's site is not served here: the preview's tests serve it.
+                string project = Path.Combine(Generator.ProjectBuilder.ProjectPath, "DataAquarium.Project.xml");
+                File.WriteAllText(project, File.ReadAllText(project).Replace("run=\"true\"", "run=\"false\""));
                 MyTreeView tree = Tab(form, 0);
                 Menu(tree, Node(tree, "Customers"), "View in Browser");
                 Thread generation = (Thread)typeof(ProjectContext).GetField("_generation", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ProjectContext.Current);
