@@ -12,16 +12,23 @@ namespace VelsaLia.Tests
         static Installed()
         {
             LibraryManager.MyDocuments = Environment.GetEnvironmentVariable("HOME");
-            // The data providers of the configuration (Npgsql) are read once, before a project's
-            // designer starts System.Web's cache, which under Mono puts the web's configuration
-            // in place of the test's.
-            System.Data.Common.DbProviderFactories.GetFactoryClasses();
             string path = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(path, "examples")))
                 path = Path.GetDirectoryName(path);
             Repo = path;
             // The program runs from its folder: the preview finds IIS Express and VelsaLia.exe there.
             Environment.CurrentDirectory = Path.Combine(path, "bin");
+        }
+
+        /// <summary>
+        /// The data providers of the configuration (Npgsql) are read once when the tests load,
+        /// before any test starts System.Web, which under Mono puts the web's configuration in
+        /// place of the test's.
+        /// </summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void ReadDataProviders()
+        {
+            System.Data.Common.DbProviderFactories.GetFactoryClasses();
         }
 
         public static string Repo { get; }
@@ -56,4 +63,10 @@ namespace VelsaLia.Tests
                 Copy(folder, Path.Combine(target, Path.GetFileName(folder)));
         }
     }
+}
+
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Method)]
+    internal sealed class ModuleInitializerAttribute : Attribute { }
 }
