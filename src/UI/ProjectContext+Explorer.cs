@@ -93,6 +93,12 @@ namespace VelsaLia.UI
             }
             string projectId = ProjectBuilder.ProjectId;
             string projectName = ProjectBuilder.ProjectName;
+            // As the command line does, a team project's shared logs are composed from the
+            // users' revisions first, with the progress form showing.
+            if (ProjectBuilder.RequiresSync)
+            {
+                SyncClient.Refresh(projectId, projectName);
+            }
             ShowLogBox();
             _generation = new Thread(delegate ()
             {
