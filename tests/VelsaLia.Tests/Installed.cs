@@ -54,7 +54,7 @@ namespace VelsaLia.Tests
             return project;
         }
 
-        private static void Copy(string source, string target)
+        internal static void Copy(string source, string target)
         {
             Directory.CreateDirectory(target);
             foreach (string file in Directory.GetFiles(source))

@@ -30,22 +30,10 @@ namespace VelsaLia.Tests
         /// <summary>A fresh copy of the repo's Library\_Client and an empty Client folder.</summary>
         static void InstallClientLibrary()
         {
-            string repo = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(repo, "Library", "_Client")))
-                repo = Path.GetDirectoryName(repo);
             foreach (string folder in new[] { At("Client"), At("Library", "_Client") })
                 if (Directory.Exists(folder))
                     Directory.Delete(folder, true);
-            Copy(Path.Combine(repo, "Library", "_Client"), At("Library", "_Client"));
-        }
-
-        static void Copy(string source, string target)
-        {
-            Directory.CreateDirectory(target);
-            foreach (string file in Directory.GetFiles(source))
-                File.Copy(file, Path.Combine(target, Path.GetFileName(file)), true);
-            foreach (string folder in Directory.GetDirectories(source))
-                Copy(folder, Path.Combine(target, Path.GetFileName(folder)));
+            Installed.Copy(Path.Combine(Installed.Repo, "Library", "_Client"), At("Library", "_Client"));
         }
 
         static string Write(string text, params string[] parts)
