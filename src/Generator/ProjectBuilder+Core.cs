@@ -190,20 +190,14 @@ namespace VelsaLia.Generator
 			}
 		}
 
-		private static bool HasEdition(string folder, string ticket)
-		{
-			string path = Path.Combine(LibraryRoot, folder, "VelsaLia.Project.xml");
-			return File.Exists(path) && ComputeHash(GetTicket(File.ReadAllText(path))).Equals(ticket);
-		}
-
 		public static bool IsFreeTrial
 		{
-			get { return !HasEdition("Standard", Ticket); }
+			get { return !CodeGenerator.IsStandardEdition; }
 		}
 
 		public bool IsUnlimited
 		{
-			get { return !IsFreeTrial && HasEdition("Premium", Ticket2) && HasEdition("Unlimited", Ticket3); }
+			get { return CodeGenerator.IsUnlimitedEdition; }
 		}
 
 		#endregion
