@@ -13,37 +13,12 @@ namespace VelsaLia.UI
     /// </summary>
     public partial class ProjectContext
     {
-        private static bool _uiBusy;
-        private static float _uiProgress;
-
         /// <summary>
         /// Set while a publish runs; clearing it stops the publish.
         /// </summary>
-        public static bool UIBusyStatic
-        {
-            get { return _uiBusy; }
-            set { _uiBusy = value; }
-        }
+        public static bool UIBusyStatic { get; set; }
 
-        public static float UIProgressStatic
-        {
-            get { return _uiProgress; }
-            set { _uiProgress = value; }
-        }
-
-        /// <summary>
-        /// The page's view of UIBusyStatic: it reads it and clears it to cancel.
-        /// </summary>
-        public bool UIBusy
-        {
-            get { return UIBusyStatic; }
-            set { UIBusyStatic = value; }
-        }
-
-        public float UIProgress
-        {
-            get { return UIProgressStatic; }
-        }
+        public static float UIProgressStatic { get; set; }
 
         private static string PublishRoot
         {
