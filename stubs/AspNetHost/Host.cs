@@ -1,7 +1,7 @@
 // Stands in for Mono's xsp4 (which does not start under this Mono: its TLS types are gone from
 // Mono.Security): serves an ASP.NET folder over HTTP on this machine through System.Web's own
-// runtime. Usage: MONO_PATH=<this program's folder> mono AspNetHost.exe --port <port> --root <folder>
-// [--address 127.0.0.1]. MONO_PATH lets the application's domain load this program.
+// runtime on 127.0.0.1. Usage: MONO_PATH=<this program's folder> mono AspNetHost.exe --port <port>
+// --root <folder>. MONO_PATH lets the application's domain load this program.
 using System;
 using System.IO;
 using System.Net;
@@ -14,26 +14,24 @@ namespace AspNetHost
     {
         public static void Main(string[] args)
         {
-            string address = "127.0.0.1", port = "8080", root = ".";
+            string port = "8080", root = ".";
             for (int i = 0; i + 1 < args.Length; i++)
             {
-                if (args[i] == "--address") address = args[++i];
-                else if (args[i] == "--port") port = args[++i];
+                if (args[i] == "--port") port = args[++i];
                 else if (args[i] == "--root") root = args[++i];
             }
             root = Path.GetFullPath(root);
             Host host = (Host)ApplicationHost.CreateApplicationHost(typeof(Host), "/", root);
-            host.Run(address, port);
+            host.Run(port);
         }
 
-        public void Run(string address, string port)
+        public void Run(string port)
         {
             HttpListener listener = new HttpListener();
-            listener.Prefixes.Add("http://" + address + ":" + port + "/");
-            if (address == "127.0.0.1")
-                listener.Prefixes.Add("http://localhost:" + port + "/");
+            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            listener.Prefixes.Add("http://localhost:" + port + "/");
             listener.Start();
-            Console.WriteLine("Listening on " + address + ":" + port);
+            Console.WriteLine("Listening on 127.0.0.1:" + port);
             while (true)
             {
                 HttpListenerContext context = listener.GetContext();

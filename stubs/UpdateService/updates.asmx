@@ -1,5 +1,5 @@
 <%@ WebService Language="C#" Class="Updates" %>
-// Stands in for the vendor's update service (updates.asmx), hosted by Mono's xsp4. It answers
+// Stands in for the vendor's update service (updates.asmx), hosted by stubs/AspNetHost. It answers
 // CheckForUpdates from the folder of releases named by the UPDATES_RELEASES environment variable:
 // each subfolder is a library folder, each of its subfolders a release; the highest release of
 // each folder is answered. The subscriptions are not read.
