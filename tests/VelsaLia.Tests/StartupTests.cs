@@ -58,7 +58,7 @@ namespace VelsaLia.Tests
         {
             Ui.Run(() =>
             {
-                MainForm form = new ProjectContext().MainForm;
+                MainForm form = (ProjectContext.Current = new ProjectContext()).MainForm;
                 form.Show();
                 Application.DoEvents();
                 form.Close();
