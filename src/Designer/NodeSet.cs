@@ -259,6 +259,10 @@ namespace VelsaLia.Designer {
             if (kind == "control" && target.LocalName == "container") {
                 SetAttribute(placed, "container", target.GetAttribute("id", string.Empty));
             }
+            else if (kind == "control" && target.LocalName == "control") {
+                // Beside another control it joins that control's container.
+                SetAttribute(placed, "container", target.GetAttribute("container", string.Empty));
+            }
             if (kind == "page") {
                 string leaf = PathOfPageWithoutParent(sourcePagePath);
                 if (copy && newId != id) {
