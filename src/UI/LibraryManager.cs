@@ -114,7 +114,10 @@ namespace VelsaLia.UI
                     _myDocuments = Properties.Settings.Default.MyDocuments;
                     if (String.IsNullOrEmpty(_myDocuments) || !Directory.Exists(_myDocuments))
                     {                        
+                        // The folder last chosen through the setter comes next, while it exists.
                         _myDocuments = Properties.Settings.Default.MyDocuments2;
+                        if (!String.IsNullOrEmpty(_myDocuments) && Directory.Exists(_myDocuments))
+                            return _myDocuments;
                         _myDocuments = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
                         // Documents is kept only if it already has a Code OnTime folder; otherwise
                         // the user profile is used. MyDocumentsName is set only on this fallback.
@@ -134,7 +137,7 @@ namespace VelsaLia.UI
             set
             {
                 _myDocuments = value;
-                // Saves to MyDocuments2, not to the MyDocuments setting read above.
+                // Saves to MyDocuments2, which the getter reads when the MyDocuments setting names no folder.
                 Properties.Settings.Default.MyDocuments2 = value;
                 Properties.Settings.Default.Save();
             }

@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.IO;
+using System.Reflection;
 using VelsaLia.UI;
 using Xunit;
 
@@ -46,6 +47,11 @@ namespace VelsaLia.Tests
                 Directory.Move(product, aside);
                 Assert.Equal(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), Resolve("%NOWHERE%"));
                 Assert.Equal("[User]", LibraryManager.MyDocumentsName);
+
+                // The folder chosen through the setter is used again after a restart.
+                LibraryManager.MyDocuments = chosen;
+                typeof(LibraryManager).GetField("_myDocuments", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+                Assert.Equal(chosen, LibraryManager.MyDocuments);
             }
             finally
             {
