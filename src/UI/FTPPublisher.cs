@@ -72,7 +72,10 @@ namespace VelsaLia.UI {
 						CreateDirectory(path);
 					} else if (type == "file") {
 						string filePath = Path.Combine(folderPath, path);
-						UploadFile(filePath, path);
+						// A file that fails all its attempts stops the publish short of full progress.
+						if (!UploadFile(filePath, path)) {
+							return;
+						}
 						// Together with the TaskCompleted(1) below, a file adds its full manifest
 						// size to the progress.
 						TaskCompleted(Convert.ToInt32(operation["size"]) - 1);
@@ -120,8 +123,9 @@ namespace VelsaLia.UI {
 				}
 				// Only 226 ClosingData counts as success. Any exception is logged and treated as a
 				// failed attempt.
-				FtpWebResponse response = (FtpWebResponse)request.GetResponse();
-				return response.StatusCode == FtpStatusCode.ClosingData;
+				using (FtpWebResponse response = (FtpWebResponse)request.GetResponse()) {
+					return response.StatusCode == FtpStatusCode.ClosingData;
+				}
 			} catch (Exception ex) {
 				System.Diagnostics.Trace.WriteLine("FTPPublisher.UploadFile File: \"" + fileUrl + "\" Error: " + ex.Message);
 			}
@@ -146,8 +150,9 @@ namespace VelsaLia.UI {
 		public bool CreateDirectory(string path) {
 			try {
 				FtpWebRequest request = GetRequest(path, WebRequestMethods.Ftp.MakeDirectory);
-				FtpWebResponse response = (FtpWebResponse)request.GetResponse();
-				return response.StatusCode == FtpStatusCode.PathnameCreated;
+				using (FtpWebResponse response = (FtpWebResponse)request.GetResponse()) {
+					return response.StatusCode == FtpStatusCode.PathnameCreated;
+				}
 			} catch (Exception ex) {
 				System.Diagnostics.Trace.WriteLine("FTPPublisher.CreateDirectory Path: \"" + path + "\" Error: " + ex.Message);
 			}
@@ -188,8 +193,9 @@ namespace VelsaLia.UI {
 			try {
 				System.Diagnostics.Trace.WriteLine("Deleting directory \"" + path + "\".");
 				FtpWebRequest request = GetRequest(path, WebRequestMethods.Ftp.RemoveDirectory);
-				FtpWebResponse response = (FtpWebResponse)request.GetResponse();
-				return response.StatusCode == FtpStatusCode.FileActionOK;
+				using (FtpWebResponse response = (FtpWebResponse)request.GetResponse()) {
+					return response.StatusCode == FtpStatusCode.FileActionOK;
+				}
 			} catch (WebException ex) {
 				System.Diagnostics.Trace.WriteLine((ex.Response as FtpWebResponse)?.StatusDescription);
 			} catch (Exception ex) {
@@ -249,8 +255,9 @@ namespace VelsaLia.UI {
 				}
 				System.Diagnostics.Trace.WriteLine("Deleting file \"" + path + "\".");
 				FtpWebRequest request = GetRequest(path, WebRequestMethods.Ftp.DeleteFile);
-				FtpWebResponse response = (FtpWebResponse)request.GetResponse();
-				return response.StatusCode == FtpStatusCode.FileActionOK;
+				using (FtpWebResponse response = (FtpWebResponse)request.GetResponse()) {
+					return response.StatusCode == FtpStatusCode.FileActionOK;
+				}
 			} catch (WebException ex) {
 				System.Diagnostics.Trace.WriteLine((ex.Response as FtpWebResponse)?.StatusDescription);
 			} catch (Exception ex) {
