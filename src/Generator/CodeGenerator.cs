@@ -402,8 +402,8 @@ namespace VelsaLia.Generator {
 			CodeNamespace ns = new CodeNamespace(navigator.GetAttribute("namespace", string.Empty));
 			// For hosted VB pages, controls and web parts, the first three namespace segments are
 			// removed. For example, "A.B.C.D.E" becomes "D.E", and a namespace with three or fewer
-			// segments becomes empty.
-			if (ProjectBuilder.IsHosted && ProjectBuilder.Current.ProviderName == "VisualBasic" && Regex.IsMatch(_fileName, "(\\.(aspx|ascx|master)\\.)|\\\\WebParts\\\\", RegexOptions.Compiled)) {
+			// segments becomes empty. A document given without a file name keeps its namespace.
+			if (ProjectBuilder.IsHosted && ProjectBuilder.Current.ProviderName == "VisualBasic" && _fileName != null && Regex.IsMatch(_fileName, "(\\.(aspx|ascx|master)\\.)|\\\\WebParts\\\\", RegexOptions.Compiled)) {
 				string[] parts = ns.Name.Split('.');
 				ns.Name = string.Empty;
 				if (parts.Length > 3) {
@@ -967,7 +967,9 @@ namespace VelsaLia.Generator {
 			// _regexCS06 strip them and rename "for" to "while".
 			CurrentStatements.Add(new CodeCommentStatement("__ontime_for"));
 			CodeIterationStatement statement = new CodeIterationStatement();
-			statement.TestExpression = CreateExpression(navigator.SelectSingleNode("c:test/c:*", NamespaceManager));
+			XPathNavigator test = navigator.SelectSingleNode("c:test/c:*", NamespaceManager);
+			if (test != null)
+				statement.TestExpression = CreateExpression(test);
 			CreateStatements(statement.Statements, "while", navigator.Select("c:statements/c:*", NamespaceManager));
 			// The body has already been generated into the current context before this check. An
 			// error here drops that body and returns only the error comment; however, any

@@ -129,6 +129,22 @@ namespace VelsaLia.Tests
         }
 
         [Fact]
+        public void WhileWithoutATestGivesTheErrorComment()
+        {
+            string code = Members(Project("<language bracingStyle=\"C\">CSharp</language>"), Method("<whileStatement><statements><breakStatement/></statements></whileStatement>"));
+            Assert.Contains("Expression 'test' is missing in 'while' statement.", code);
+        }
+
+        [Fact]
+        public void HostedVisualBasicCompileUnitFromADocument()
+        {
+            ProjectBuilder builder = Project("<language>VisualBasic</language>");
+            builder.WriteVariable("$Hosted", "true");
+            string unit = "<compileUnit namespace='OrderDesk.Data' xmlns='http://www.velsalia.com/2008/codedom-compiler'/>";
+            Assert.Contains("Namespace OrderDesk.Data", CodeGenerator.Generate(builder, new XPathDocument(new StringReader(unit))));
+        }
+
+        [Fact]
         public void IncrementCollapsesOnlyOnItsOwnVariable()
         {
             ProjectBuilder builder = Project("<language bracingStyle=\"C\">CSharp</language>");
