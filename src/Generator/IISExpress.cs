@@ -284,8 +284,12 @@ namespace VelsaLia.Generator
             {
                 MessageBox.Show(exception.Message, "VelsaLia", MessageBoxButtons.OK, MessageBoxIcon.Hand);
             }
-            // Reached when no window or shortcut matched, or after an error was shown.
-            Process.Start((string)args["url"]);
+            // Reached when no window or shortcut matched, or after an error was shown. A build's
+            // start (ClearPreview) has no address to open.
+            if (args["url"] != null)
+            {
+                Process.Start((string)args["url"]);
+            }
         }
 
         public static void ClearPreview(IISExpressStartInfo startInfo)
@@ -471,7 +475,7 @@ namespace VelsaLia.Generator
                 }
                 catch (Exception exception)
                 {
-                    if (num-- <= 0)
+                    if (--num <= 0)
                     {
                         MessageBox.Show(string.Concat(exception.Message, "\n", IISExpress.WhoIsLocking(IISExpress.ConfigFileName)));
                         throw exception;
@@ -649,9 +653,6 @@ namespace VelsaLia.Generator
                 {
                     xPathNodeIterator.Current.SelectSingleNode("@enabled").SetValue("true");
                     flag = true;
-                    // The loop stops at the scheme it enables, so elements after it are left as
-                    // they are.
-                    break;
                 }
             }
             if (flag)

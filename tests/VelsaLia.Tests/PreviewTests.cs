@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using System.Xml.XPath;
 using VelsaLia.Data;
 using VelsaLia.Designer;
@@ -223,7 +224,29 @@ namespace VelsaLia.Tests
                 info.WindowsAuthentication = "false";
                 IISExpress.Start(info, false);
                 Assert.Equal("true", Attribute(Config, "//anonymousAuthentication/@enabled"));
+                Assert.Equal("false", Attribute(Config, "//windowsAuthentication/@enabled"));
             }
+        }
+
+        [Fact]
+        public void InstalledAppWithoutWindowOrShortcutIsNotStartedWhenABuildStarts()
+        {
+            new ProjectBuilder("Web Site Factory", "OrderDesk");
+            Ui.Run(() =>
+            {
+                ProjectContext.Current = new ProjectContext();
+                using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 })
+                {
+                    // Mono names no common desktop folder: the error box that this gives is closed.
+                    timer.Tick += delegate
+                    {
+                        foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToArray())
+                            box.DialogResult = DialogResult.OK;
+                    };
+                    timer.Start();
+                    IISExpress.ClearPreview(new IISExpressStartInfo { Port = "7924", Preview = "UMA", Client = "Installed" });
+                }
+            });
         }
 
         [Fact]
