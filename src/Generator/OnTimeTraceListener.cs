@@ -72,9 +72,9 @@ namespace VelsaLia.Generator
                         LastSessionLogTime = DateTime.Now.Ticks;
                         return;
                     }
-                    // Elapsed ticks are divided by 1000 before being compared with the posting
-                    // frequency.
-                    if ((DateTime.Now.Ticks - LastSessionLogTime) / 1000 >= _sessionLoggingFrequency)
+                    // Elapsed ticks are turned into milliseconds before being compared with the
+                    // posting frequency.
+                    if ((DateTime.Now.Ticks - LastSessionLogTime) / TimeSpan.TicksPerMillisecond >= _sessionLoggingFrequency)
                     {
                         PostSession();
                         LastSessionLogTime = DateTime.Now.Ticks;
@@ -104,16 +104,22 @@ namespace VelsaLia.Generator
             {
                 _sessionLoggingFrequency = 500;
             }
+            // The timer is there before Session, whose writes lock on it, and starts after it.
+            SessionTimer = new Timer(Timer_Tick);
             Session = new StringBuilder();
             // A due time of 0 makes the first tick run at once.
-            SessionTimer = new Timer(Timer_Tick, null, 0, _sessionLoggingFrequency);
+            SessionTimer.Change(0, _sessionLoggingFrequency);
         }
 
         private void Timer_Tick(object state)
         {
             lock (SessionTimer)
             {
-                PostSession();
+                // After the final post the session is over and its "done" file stays.
+                if (SessionIndex != -1)
+                {
+                    PostSession();
+                }
             }
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using VelsaLia.Generator;
 using Xunit;
 
@@ -200,6 +201,21 @@ namespace VelsaLia.Tests
             Assert.Equal("a", builder.ReadVariable("$First"));
             Assert.Equal("xx", builder.ReadVariable("$Runs"));
             Assert.Equal("0", builder.ReadVariable("$Last"));
+        }
+
+        [Fact]
+        public void EndedSessionKeepsItsLastLog()
+        {
+            OnTimeTraceListener listener = new OnTimeTraceListener();
+            listener.StartSession("ended:50");
+            Thread.Sleep(100);
+            listener.WriteLine("The last line.");
+            listener.EndSession();
+            Thread.Sleep(200);
+            string trace = string.Empty;
+            foreach (string part in Directory.GetFiles(Path.Combine(Path.GetDirectoryName(Installed.LibraryRoot), "Sessions"), "ended-*.txt"))
+                trace += File.ReadAllText(part);
+            Assert.Contains("The last line.", trace);
         }
 
         [Fact]
