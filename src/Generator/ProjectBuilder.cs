@@ -409,7 +409,7 @@ namespace VelsaLia.Generator
 			int indexOfDot = unnamed.LastIndexOf('.');
 			// A two-letter tail such as "Strings.fr" becomes "Strings.fr_". Otherwise hyphens
 			// after the last dot become underscores, e.g. "Strings.en-US" becomes "Strings.en_US".
-			if (indexOfDot == unnamed.Length - 3)
+			if (indexOfDot != -1 && indexOfDot == unnamed.Length - 3)
 			{
 				unnamed += "_";
 			}
@@ -620,7 +620,10 @@ namespace VelsaLia.Generator
 				XPathNavigator otherwiseNavigator = navigator.SelectSingleNode("ontime:otherwise", NamespaceManager);
 				if (otherwiseNavigator != null)
 				{
-					Log(otherwiseNavigator);
+					if (!silent)
+					{
+						Log(otherwiseNavigator);
+					}
 
 					ExecuteAllSteps(otherwiseNavigator);
 					if (!silent)
@@ -765,9 +768,8 @@ namespace VelsaLia.Generator
 					{
 						string subpath = Path.GetDirectoryName(pattern);
 						string folder = Path.Combine(path, subpath);
-						// Pattern parts are split as folder and file mask; the mask starts after
-						// the folder and its separator.
-						string extension = pattern.Substring(subpath.Length + 1);
+						// Pattern parts are split as folder and file mask.
+						string extension = Path.GetFileName(pattern);
 						if (string.IsNullOrEmpty(subpath) || Directory.Exists(folder))
 						{
 							string[] files = Directory.GetFiles(folder, extension);
@@ -810,9 +812,8 @@ namespace VelsaLia.Generator
 						}
 					}
 				}
-				// The folder is removed recursively once it holds no files directly, even if
-				// subfolders still have content.
-				if (!Directory.EnumerateFiles(path).Any())
+				// The folder is removed once it holds no files and no subfolders.
+				if (!Directory.EnumerateFileSystemEntries(path).Any())
 				{
 					Directory.Delete(path, true);
 				}
@@ -943,7 +944,7 @@ namespace VelsaLia.Generator
 								// A missing or empty "steps" attribute converts to 0, which ends
 								// the outer loop after this break, so the remaining steps of this
 								// block are skipped.
-								retract = Convert.ToInt32(iterator.Current.GetAttribute("steps", string.Empty));
+								int.TryParse(iterator.Current.GetAttribute("steps", string.Empty), out retract);
 								Trace.WriteLine(string.Format("retracting {0} steps", retract));
 								break;
 							}

@@ -201,6 +201,17 @@ namespace VelsaLia.Tests
             Assert.Equal("a", builder.ReadVariable("$First"));
             Assert.Equal("xx", builder.ReadVariable("$Runs"));
             Assert.Equal("0", builder.ReadVariable("$Last"));
+
+            // Without steps the block ends at the retract.
+            builder = Build("<retract path='DataModel.xml' test='/dataModel'/><variable name='Last' select=\"'z'\"/>", new StringWriter());
+            Assert.Equal(string.Empty, builder.ReadVariable("$Last"));
+        }
+
+        [Fact]
+        public void CleanKeepsAFolderThatHoldsOnlySubfolders()
+        {
+            Build("<clean path='WebSite\\App_Code'/>", new StringWriter());
+            Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(Installed.LibraryRoot), "Projects", "Step Checks", "Checks", "WebSite", "App_Code", "Rules", "CustomersBusinessRules.cs")));
         }
 
         [Fact]
