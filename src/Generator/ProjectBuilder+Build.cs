@@ -54,7 +54,7 @@ namespace VelsaLia.Generator {
 					}
 					// Model files are wiped only when specific objects were requested, so that
 					// every requested model is regenerated from current metadata below.
-					if (dataModelsObjectDocument) {
+					if (BuildMode && BuildModeObjects != null) {
 						string dataModelsPath = UI.ProjectContext.GetDataModelsPath();
 						string dataModelPagesPath = Path.Combine(Path.GetDirectoryName(dataModelsPath), "pages");
 						if (Directory.Exists(dataModelsPath)) {
@@ -210,7 +210,7 @@ namespace VelsaLia.Generator {
 								}
 							}
 							index = uniqueFullTableNames.IndexOf(item.ToLower());
-							if (index >= 0) {
+							if (index >= 0 && !selectedTables.Contains(tableNames[index])) {
 								selectedTables.Add(tableNames[index]);
 								if (BuildModeObjectMap.TryGetValue(item, out string mappedTableName)) {
 									objectNames[tableNames[index]] = mappedTableName;
@@ -226,7 +226,7 @@ namespace VelsaLia.Generator {
 						if (siteContentTableIndex == -1) {
 							siteContentTableIndex = uniqueFullTableNames.IndexOf("SITE_CONTENT");
 						}
-						if (siteContentTableIndex != -1) {
+						if (siteContentTableIndex != -1 && !selectedTables.Contains(tableNames[siteContentTableIndex])) {
 							selectedTables.Add(tableNames[siteContentTableIndex]);
 						}
 						tableNames = selectedTables;
@@ -284,7 +284,7 @@ namespace VelsaLia.Generator {
 									}
 									File.WriteAllText(path2, dataModelText, Encoding.UTF8);
 									if (!String.IsNullOrEmpty(mappedTableName)) {
-										aliases[name] = mappedTableName;
+										aliases[uniqueCounter > 0 ? name + uniqueCounter : name] = mappedTableName;
 									}
 									++modelCounter;
 								}
@@ -421,7 +421,7 @@ namespace VelsaLia.Generator {
 							}
 						}
 						foreach (DMForeignKey fk in fks.Values) {
-							if (String.IsNullOrEmpty(fk.BaseForeignKeyName) && ValidateDataModelForeignKey(fk, fks, documentNav, DBnav, nm, false)) {
+							if ((String.IsNullOrEmpty(fk.BaseForeignKeyName) || fk.BaseForeignKey == null) && ValidateDataModelForeignKey(fk, fks, documentNav, DBnav, nm, false)) {
 								save = true;
 							}
 						}
@@ -579,9 +579,9 @@ namespace VelsaLia.Generator {
 							writer.WriteStartElement("folder");
 							writer.WriteAttributeString("name", directoryInfo.Name);
 							writer.WriteAttributeString("loweredName", directoryInfo.Name.ToLower());
-							// The "+ 1" skips the separator after basePath. For example,
-							// "C:\p\App\Views" relative to "C:\p" becomes "App\Views".
-							string subPath = directory.Substring(basePath.Length + 1);
+							// The separator after basePath is skipped, whether basePath ends in one
+							// or not. For example, "C:\p\App\Views" relative to "C:\p" becomes "App\Views".
+							string subPath = directory.Substring(basePath.Length).TrimStart('\\', '/');
 							writer.WriteAttributeString("path", subPath);
 							EnumerateDirectoryFiles(basePath, depth - 1, directory, writer);
 							writer.WriteEndElement();
@@ -596,9 +596,8 @@ namespace VelsaLia.Generator {
 						string name = Path.GetFileName(fileName);
 						writer.WriteAttributeString("name", name);
 						writer.WriteAttributeString("loweredName", name.ToLower());
-						// A basePath that already ends in a backslash needs no extra separator
-						// skipped.
-						string subPath = fileName.Substring(basePath.EndsWith("\\") ? basePath.Length : (basePath.Length + 1));
+						// As for folders, the separator after basePath is skipped.
+						string subPath = fileName.Substring(basePath.Length).TrimStart('\\', '/');
 						writer.WriteAttributeString("path", subPath);
 						writer.WriteAttributeString("extension", extension.ToLower());
 						writer.WriteEndElement();

@@ -115,6 +115,30 @@ namespace VelsaLia.Tests
         }
 
         [Fact]
+        public void RefreshWithObjectsDeletesTheModelsAndTheirPages()
+        {
+            string project = Installed.Example("Web Site Factory", "Refreshed");
+            Directory.CreateDirectory(Path.Combine(project, "app", "pages"));
+            File.WriteAllText(Path.Combine(project, "app", "pages", "Customers.html"), "<html/>");
+            Assert.Equal(0, Main(out string output, "/projectId:Web Site Factory", "/projectName:Refreshed", "/objects", "/refresh"));
+            ProjectBuilder.BuildModeRefresh = false;
+            Assert.False(File.Exists(Path.Combine(project, "app", "models", "Customers.model.xml")));
+            Assert.False(File.Exists(Path.Combine(project, "app", "pages", "Customers.html")));
+        }
+
+        [Fact]
+        public void ObjectsRequestedOnceGetOneModelEach()
+        {
+            string project = Installed.Example("Web Site Factory", "Unschemed");
+            foreach (string name in new[] { "DataModel.xml", "DataAquarium.Metadata.xml" })
+                File.WriteAllText(Path.Combine(project, name), File.ReadAllText(Path.Combine(project, name)).Replace(" schema=\"dbo\"", string.Empty));
+            Assert.Equal(0, Main(out string output, "/projectId:Web Site Factory", "/projectName:Unschemed", "/objects:Customers,SiteContent"));
+            Assert.True(File.Exists(Path.Combine(project, "app", "models", "SiteContent.model.xml")));
+            Assert.False(File.Exists(Path.Combine(project, "app", "models", "Customers1.model.xml")));
+            Assert.False(File.Exists(Path.Combine(project, "app", "models", "SiteContent1.model.xml")));
+        }
+
+        [Fact]
         public void RetractStopsTheBuildWithTheErrorText()
         {
             string project = Installed.Example("Web Site Factory", "Retracted");
@@ -212,6 +236,16 @@ namespace VelsaLia.Tests
         {
             Build("<clean path='WebSite\\App_Code'/>", new StringWriter());
             Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(Installed.LibraryRoot), "Projects", "Step Checks", "Checks", "WebSite", "App_Code", "Rules", "CustomersBusinessRules.cs")));
+        }
+
+        [Fact]
+        public void FolderDocumentWithATrailingSeparatorGivesRelativePaths()
+        {
+            ProjectBuilder builder = Build("<document path='{$ProjectPath}\\WebSite\\'>" +
+                "<variable name='Folder' select=\"/fileSystem/folder[@name='js']/@path\"/>" +
+                "<variable name='File' select=\"/fileSystem/file[@name='Default.html']/@path\"/></document>", new StringWriter());
+            Assert.Equal("js", builder.ReadVariable("$Folder"));
+            Assert.Equal("Default.html", builder.ReadVariable("$File"));
         }
 
         [Fact]
