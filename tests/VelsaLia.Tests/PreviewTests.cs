@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using System.Xml.XPath;
 using VelsaLia.Data;
 using VelsaLia.Designer;
@@ -100,6 +101,26 @@ namespace VelsaLia.Tests
                 }
             }) { IsBackground = true }.Start();
             return listener;
+        }
+
+        /// <summary>
+        /// Runs the action on a window thread, as the program does, closing each message box it shows.
+        /// </summary>
+        private static void ClosingMessageBoxes(Action action)
+        {
+            Ui.Run(() =>
+            {
+                using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 })
+                {
+                    timer.Tick += delegate
+                    {
+                        foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToArray())
+                            box.DialogResult = DialogResult.OK;
+                    };
+                    timer.Start();
+                    action();
+                }
+            });
         }
 
         private static ActionResult Preview(string controller, string view)
@@ -223,6 +244,33 @@ namespace VelsaLia.Tests
                 info.WindowsAuthentication = "false";
                 IISExpress.Start(info, false);
                 Assert.Equal("true", Attribute(Config, "//anonymousAuthentication/@enabled"));
+                Assert.Equal("false", Attribute(Config, "//windowsAuthentication/@enabled"));
+            }
+        }
+
+        [Fact]
+        public void InstalledAppWithoutWindowOrShortcutIsNotStartedWhenABuildStarts()
+        {
+            new ProjectBuilder("Web Site Factory", "OrderDesk");
+            // Mono names no common desktop folder: the error box that this gives is closed.
+            ClosingMessageBoxes(() =>
+            {
+                ProjectContext.Current = new ProjectContext();
+                IISExpress.ClearPreview(new IISExpressStartInfo { Port = "7924", Preview = "UMA", Client = "Installed" });
+            });
+        }
+
+        [Fact]
+        public void ConfigurationThatDoesNotLoadIsShownAndRethrown()
+        {
+            File.WriteAllText(Config, "<configuration>");
+            try
+            {
+                Assert.Throws<Exception>(() => ClosingMessageBoxes(() => IISExpress.Start("Delta", "/sites/delta", "7924", "4.8", false)));
+            }
+            finally
+            {
+                File.Delete(Config);
             }
         }
 
