@@ -115,8 +115,16 @@ namespace VelsaLia.Generator {
 			// and rewritten in place, so the stream must be seekable, readable and writable.
 			StreamWriter streamWriter = output == null ? new StreamWriter(fileName) : new StreamWriter(output, Encoding.UTF8);
 			IndentedTextWriter writer = new IndentedTextWriter(streamWriter);
-			if (codeObject is CodeCompileUnit)
-				provider.GenerateCodeFromCompileUnit((CodeCompileUnit)codeObject, writer, options);
+			try {
+				if (codeObject is CodeCompileUnit)
+					provider.GenerateCodeFromCompileUnit((CodeCompileUnit)codeObject, writer, options);
+			}
+			catch {
+				// A failed generation releases the file it was writing.
+				if (output == null)
+					writer.Close();
+				throw;
+			}
 			if (output == null) {
 				// Closing flushes the writer and releases the file before ProcessRegions rereads
 				// it.

@@ -315,13 +315,17 @@ namespace VelsaLia.Generator
 				string command = $"\"{fileName}\" {arguments}";
 
 
-				ManagementObjectSearcher searcher = new ManagementObjectSearcher("select CommandLine, ExecutablePath from win32_process");
-				foreach (ManagementObject process in searcher.Get())
+				using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("select CommandLine, ExecutablePath from win32_process"))
+				using (ManagementObjectCollection results = searcher.Get())
+				foreach (ManagementObject process in results)
 				{
-					if ((string)process["CommandLine"] == command)
+					using (process)
 					{
-						processExists = true;
-						break;
+						if ((string)process["CommandLine"] == command)
+						{
+							processExists = true;
+							break;
+						}
 					}
 				}
 				if (!processExists)
@@ -812,8 +816,8 @@ namespace VelsaLia.Generator
 						}
 					}
 				}
-				// The folder is removed once it holds no files and no subfolders.
-				if (!Directory.EnumerateFileSystemEntries(path).Any())
+				// The folder is removed recursively once no file is left in it or its subfolders.
+				if (!Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories).Any())
 				{
 					Directory.Delete(path, true);
 				}

@@ -65,9 +65,9 @@ namespace VelsaLia.UI
             }
 
             // The first two characters are taken as the drive, for example "Z:" from "Z:\\x".
-            var path = new ManagementObjectSearcher("SELECT RemoteName FROM win32_NetworkConnection WHERE LocalName = '" + EscapeWqlValue(sFilePath.Substring(0, 2)) + "'");
-
-            foreach (ManagementObject queryObj in path.Get())
+            using (var path = new ManagementObjectSearcher("SELECT RemoteName FROM win32_NetworkConnection WHERE LocalName = '" + EscapeWqlValue(sFilePath.Substring(0, 2)) + "'"))
+            using (var results = path.Get())
+            foreach (ManagementObject queryObj in results)
             {
                 string remoteName = queryObj["RemoteName"] as string;
 
@@ -88,9 +88,9 @@ namespace VelsaLia.UI
                 return new Uri(sFilePath).ToString();
             }
 
-            var path = new ManagementObjectSearcher("SELECT RemoteName FROM win32_NetworkConnection WHERE LocalName = '" + EscapeWqlValue(sFilePath.Substring(0, 2)) + "'");
-
-            foreach (ManagementObject queryObj in path.Get())
+            using (var path = new ManagementObjectSearcher("SELECT RemoteName FROM win32_NetworkConnection WHERE LocalName = '" + EscapeWqlValue(sFilePath.Substring(0, 2)) + "'"))
+            using (var results = path.Get())
+            foreach (ManagementObject queryObj in results)
             {
                     string remoteName = queryObj["RemoteName"] as string;
 

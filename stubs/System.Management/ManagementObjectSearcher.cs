@@ -8,7 +8,7 @@ using System.Text.RegularExpressions;
 
 namespace System.Management
 {
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private readonly string _query;
 
@@ -43,9 +43,14 @@ namespace System.Management
                 selected.Contains("*") ? r : selected.ToDictionary(p => p, p => r.TryGetValue(p, out object v) ? v : null,
                     StringComparer.OrdinalIgnoreCase))).ToList());
         }
+
+        /// <summary>The rows are read into memory, so there is nothing to release.</summary>
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObjectCollection : IEnumerable<ManagementObject>
+    public class ManagementObjectCollection : IEnumerable<ManagementObject>, IDisposable
     {
         private readonly List<ManagementObject> _items;
 
@@ -63,9 +68,13 @@ namespace System.Management
         {
             return GetEnumerator();
         }
+
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObject
+    public class ManagementObject : IDisposable
     {
         private readonly Dictionary<string, object> _properties;
 
@@ -83,6 +92,10 @@ namespace System.Management
                     throw new ArgumentException("Not found: " + propertyName);
                 return value;
             }
+        }
+
+        public void Dispose()
+        {
         }
     }
 }
