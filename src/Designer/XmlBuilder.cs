@@ -80,9 +80,8 @@ namespace VelsaLia.Designer
 		{
 			foreach (XmlBuilder h in _builders)
 			{
-				// The match is by substring, so "Page" also matches a builder for "MyPage.xml".
-				// The first registered match wins.
-				if (h._href.Contains(name + ".xml"))
+				// The match is by file name, so "Page" matches a builder for "Page.xml" only.
+				if (Path.GetFileName(h._href) == name + ".xml")
 				{
 					return h;
 				}
@@ -94,9 +93,6 @@ namespace VelsaLia.Designer
 
 		public XmlBuilder(string href)
 		{
-			// Every instance is registered in the static list, even when it is created outside
-			// Connect.
-			_builders.Add(this);
 			_href = href;
 			_logHref = Path.Combine(Path.GetDirectoryName(href), Path.GetFileNameWithoutExtension(href) + ".Log.xml");
 			_document = new XmlDocument();
@@ -123,9 +119,8 @@ namespace VelsaLia.Designer
 					}
 					catch (Exception)
 					{
-						// An unreadable or missing file falls back to a placeholder root. The code
-						// after this line always has a document element to work with.
-						_document.LoadXml("<nothing/>");
+						// An unreadable file is reported, and its baseline is left as it is.
+						throw;
 					}
 				}
 				else
@@ -172,6 +167,12 @@ namespace VelsaLia.Designer
 				}
 			}
 			_tables = new SortedDictionary<string, DataTable>();
+			// Every instance that loads is registered in the static list, even when it is created
+			// outside Connect.
+			lock (_buildersSyncRoot)
+			{
+				_builders.Add(this);
+			}
 		}
 
 		private void ProcessBaseline(string href)
@@ -679,7 +680,7 @@ namespace VelsaLia.Designer
 				{
 					template = "<category id=\"{generate-id('CategoryId')}\" " + template.Substring("<category ".Length);
 				}
-				else if (template.IndexOf("<expression ") > 0 && template.IndexOf(" id=\"") == -1)
+				else if (template.IndexOf("<expression ") >= 0 && template.IndexOf(" id=\"") == -1)
 				{
 					template = template.Replace("<expression ", "<expression id=\"{generate-id('ExpressionId')}\" ");
 				}
@@ -893,7 +894,10 @@ namespace VelsaLia.Designer
 
 						if (prefix.Length == 0)
 						{
-							curr.AppendChild(string.Format("<{0}/>", elementName));
+							if (curr.SelectSingleNode(elementName) == null)
+							{
+								curr.AppendChild(string.Format("<{0}/>", elementName));
+							}
 						}
 						else
 						{
@@ -1064,11 +1068,11 @@ namespace VelsaLia.Designer
 				}
 				XmlBuilder controllers = null;
 				XmlBuilder applications = null;
-				// Any builder whose log path does not contain "Controllers" is treated as the
+				// Any builder whose log file name does not contain "Controllers" is treated as the
 				// application. When there are several, the last one wins.
 				foreach (XmlBuilder b in _builders)
 				{
-					if (b.LogHref.Contains("Controllers"))
+					if (Path.GetFileName(b.LogHref).Contains("Controllers"))
 					{
 						controllers = b;
 					}

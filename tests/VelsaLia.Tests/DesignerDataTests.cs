@@ -131,6 +131,17 @@ namespace VelsaLia.Tests
         }
 
         [Fact]
+        public void AMissingLastStepOfAPlainPathIsAddedOnce()
+        {
+            string path = Path.Combine(_project, "Site.xml");
+            File.WriteAllText(path, "<site><settings/></site>");
+            XmlBuilder site = XmlBuilder.Connect(path);
+            List<XPathFieldValue> values = new List<XPathFieldValue> { new XPathFieldValue(new FieldValue("Color", null, "red"), "settings/color") };
+            site.Execute("/site", new ControllerXPathContext(), values, XPathOperationYield.Update, null, null, false);
+            Assert.Equal("<site><settings><color>red</color></settings></site>", site.Document.OuterXml);
+        }
+
+        [Fact]
         public void DuplicateKeysAreRefused()
         {
             Assert.Equal(new List<string> { "Object already exists." }, Run("Fields", "Insert", null, new FieldValue("Controller", "Customers"), new FieldValue("Name", "City")).Errors);
@@ -247,6 +258,18 @@ namespace VelsaLia.Tests
             Assert.Equal(new[] { "Home" }, Column(Page("Pages", null, "Title:=O'Neil's \"Desk\""), "Name"));
             Assert.Equal(new[] { "Customers" }, Column(Page("Pages", null, "Index:=200"), "Name"));
             Assert.Equal(new[] { "CustomerID" }, Column(Page("Fields", null, "Controller:=Customers", "IsPrimaryKey:=true"), "Name"));
+        }
+
+        [Fact]
+        public void AnUnreadableDocumentIsReportedAndItsBaselineKept()
+        {
+            Values("Controllers", "/*");
+            string baseline = Path.Combine(_project, "Controllers.Baseline.xml");
+            string text = File.ReadAllText(baseline);
+            File.WriteAllText(Path.Combine(_project, "Controllers.xml"), "<dataControllerCollection");
+            Reload();
+            Assert.NotEmpty(Run("Fields", "Insert", null, new FieldValue("Controller", "Customers"), new FieldValue("Name", "Phone")).Errors);
+            Assert.Equal(text, File.ReadAllText(baseline));
         }
 
         [Fact]

@@ -175,6 +175,18 @@ namespace VelsaLia.Tests
         }
 
         [Fact]
+        public void AProjectInAFolderNamedControllersKeepsItsApplicationRevisionInItsSection()
+        {
+            string project = Installed.Example("Web Site Factory", "ControllersDesk");
+            string file = Path.Combine(project, "DataAquarium.Project.xml");
+            File.WriteAllText(file, File.ReadAllText(file).Replace("sourceControl=\"\"", "sourceControl=\"git\""));
+            new ProjectBuilder("Web Site Factory", "ControllersDesk");
+            ActionArgs args = new ActionArgs { CommandName = "Update", Values = new[] { new FieldValue("Name", "Home", "Home"), new FieldValue("Title", "Home", "Start") } };
+            Assert.Empty(((IDataController)new DesignerController()).Execute("Pages", "grid1", args).Errors);
+            Assert.Equal(new[] { "Start" }, Values(Path.Combine(project, SyncClient.GetLogFileName()), "/logs/log[@type='Application']/c/d/f/@v"));
+        }
+
+        [Fact]
         public void TheUsersLogIsNamedWithWordsAndDashesOnly()
         {
             ProcessStartInfo start = new ProcessStartInfo("csharp", string.Format("-r:\"{0}\" -e \"{1}\"", typeof(SyncClient).Assembly.Location,
