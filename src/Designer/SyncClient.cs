@@ -200,15 +200,6 @@ namespace VelsaLia.Designer {
                     return;
                 }
 
-                // Old shared logs are deleted first, so an empty category leaves no file at all.
-                string controllerFile = Path.Combine(ProjectPath, "Controllers.Log.xml");
-                if (File.Exists(controllerFile))
-                    File.Delete(controllerFile);
-
-                string applicationFile = Path.Combine(ProjectPath, "Application.Log.xml");
-                if (File.Exists(applicationFile))
-                    File.Delete(applicationFile);
-
                 List<Tuple<string, string>> controllerLog = new List<Tuple<string, string>>();
                 List<Tuple<string, string>> applicationLog = new List<Tuple<string, string>>();
                 foreach (string file in files) {
@@ -238,6 +229,16 @@ namespace VelsaLia.Designer {
                         }
                     }
                 }
+
+                // Old shared logs are deleted once every user log is read, so an unreadable one leaves
+                // them, and an empty category leaves no file at all.
+                string controllerFile = Path.Combine(ProjectPath, "Controllers.Log.xml");
+                if (File.Exists(controllerFile))
+                    File.Delete(controllerFile);
+
+                string applicationFile = Path.Combine(ProjectPath, "Application.Log.xml");
+                if (File.Exists(applicationFile))
+                    File.Delete(applicationFile);
 
                 Trace.WriteLine("Creating *.Log.xml files...");
                 // List.Sort is unstable; the sequence suffix is what keeps ties ordered.

@@ -175,6 +175,20 @@ namespace VelsaLia.Tests
         }
 
         [Fact]
+        public void AnUnreadableUsersLogLeavesTheSharedLogs()
+        {
+            ProjectBuilder.BuildMode = true;
+            new ProjectBuilder("Web Site Factory", "TeamDesk");
+            string[] shared = { Path.Combine(_project, "Controllers.Log.xml"), Path.Combine(_project, "Application.Log.xml") };
+            foreach (string file in shared)
+                File.WriteAllText(file, "<log xmlns=\"urn:schemas-velsalia-com:xml-builder\"/>");
+            UserLog("pc-1-ann", Field("2024-05-01T10:00:00Z", "Phone"), string.Empty);
+            File.WriteAllText(Path.Combine(_project, "Sync.pc-2-bob.xml"), "<logs><log type=\"Controllers\">");
+            SyncClient.DoRefresh(null);
+            Assert.All(shared, file => Assert.Equal("<log xmlns=\"urn:schemas-velsalia-com:xml-builder\"/>", File.ReadAllText(file)));
+        }
+
+        [Fact]
         public void AProjectInAFolderNamedControllersKeepsItsApplicationRevisionInItsSection()
         {
             string project = Installed.Example("Web Site Factory", "ControllersDesk");
