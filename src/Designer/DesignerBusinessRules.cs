@@ -212,10 +212,10 @@ namespace VelsaLia.Designer {
             dataView.SelectSingleNode("@controller").SetValue(controllerName);
             dataView.SelectSingleNode("@text").SetValue(label);
             File.WriteAllText(Path.Combine(folderPath, "Application.xml"), nav2.OuterXml);
-            // Only one generation may run at a time. GeneratedPreviewProject sets the flag on the
-            // worker thread, so a second request that arrives before that thread starts can still
-            // pass this check.
+            // Only one generation may run at a time. The flag is set here, before the worker
+            // thread starts, so a second request that arrives meanwhile is refused.
             if (!UI.ProjectContext.Current.PreviewGenerationIsInProgress) {
+                UI.ProjectContext.Current.PreviewGenerationIsInProgress = true;
                 UI.ProjectContext.Current.ShowLogBox();
                 System.Threading.Thread thread = new Thread(GeneratedPreviewProject);
                 thread.Start(info);

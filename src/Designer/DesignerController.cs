@@ -213,7 +213,7 @@ namespace VelsaLia.Designer {
                 // Strips "where" and line breaks, then inlines every p<digits> token as a literal,
                 // e.g. p0 with text O'Neil becomes 'O''Neil'.
                 cmd.Filter = Regex.Replace(Regex.Replace(buffer.ToString(), @"(where|\r\n)", String.Empty, RegexOptions.Compiled), @"p\d+", DoReplaceParameter, RegexOptions.Compiled);
-                cmd.Dispose();
+                _tempCommand.Dispose();
             }
 
             switch (commandConfiguration) {

@@ -27,11 +27,11 @@ namespace VelsaLia.Designer {
             : base(v.Name, v.OldValue, v.NewValue) {
             // The literal text "null" is read as a null new value, and Modified is then
             // recomputed, so a field that was already null is no longer marked as changed.
-            if ("null".Equals(v.NewValue)) {
-                v.NewValue = null;
-                v.Modified = !(v.OldValue == v.NewValue);
-            }
             Modified = v.Modified;
+            if ("null".Equals(NewValue)) {
+                NewValue = null;
+                Modified = !(OldValue == NewValue);
+            }
             _select = select;
         }
 

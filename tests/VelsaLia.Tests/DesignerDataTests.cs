@@ -131,6 +131,13 @@ namespace VelsaLia.Tests
         }
 
         [Fact]
+        public void TheTextNullRemovesTheValue()
+        {
+            Assert.Empty(Run("Pages", "Update", null, Key("Name", "Home"), new FieldValue("Title", "Home", "null")).Errors);
+            Assert.Empty(Values("Application", "//a:page[@name='Home']/@title"));
+        }
+
+        [Fact]
         public void AMissingLastStepOfAPlainPathIsAddedOnce()
         {
             string path = Path.Combine(_project, "Site.xml");
