@@ -221,6 +221,19 @@ namespace VelsaLia.Tests
             });
         }
 
+        [Fact]
+        public void RangeSelectedAcrossParentsTakesTheNodesOfItsKindBetween()
+        {
+            Open(form =>
+            {
+                MyTreeView tree = Tab(form, 0);
+                TreeNode city = Node(tree, "Customers", "Fields", "City");
+                TreeNode orderId = Node(tree, "Orders", "Fields", "OrderID");
+                tree.SelectRange(city, orderId);
+                Assert.Equal(new[] { city, orderId }, tree.Selection);
+            });
+        }
+
         /// <summary>
         /// Drags the node over the target's row at x (relative to the target's label), then drops it.
         /// </summary>
@@ -301,6 +314,9 @@ namespace VelsaLia.Tests
                 Assert.NotNull(AppNode("/a:pages/a:page[@name='Home']/a:containers/a:container[@id='" + container + "']"));
                 Assert.Contains("<div id=\"TextBlock\" class=\"text-block\">\n  <h2>Text Block</h2>", AppNode("/a:userControls/a:userControl[@name='Home']/a:body").Value);
                 Assert.Equal("TextBlock", Node(tree, "Home", container, "TextBlock").Text);
+                Answer(DialogResult.OK, DialogResult.OK);
+                Menu(tree, Node(tree, "Home"), "Add Content");
+                Assert.NotNull(AppNode("/a:pages/a:page[@name='Home']/a:controls/a:control[@controlId='TextBlock1']"));
             });
         }
 
@@ -379,6 +395,12 @@ namespace VelsaLia.Tests
                 Assert.Same(form.PagesTreeView, form.SelectedTreeView);
                 Assert.Equal("Orders", form.PagesTreeView.SelectedNode.Text);
                 Assert.Contains("_controller=Pages&_view=editForm1&Name=CustomerOrders&", form.Browser.Url.ToString());
+                // A rule without a priority counts as priority zero.
+                string rules = Path.Combine(Installed.LibraryRoot, "_Explorer", "VelsaLia.Explorer.xml");
+                File.WriteAllText(rules, File.ReadAllText(rules).Replace(" priority=\"1\"", string.Empty));
+                Explorer.ResetConfiguration();
+                Assert.True(ProjectContext.Current.Inspect("div.page[name=Home] div.dataView[controller=Customers]"));
+                Assert.Equal("Home", form.PagesTreeView.SelectedNode.Text);
             });
         }
     }

@@ -367,6 +367,13 @@ namespace VelsaLia.Designer.Tools {
         static void ContextMenuStrip_Opening(object sender, CancelEventArgs e) {
             string clipboardText = Clipboard.GetText();
             ContextMenuStrip contextMenu = (ContextMenuStrip)sender;
+            // The images of the items of the last opening are loaded from files; they are released.
+            while (contextMenu.Items.Count > 0) {
+                ToolStripItem old = contextMenu.Items[0];
+                if (old.Image != null)
+                    old.Image.Dispose();
+                old.Dispose();
+            }
             contextMenu.Items.Clear();
             TreeView treeView = ProjectContext.Current.MainForm.SelectedTreeView;
             if (treeView.SelectedNode == null)
@@ -969,7 +976,7 @@ namespace VelsaLia.Designer.Tools {
 
                 Rectangle rc = node.Bounds;
                 // The tooltip area starts 20 pixels left of the label to include the icon.
-                Rectangle rc3 = new Rectangle(rc.Left - 20, rc.Top, rc.Width - 20, rc.Height);
+                Rectangle rc3 = new Rectangle(rc.Left - 20, rc.Top, rc.Width + 20, rc.Height);
                 // A tooltip is shown only when the label does not fit in the visible tree area,
                 // less the vertical scroll bar.
                 if (!rc2.Contains(node.Bounds) && rc3.Contains(e.Location)) {
@@ -1503,7 +1510,8 @@ namespace VelsaLia.Designer.Tools {
                 var whens = Explorer.Select(rules.Current, @"e:when");
                 while (whens.MoveNext()) {
                     string match = whens.Current.GetAttribute("test", string.Empty);
-                    int whenPriority = Convert.ToInt32(whens.Current.GetAttribute("priority", string.Empty));
+                    string priorityText = whens.Current.GetAttribute("priority", string.Empty);
+                    int whenPriority = string.IsNullOrEmpty(priorityText) ? 0 : Convert.ToInt32(priorityText);
                     Match m = Regex.Match(cssPath, match, RegexOptions.IgnoreCase);
                     // Only a strictly higher priority replaces the current url, so among rules
                     // with equal priority the first match in document order wins; a missing

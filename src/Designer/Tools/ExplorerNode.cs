@@ -155,7 +155,8 @@ namespace VelsaLia.Designer.Tools {
                         // comma added above makes the last pair match too. With "CategoryID=Id"
                         // and parent key Id=5, the filter becomes "CategoryID:=5".
                         Match m = Regex.Match(filter, String.Format(@"(\w+)={0},", fieldName), RegexOptions.Compiled);
-                        filters.Add(String.Format("{0}:={1}", m.Groups[1].Value, parentNode.Key[fieldName]));
+                        if (m.Success)
+                            filters.Add(String.Format("{0}:={1}", m.Groups[1].Value, parentNode.Key[fieldName]));
                     }
                     // Pairs written as "column=null" add a null filter and do not depend on parent
                     // keys.
@@ -792,9 +793,7 @@ namespace VelsaLia.Designer.Tools {
         }
 
         private String GetUniqueControlID(String page, String controlID) {
-            // This reads the controllers document with the application namespace, so the control
-            // search depends on those pages being found there.
-            XPathNavigator pagesNav = XmlBuilder.ConnectToControllers().Document.CreateNavigator();
+            XPathNavigator pagesNav = XmlBuilder.ConnectToApplication().Document.CreateNavigator();
             XmlNamespaceManager resolver = new XmlNamespaceManager(pagesNav.NameTable);
             resolver.AddNamespace("a", "urn:schemas-velsalia-com:data-aquarium-application");
             XPathNavigator control = pagesNav.SelectSingleNode(String.Format("/a:application/a:pages/a:page[@name='{0}']/a:controls/a:control[@controlId='{1}']", page, controlID), resolver);
@@ -1036,7 +1035,7 @@ namespace VelsaLia.Designer.Tools {
                     }
                     return;
                 }
-                String url = ExpandWithMandatoryParameters(Format(argument, node));
+                String url = ExpandWithMandatoryParameters(argument);
                 VelsaLia.UI.ProjectContext.Current.MainForm.Browser.Navigate(url);
             }
         }
@@ -1249,6 +1248,8 @@ namespace VelsaLia.Designer.Tools {
             // Only "name == 'value'" and "name != 'value'" are understood. Any other text yields
             // false for both operators.
             Match m = Regex.Match(when, @"^\s*(?'Name'\w+)\s*(?'Operator'==|!=)\s*\'(?'Value'.*?)\'\s*$");
+            if (!m.Success)
+                return false;
             string name = m.Groups["Name"].Value;
             string value = Convert.ToString(this.Key[name]);
             string op = m.Groups["Operator"].Value;

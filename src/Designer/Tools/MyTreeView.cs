@@ -408,11 +408,9 @@ namespace VelsaLia.Designer.Tools
         internal void SelectRange(TreeNode treeNode1, TreeNode treeNode2)
         {
             ExplorerNode node2 = (ExplorerNode)treeNode2.Tag;
-            // Index is the position among siblings. With equal indexes, both ends are treeNode2
-            // and only that node is considered. If last is never reached, the walk runs to the
-            // last visible node.
-            TreeNode first = treeNode1.Index < treeNode2.Index ? treeNode1 : treeNode2;
-            TreeNode last = treeNode1.Index > treeNode2.Index ? treeNode1 : treeNode2;
+            // The end that is shown higher in the tree starts the walk down the visible nodes.
+            TreeNode first = treeNode1.Bounds.Top < treeNode2.Bounds.Top ? treeNode1 : treeNode2;
+            TreeNode last = first == treeNode1 ? treeNode2 : treeNode1;
             BeginUpdate();
             ClearSelection();
             for (; first != null; first = first.NextVisibleNode)
