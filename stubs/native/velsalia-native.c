@@ -82,7 +82,7 @@ void *GetCurrentProcess(void)
     return (void *)(intptr_t)-1;
 }
 
-int SetProcessWorkingSetSize(void *process, int minimum, int maximum)
+int SetProcessWorkingSetSize(void *process, size_t minimum, size_t maximum)
 {
     return 1;
 }

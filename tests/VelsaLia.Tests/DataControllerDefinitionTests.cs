@@ -216,6 +216,13 @@ namespace VelsaLia.Tests
             Assert.Contains("missing_table", Assert.Single(errors));
         }
 
+        [Fact]
+        public void AScriptIsReadForItsColumnsWithoutRunningIt()
+        {
+            Assert.Empty(Answering(() => ResultSetBuilder.GetControllerDefinition(PostgreSql.ConnectionString, "Npgsql", "insert into orders (customer) values ('Ann') returning id, customer", ScriptDefines.SQLBusinessRules, "orders", "Orders")));
+            Assert.Equal(0, ResultSetBuilder.GetResultSet(PostgreSql.ConnectionString, "Npgsql", "select id from orders").Rows.Count);
+        }
+
         /// <summary>
         /// The form opened as the explorer opens it, on a controller whose command holds the script;
         /// OK pressed as soon as it shows.

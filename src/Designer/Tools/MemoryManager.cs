@@ -9,7 +9,7 @@ namespace VelsaLia.Designer.Tools {
 	public class MemoryManager {
 		
 		[DllImport("KERNEL32.DLL", EntryPoint="SetProcessWorkingSetSize", SetLastError=true, CallingConvention=CallingConvention.StdCall)]
-		internal static extern bool SetProcessWorkingSetSize(IntPtr pProcess,int dwMinimumWorkingSetSize, int dwMaximumWorkingSetSize); 
+		internal static extern bool SetProcessWorkingSetSize(IntPtr pProcess,IntPtr dwMinimumWorkingSetSize, IntPtr dwMaximumWorkingSetSize); 
 		[DllImport("KERNEL32.DLL", EntryPoint="GetCurrentProcess", SetLastError=true, CallingConvention=CallingConvention.StdCall)]
 		internal static extern IntPtr GetCurrentProcess();
 		 
@@ -19,10 +19,10 @@ namespace VelsaLia.Designer.Tools {
 		public static void ReleaseMemory()
 		{
 			// Collect first so the freed pages can be handed back to the system.
-			System.GC.Collect(GC.MaxGeneration,GCCollectionMode.Optimized);
+			System.GC.Collect(GC.MaxGeneration,GCCollectionMode.Forced);
 			// Passing -1 for both sizes asks Windows to trim the working set; the pages fault back
 			// in when used.
-			SetProcessWorkingSetSize(GetCurrentProcess(),-1,-1);
+			SetProcessWorkingSetSize(GetCurrentProcess(),(IntPtr)(-1),(IntPtr)(-1));
 
 		}
  

@@ -113,8 +113,16 @@ namespace VelsaLia.Designer.Tools
             {
                 return string.Empty;
             }
-            XmlDocument dataModel = CreateDataModel(controllerName, tableName, schemaTable);
-            return CreateControllerFromDataModel(commandText, defines, tableName, dataModel);
+            try
+            {
+                XmlDocument dataModel = CreateDataModel(controllerName, tableName, schemaTable);
+                return CreateControllerFromDataModel(commandText, defines, tableName, dataModel);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message);
+                return string.Empty;
+            }
         }
 
         /// <summary>
@@ -564,8 +572,8 @@ namespace VelsaLia.Designer.Tools
                 DbCommand command = connection.CreateCommand();
                 command.CommandText = commandText;
                 // Key information makes every provider fill the nullability and key columns
-                // that CreateDataModel reads.
-                DbDataReader reader = command.ExecuteReader(CommandBehavior.KeyInfo);
+                // that CreateDataModel reads; the script itself is not run.
+                DbDataReader reader = command.ExecuteReader(CommandBehavior.SchemaOnly | CommandBehavior.KeyInfo);
                 resultSet = reader.GetSchemaTable();
                 if (ProjectBuilder.DevelopmentMode)
                 {
