@@ -710,13 +710,15 @@ namespace VelsaLia.Generator {
 					GenerateClientJavaScript();
 					
 				}
-				catch (Exception) {
+				catch (Exception ex) {
+					Trace.WriteLine(ex.Message);
 				}
 
 				try {
 					GenerateClientStyleSheets();
 				}
-				catch (Exception) {
+				catch (Exception ex) {
+					Trace.WriteLine(ex.Message);
 				}
 			}
 			/// <summary>

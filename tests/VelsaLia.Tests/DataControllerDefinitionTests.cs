@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Data.Common;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -219,8 +220,16 @@ namespace VelsaLia.Tests
         [Fact]
         public void AScriptIsReadForItsColumnsWithoutRunningIt()
         {
-            Assert.Empty(Answering(() => ResultSetBuilder.GetControllerDefinition(PostgreSql.ConnectionString, "Npgsql", "insert into orders (customer) values ('Ann') returning id, customer", ScriptDefines.SQLBusinessRules, "orders", "Orders")));
-            Assert.Equal(0, ResultSetBuilder.GetResultSet(PostgreSql.ConnectionString, "Npgsql", "select id from orders").Rows.Count);
+            Assert.Empty(Define("insert into orders (customer) values ('Ann') returning id, customer", out DialogResult result, out string definition));
+            Assert.Equal(DialogResult.OK, result);
+            using (DbConnection connection = DbProviderFactories.GetFactory("Npgsql").CreateConnection())
+            {
+                connection.ConnectionString = PostgreSql.ConnectionString;
+                connection.Open();
+                DbCommand command = connection.CreateCommand();
+                command.CommandText = "select count(*) from orders";
+                Assert.Equal(0L, Convert.ToInt64(command.ExecuteScalar()));
+            }
         }
 
         /// <summary>

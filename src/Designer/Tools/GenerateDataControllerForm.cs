@@ -109,7 +109,7 @@ namespace VelsaLia.Designer.Tools
         void OK_Click(object sender, EventArgs e)
         {
             ScriptDefines defines = _codeBusinessRules.Checked ? ScriptDefines.CodeBusinessRules : ScriptDefines.SQLBusinessRules;
-            // The script's rows are read first: a script that fails, or whose columns repeat a
+            // The script's columns are read first: a script that fails, or whose columns repeat a
             // name, is reported there and not defined.
             if (ResultSetBuilder.GetResultSet(_connectionString, _providerName, _script.Text) == null)
             {

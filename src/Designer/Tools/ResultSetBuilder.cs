@@ -21,8 +21,8 @@ namespace VelsaLia.Designer.Tools
     public class ResultSetBuilder
     {
         /// <summary>
-        /// Loads the full result set of the script and checks its schema for duplicate column
-        /// names. It returns null if the connection, the command or the duplicate check fails,
+        /// Reads the result set's columns of the script, without running it, and checks them for
+        /// duplicate column names. It returns null if the connection, the command or the duplicate check fails,
         /// after showing the error.
         /// </summary>
         public static DataTable GetResultSet(string connectionString, string providerName, string commandText)
@@ -37,7 +37,7 @@ namespace VelsaLia.Designer.Tools
                 connection.Open();
                 DbCommand command = connection.CreateCommand();
                 command.CommandText = commandText;
-                DbDataReader reader = command.ExecuteReader();
+                DbDataReader reader = command.ExecuteReader(CommandBehavior.SchemaOnly);
                 // The schema is read before Load consumes the reader, because the duplicate check
                 // runs on these schema rows and not on the loaded table.
                 DataTable schemaTable = reader.GetSchemaTable();
