@@ -113,15 +113,8 @@ namespace VelsaLia.Designer
 				}
 				else if (File.Exists(href))
 				{
-					try
-					{
-						_document.Load(href);
-					}
-					catch (Exception)
-					{
-						// An unreadable file is reported, and its baseline is left as it is.
-						throw;
-					}
+					// An unreadable file is reported, and its baseline is left as it is.
+					_document.Load(href);
 				}
 				else
 				{

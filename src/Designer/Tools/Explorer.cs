@@ -368,13 +368,14 @@ namespace VelsaLia.Designer.Tools {
             string clipboardText = Clipboard.GetText();
             ContextMenuStrip contextMenu = (ContextMenuStrip)sender;
             // The images of the items of the last opening are loaded from files; they are released.
-            while (contextMenu.Items.Count > 0) {
-                ToolStripItem old = contextMenu.Items[0];
+            ToolStripItem[] oldItems = new ToolStripItem[contextMenu.Items.Count];
+            contextMenu.Items.CopyTo(oldItems, 0);
+            contextMenu.Items.Clear();
+            foreach (ToolStripItem old in oldItems) {
                 if (old.Image != null)
                     old.Image.Dispose();
                 old.Dispose();
             }
-            contextMenu.Items.Clear();
             TreeView treeView = ProjectContext.Current.MainForm.SelectedTreeView;
             if (treeView.SelectedNode == null)
                 return;

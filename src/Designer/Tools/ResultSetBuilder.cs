@@ -22,8 +22,8 @@ namespace VelsaLia.Designer.Tools
     {
         /// <summary>
         /// Reads the result set's columns of the script, without running it, and checks them for
-        /// duplicate column names. It returns null if the connection, the command or the duplicate check fails,
-        /// after showing the error.
+        /// duplicate column names. It returns null if the connection, the command or the
+        /// duplicate check fails, after showing the error.
         /// </summary>
         public static DataTable GetResultSet(string connectionString, string providerName, string commandText)
         {
