@@ -81,39 +81,12 @@ namespace VelsaLia.Tests
         }
 
         /// <summary>
-        /// Runs the action on the UI thread, answering each message box it shows with Yes or OK;
-        /// returns their texts.
-        /// </summary>
-        private static List<string> Answering(Action action)
-        {
-            List<string> messages = new List<string>();
-            Ui.Run(() =>
-            {
-                using (Timer timer = new Timer { Interval = 100 })
-                {
-                    timer.Tick += (sender, e) =>
-                    {
-                        foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToArray())
-                        {
-                            messages.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
-                            MessageBoxButtons buttons = (MessageBoxButtons)box.GetType().GetField("msgbox_buttons", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
-                            box.DialogResult = buttons == MessageBoxButtons.YesNo ? DialogResult.Yes : DialogResult.OK;
-                        }
-                    };
-                    timer.Start();
-                    action();
-                }
-            });
-            return messages;
-        }
-
-        /// <summary>
         /// The example opened in the main window as the start page opens it, and the item of the
         /// controller's context menu chosen.
         /// </summary>
         private static List<string> ExplorerAction(string controller, string item)
         {
-            return Answering(() =>
+            return Ui.Answering(() =>
             {
                 ProjectContext.Current = new ProjectContext();
                 MainForm form = ProjectContext.Current.MainForm;
@@ -196,7 +169,7 @@ namespace VelsaLia.Tests
         public void ScriptOnPostgreSqlGivesItsColumnsAsFieldsAndItsTextAsCommandAndRule()
         {
             string xml = null;
-            Assert.Empty(Answering(() => xml = ResultSetBuilder.GetControllerDefinition(PostgreSql.ConnectionString, "Npgsql", Script, ScriptDefines.SQLBusinessRules, "orders", "Orders")));
+            Assert.Empty(Ui.Answering(() => xml = ResultSetBuilder.GetControllerDefinition(PostgreSql.ConnectionString, "Npgsql", Script, ScriptDefines.SQLBusinessRules, "orders", "Orders")));
             XPathNavigator controller = Controller(xml);
             Assert.Equal(new[] { "id", "customer", "amount", "placed", "paid", "picture", "code" }, Values(controller, "c:fields/c:field/@name"));
             Assert.Equal(new[] { "Int32", "String", "Decimal", "DateTime", "Boolean", "Byte[]", "Guid" }, Values(controller, "c:fields/c:field/@type"));
@@ -212,7 +185,7 @@ namespace VelsaLia.Tests
             Assert.Equal(Script, controller.SelectSingleNode("c:businessRules/c:rule[@id='getData']", _nm).Value);
             Assert.Equal(new[] { "enableResultSet", "getData", "insert", "update", "delete" }, Values(controller, "c:businessRules/c:rule[@type='Sql']/@id"));
 
-            List<string> errors = Answering(() => xml = ResultSetBuilder.GetControllerDefinition(PostgreSql.ConnectionString, "Npgsql", "select id from missing_table", ScriptDefines.SQLBusinessRules, string.Empty, "Orders"));
+            List<string> errors = Ui.Answering(() => xml = ResultSetBuilder.GetControllerDefinition(PostgreSql.ConnectionString, "Npgsql", "select id from missing_table", ScriptDefines.SQLBusinessRules, string.Empty, "Orders"));
             Assert.Equal(string.Empty, xml);
             Assert.Contains("missing_table", Assert.Single(errors));
         }
@@ -241,7 +214,7 @@ namespace VelsaLia.Tests
             DialogResult shown = DialogResult.None;
             string defined = null;
             XPathNavigator controller = Controller($"<dataController name='Orders' xmlns='urn:schemas-velsalia-com:data-aquarium'><commands><command id='command1'><text>{script}</text></command></commands></dataController>");
-            List<string> messages = Answering(() =>
+            List<string> messages = Ui.Answering(() =>
             {
                 GenerateDataControllerForm form = new GenerateDataControllerForm("Orders", PostgreSql.ConnectionString, "Npgsql", controller);
                 form.Shown += (sender, e) =>
@@ -264,7 +237,7 @@ namespace VelsaLia.Tests
             Assert.Empty(Define(Script, out DialogResult result, out string definition));
             Assert.Equal(DialogResult.OK, result);
             string expected = null;
-            Answering(() => expected = ResultSetBuilder.GetControllerDefinition(PostgreSql.ConnectionString, "Npgsql", Script, ScriptDefines.SQLBusinessRules, string.Empty, "Orders"));
+            Ui.Answering(() => expected = ResultSetBuilder.GetControllerDefinition(PostgreSql.ConnectionString, "Npgsql", Script, ScriptDefines.SQLBusinessRules, string.Empty, "Orders"));
             Assert.Equal(expected, definition);
 
             List<string> messages = Define("select id, customer, id, customer as id from orders", out result, out definition);

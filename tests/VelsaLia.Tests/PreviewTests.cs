@@ -103,26 +103,6 @@ namespace VelsaLia.Tests
             return listener;
         }
 
-        /// <summary>
-        /// Runs the action on a window thread, as the program does, closing each message box it shows.
-        /// </summary>
-        private static void ClosingMessageBoxes(Action action)
-        {
-            Ui.Run(() =>
-            {
-                using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 })
-                {
-                    timer.Tick += delegate
-                    {
-                        foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToArray())
-                            box.DialogResult = DialogResult.OK;
-                    };
-                    timer.Start();
-                    action();
-                }
-            });
-        }
-
         private static ActionResult Preview(string controller, string view)
         {
             ActionArgs args = new ActionArgs { CommandName = "Custom", CommandArgument = "Preview", Values = new[] { new FieldValue("Controller", controller), new FieldValue("ViewId", view) } };
@@ -253,7 +233,7 @@ namespace VelsaLia.Tests
         {
             new ProjectBuilder("Web Site Factory", "OrderDesk");
             // Mono names no common desktop folder: the error box that this gives is closed.
-            ClosingMessageBoxes(() =>
+            Ui.Answering(() =>
             {
                 ProjectContext.Current = new ProjectContext();
                 IISExpress.ClearPreview(new IISExpressStartInfo { Port = "7924", Preview = "UMA", Client = "Installed" });
@@ -266,7 +246,7 @@ namespace VelsaLia.Tests
             File.WriteAllText(Config, "<configuration>");
             try
             {
-                Assert.Throws<Exception>(() => ClosingMessageBoxes(() => IISExpress.Start("Delta", "/sites/delta", "7924", "4.8", false)));
+                Assert.Throws<Exception>(() => Ui.Answering(() => IISExpress.Start("Delta", "/sites/delta", "7924", "4.8", false)));
             }
             finally
             {
