@@ -639,10 +639,10 @@ namespace VelsaLia.Generator {
 		/// Parameter names are lower-camel cased, for example "UserId" becomes "userId". An empty
 		/// name returns null.
 		/// </summary>
-		private string FormatAsParameter(string p) {
-			if (string.IsNullOrEmpty(p))
+		private string FormatAsParameter(string name) {
+			if (string.IsNullOrEmpty(name))
 				return null;
-			return char.ToLowerInvariant(p[0]).ToString() + p.Substring(1);
+			return char.ToLowerInvariant(name[0]).ToString() + name.Substring(1);
 		}
 
 		private void CreateExpressions(CodeExpressionCollection expressions, XPathNodeIterator iterator) {
