@@ -126,14 +126,14 @@ namespace VelsaLia.Generator {
 				throw;
 			}
 			if (output == null) {
-				// Closing flushes the writer and releases the file before ProcessRegions rereads
+				// Closing flushes the writer and releases the file before RefineOutput rereads
 				// it.
 				writer.Close();
-				generator.ProcessRegions(fileName);
+				generator.RefineOutput(fileName);
 			}
 			else {
 				writer.Flush();
-				generator.ProcessRegions(fileName, output);
+				generator.RefineOutput(fileName, output);
 			}
 			return fileName;
 		}
@@ -169,12 +169,12 @@ namespace VelsaLia.Generator {
 			return options;
 		}
 
-		private void ProcessRegions(string fileName) {
+		private void RefineOutput(string fileName) {
 			string text = RefineCode(_builder, File.ReadAllText(fileName), fileName);
 			File.WriteAllText(fileName, text);
 		}
 
-		private void ProcessRegions(string fileName, Stream output) {
+		private void RefineOutput(string fileName, Stream output) {
 			output.Position = 0L;
 			string text = new StreamReader(output).ReadToEnd();
 			string refined = RefineCode(_builder, text, fileName);
