@@ -263,9 +263,9 @@ Replace the text between localization brackets as needed.
                 // translation also falls back to it.
                 if (!_currentCulture.StartsWith("en")) {
                     Trace.WriteLine(string.Format("translating {0} resource to {1}...", key, _currentCulture));
-                    string t = TranslateTextViaGoogle(text, _currentCulture);
-                    if (!string.IsNullOrEmpty(t)) {
-                        text = t;
+                    string translation = TranslateTextViaGoogle(text, _currentCulture);
+                    if (!string.IsNullOrEmpty(translation)) {
+                        text = translation;
                     }
                 }
                 // Storing the value caches it, so each key is translated at most once per culture.
@@ -275,8 +275,8 @@ Replace the text between localization brackets as needed.
         }
         private string EncodeOutput(string text) {
             if (_outputType.Equals(".js", StringComparison.OrdinalIgnoreCase)) {
-                JavaScriptSerializer q = new JavaScriptSerializer();
-                string result = q.Serialize(text);
+                JavaScriptSerializer serializer = new JavaScriptSerializer();
+                string result = serializer.Serialize(text);
                 result = Regex.Replace(result, @"\\(\\u\d+)", "$1");
                 return result.Substring(1, result.Length - 2);
             }
@@ -325,8 +325,8 @@ Replace the text between localization brackets as needed.
                 string url = string.Format("https://www.googleapis.com/language/translate/v2?key={2}&source=en&target={1}&q={0}", Uri.EscapeDataString(text), culture, apiKey);
                 byte[] result = webClient.DownloadData(url);
                 JavaScriptSerializer serializer = new JavaScriptSerializer();
-                Dictionary<string, object> o = (Dictionary<string, object>)serializer.DeserializeObject(Encoding.UTF8.GetString(result));
-                Dictionary<string, object> data = (Dictionary<string, object>)o["data"];
+                Dictionary<string, object> response = (Dictionary<string, object>)serializer.DeserializeObject(Encoding.UTF8.GetString(result));
+                Dictionary<string, object> data = (Dictionary<string, object>)response["data"];
                 object[] translations = (object[])data["translations"];
                 return (string)((Dictionary<string, object>)translations[0])["translatedText"];
             } catch (Exception E) {
