@@ -67,8 +67,8 @@ namespace VelsaLia.Generator {
                 return;
             }
             // AJAX
-            bool debugFile = Path.GetFileNameWithoutExtension(_dictionaryFileNameBase) == "ClientLibrary";
-            if (debugFile && (Path.GetExtension(sourceFileName).Equals(".js", StringComparison.OrdinalIgnoreCase))) {
+            bool clientLibrary = Path.GetFileNameWithoutExtension(_dictionaryFileNameBase) == "ClientLibrary";
+            if (clientLibrary && (Path.GetExtension(sourceFileName).Equals(".js", StringComparison.OrdinalIgnoreCase))) {
                 // For client library scripts, a copy with every token reduced to its plain text is
                 // written first.
                 FileWriteAllText(ProjectBuilder.ResourceFileName(sourceFileName), TokenRegex.Replace(text, "$2"));
@@ -88,7 +88,7 @@ namespace VelsaLia.Generator {
                 // The dictionary is shared by all cultures, so it must be emptied before the next
                 // culture is loaded.
                 _dictionary.Clear();
-                string localDictionaryFileName = debugFile ?
+                string localDictionaryFileName = clientLibrary ?
                     string.Format("{0}.{1}.txt", Path.Combine(Path.GetDirectoryName(_dictionaryFileNameBase), Path.GetFileNameWithoutExtension(_dictionaryFileNameBase)), _currentCulture) :
                     resourceTextFile ? Path.Combine(_outputPath, string.Format("{0}.{1}.txt", Path.GetFileNameWithoutExtension(_sourceFileName), _currentCulture)) :
                         Path.Combine(_outputPath, string.Format("{0}{1}.{2}.txt", Path.GetFileNameWithoutExtension(_sourceFileName), Path.GetExtension(_sourceFileName), _currentCulture));
@@ -165,7 +165,7 @@ namespace VelsaLia.Generator {
                 }
 
                 _replaced = false;
-                if (debugFile) {
+                if (clientLibrary) {
                     // Reverses the "<\/" escaping so the stored text and the written script use a
                     // plain "</".
                     text = JavaScriptBackSlashRegex.Replace(text, "</");
@@ -174,7 +174,7 @@ namespace VelsaLia.Generator {
                 // written after this pass.
                 string result = TokenRegex.Replace(text, new MatchEvaluator(DoExtractToken));
                 if (_replaced) {
-                    if (debugFile) {
+                    if (clientLibrary) {
                         // Debug scripts update the dictionary but produce no localized script
                         // file.
                         if (!_sourceFileName.EndsWith(".debug.js", StringComparison.OrdinalIgnoreCase)) {
@@ -186,7 +186,7 @@ namespace VelsaLia.Generator {
                         }
                     }
                     StringBuilder builder = new StringBuilder();
-                    if (debugFile) {
+                    if (clientLibrary) {
                         builder.AppendFormat(@"***********************************************************************************
 This file is not required to execute your application and does not have to be
 deployed to production server.
