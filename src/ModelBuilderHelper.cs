@@ -81,13 +81,13 @@ namespace VelsaLia
         /// </summary>
         private bool XmlToJson(StringBuilder sb, XPathNavigator nav, bool metadata, bool isArrayMember, params string[] arrays)
         {
-            bool b = false;
+            bool hasNextSibling = false;
             bool array = arrays.Contains(nav.Name);
             // An element that is in the arrays list and also has attributes is written as an
             // object holding those attributes. Its children then go into an array property of the
             // same name.
             bool forceArray = array && nav.HasAttributes;
-            bool obj = true;
+            bool container = true;
             if (!forceArray)
             {
                 if (!isArrayMember)
@@ -100,11 +100,11 @@ namespace VelsaLia
                 {
                     if (nav.NodeType == XPathNodeType.Text)
                     {
-                        obj = false;
+                        container = false;
                     }
                     nav.MoveToParent();
                 }
-                if (obj)
+                if (container)
                 {
                     sb.AppendLine(array ? "[" : "{");
                 }
@@ -123,7 +123,7 @@ namespace VelsaLia
             }
             if (nav.MoveToFirstAttribute())
             {
-                for (bool attFlag = true; attFlag; attFlag = nav.MoveToNextAttribute())
+                for (bool hasAttribute = true; hasAttribute; hasAttribute = nav.MoveToNextAttribute())
                 {
                     if (first)
                     {
@@ -153,7 +153,7 @@ namespace VelsaLia
                 }
                 else
                 {
-                    for (bool nodeFlag = true; nodeFlag; nodeFlag = nav.MoveToNext())
+                    for (bool hasNode = true; hasNode; hasNode = nav.MoveToNext())
                     {
                         if (first)
                         {
@@ -172,7 +172,7 @@ namespace VelsaLia
                 }
                 nav.MoveToParent();
             }
-            if (obj)
+            if (container)
             {
                 sb.AppendLine(array ? "]" : "}");
             }
@@ -184,9 +184,9 @@ namespace VelsaLia
             if (nav.MoveToNext())
             {
                 sb.AppendLine(",");
-                b = true;
+                hasNextSibling = true;
             }
-            return b;
+            return hasNextSibling;
         }
 
         public string ModelJson
@@ -199,7 +199,7 @@ namespace VelsaLia
             set
             {
                 JavaScriptSerializer serializer = new JavaScriptSerializer();
-                object o = serializer.Deserialize(value, typeof(object));
+                object model = serializer.Deserialize(value, typeof(object));
                 MemoryStream stream = new MemoryStream();
                 XmlWriterSettings settings = new XmlWriterSettings();
                 settings.Indent = true;
@@ -210,12 +210,12 @@ namespace VelsaLia
                 writer.WriteStartDocument();
                 writer.WriteStartElement("dataModel", "urn:schemas-velsalia-com:data-model");
                 // The top-level JSON value must be an object, or this cast throws.
-                Dictionary<string,object> dictionary = (Dictionary<string,object>) o;
+                Dictionary<string,object> dictionary = (Dictionary<string,object>) model;
                 // Stamped in sortable "s" format (yyyy-MM-ddTHH:mm:ss) using local time.
                 dictionary["modified"] = DateTime.Now.ToString("s");
                 // "formula" and "where" are written as child elements instead of attributes, using
                 // CDATA when needed.
-                JsonToXml(o, writer, "formula", "where");
+                JsonToXml(model, writer, "formula", "where");
                 writer.WriteEndElement();
                 writer.WriteEndDocument();
                 writer.Flush();
@@ -233,9 +233,9 @@ namespace VelsaLia
         /// Values of these types become attributes. Anything else, null included, is treated as
         /// nested content.
         /// </summary>
-        private bool IsSimpleValue(object v)
+        private bool IsSimpleValue(object value)
         {
-            return ((v is string) || (v is int) || (v is double) || (v is bool));
+            return ((value is string) || (value is int) || (value is double) || (value is bool));
         }
 
         /// <summary>
@@ -283,16 +283,16 @@ namespace VelsaLia
         {
             foreach (string key in elements.Keys)
             {
-                string s = elements[key].ToString();
-                if (Regex.IsMatch(s, "<|\\r|\\n"))
+                string text = elements[key].ToString();
+                if (Regex.IsMatch(text, "<|\\r|\\n"))
                 {
                     writer.WriteStartElement(key);
-                    writer.WriteCData(s);
+                    writer.WriteCData(text);
                     writer.WriteEndElement();
                 }
                 else
                 {
-                    writer.WriteElementString(key, s);
+                    writer.WriteElementString(key, text);
                 }
             }
             elements.Clear();
@@ -305,14 +305,14 @@ namespace VelsaLia
         /// </summary>
         private void JsonToXml(object root, XmlWriter writer, params string[] contentElements)
         {
-            bool any = false;
+            bool typeElementOpen = false;
             Dictionary<string, object> buffered = new Dictionary<string, object>();
             foreach (KeyValuePair<string, object> kvp in ConvertToXmlCompatibleCollection((Dictionary<string, object>)root))
             {
                 if (kvp.Key == "_type")
                 {
                     writer.WriteStartElement((string)kvp.Value);
-                    any = true;
+                    typeElementOpen = true;
                 }
                 else if (IsSimpleValue(kvp.Value))
                 {
@@ -328,7 +328,7 @@ namespace VelsaLia
                 else
                 {
                     WriteContentElements(writer, buffered);
-                    if (!any)
+                    if (!typeElementOpen)
                     {
                         // Without "_type", a nested key becomes a wrapper element named after the
                         // key.
@@ -370,16 +370,16 @@ namespace VelsaLia
                             }
                         }
                     }
-                    if (!any)
+                    if (!typeElementOpen)
                     {
                         WriteContentElements(writer, buffered);
                         writer.WriteEndElement();
-                        any = false;
+                        typeElementOpen = false;
                     }
                 }
             }
             // Closes the element opened by "_type".
-            if (any)
+            if (typeElementOpen)
             {
                 WriteContentElements(writer, buffered);
                 writer.WriteEndElement();
@@ -555,7 +555,7 @@ namespace VelsaLia
         public bool CreateOrUseExistingModel(string modelName, string tableName)
         {
             bool createModel = true;
-            bool result = false;
+            bool sameTable = false;
             string sameTableModelFilePath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(_form._helper.Path), modelName + ".model.xml");
             if (File.Exists(sameTableModelFilePath))
             {
@@ -577,10 +577,10 @@ namespace VelsaLia
                 }
                 else
                 {
-                    result = true;
+                    sameTable = true;
                 }
             }
-            if (result)
+            if (sameTable)
             {
                 createModel = false;
             }
