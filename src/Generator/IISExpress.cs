@@ -449,7 +449,7 @@ namespace VelsaLia.Generator
         public static void Start(string name, string path, string port, string framework, bool windowsAuthentication)
         {
             XPathNavigator xPathNavigator = null;
-            XPathNavigator xPathNavigator1 = null;
+            XPathNavigator sites = null;
             if (!IISExpress.Enabled)
             {
                 return;
@@ -463,19 +463,19 @@ namespace VelsaLia.Generator
             // Up to ten attempts, one second apart, because the configuration file may be held
             // open by a running server. Authentication is switched before the file is loaded here,
             // so the load below sees the updated sign-in mode.
-            int num = 10;
-            while (num > 0)
+            int attempts = 10;
+            while (attempts > 0)
             {
                 try
                 {
                     IISExpress.EnableWindowsAuthentication(windowsAuthentication);
                     xPathNavigator = IISExpress.LoadConfiguration();
-                    xPathNavigator1 = xPathNavigator.SelectSingleNode("system.applicationHost/sites");
-                    num = 0;
+                    sites = xPathNavigator.SelectSingleNode("system.applicationHost/sites");
+                    attempts = 0;
                 }
                 catch (Exception exception)
                 {
-                    if (--num <= 0)
+                    if (--attempts <= 0)
                     {
                         MessageBox.Show(string.Concat(exception.Message, "\n", IISExpress.WhoIsLocking(IISExpress.ConfigFileName)));
                         throw exception;
@@ -487,34 +487,34 @@ namespace VelsaLia.Generator
                 }
             }
             // No sites element means nothing is registered and no server is started.
-            if (xPathNavigator1 == null)
+            if (sites == null)
             {
                 return;
             }
-            XPathNodeIterator xPathNodeIterator = xPathNavigator1.Select("site");
-            XPathNavigator xPathNavigator2 = null;
-            int num1 = 0;
+            XPathNodeIterator xPathNodeIterator = sites.Select("site");
+            XPathNavigator site = null;
+            int highestId = 0;
             // The last site whose name matches, ignoring case, is the one reused. The loop also
             // tracks the largest numeric id; non-numeric ids are ignored.
             while (xPathNodeIterator.MoveNext())
             {
                 if (xPathNodeIterator.Current.GetAttribute("name", string.Empty).Equals(name, StringComparison.CurrentCultureIgnoreCase))
                 {
-                    xPathNavigator2 = xPathNodeIterator.Current.Clone();
+                    site = xPathNodeIterator.Current.Clone();
                 }
-                int num2 = num1;
-                if (!int.TryParse(xPathNodeIterator.Current.GetAttribute("id", string.Empty), out num2) || num2 <= num1)
+                int id = highestId;
+                if (!int.TryParse(xPathNodeIterator.Current.GetAttribute("id", string.Empty), out id) || id <= highestId)
                 {
                     continue;
                 }
-                num1 = num2;
+                highestId = id;
             }
             // Binds all addresses on the port with host name localhost, e.g. port "8080" gives
             // "*:8080:localhost".
-            string str = string.Format("*:{0}:localhost", port);
+            string bindingInformation = string.Format("*:{0}:localhost", port);
             // Only "3.5" selects the CLR 2 pool; any other value, including null, selects CLR 4.
-            string str1 = (framework != "3.5" ? "Clr4IntegratedAppPool" : "Clr2IntegratedAppPool");
-            if (xPathNavigator2 == null)
+            string applicationPool = (framework != "3.5" ? "Clr4IntegratedAppPool" : "Clr2IntegratedAppPool");
+            if (site == null)
             {
                 MemoryStream memoryStream = new MemoryStream();
                 // A fragment writer emits no XML declaration, so its text can be appended as a
@@ -528,7 +528,7 @@ namespace VelsaLia.Generator
                 xmlWriter.WriteStartElement("site");
                 xmlWriter.WriteAttributeString("name", name);
                 // A new id is one past the highest id seen, e.g. ids 1, 2 and 5 give 6.
-                xmlWriter.WriteAttributeString("id", (num1 + 1).ToString());
+                xmlWriter.WriteAttributeString("id", (highestId + 1).ToString());
                 xmlWriter.WriteStartElement("application");
                 xmlWriter.WriteAttributeString("path", "/");
                 xmlWriter.WriteStartElement("virtualDirectory");
@@ -539,17 +539,17 @@ namespace VelsaLia.Generator
                 xmlWriter.WriteStartElement("bindings");
                 xmlWriter.WriteStartElement("binding");
                 xmlWriter.WriteAttributeString("protocol", "http");
-                xmlWriter.WriteAttributeString("bindingInformation", str);
+                xmlWriter.WriteAttributeString("bindingInformation", bindingInformation);
                 xmlWriter.WriteEndElement();
                 xmlWriter.WriteEndElement();
                 xmlWriter.WriteStartElement("applicationDefaults");
-                xmlWriter.WriteAttributeString("applicationPool", str1);
+                xmlWriter.WriteAttributeString("applicationPool", applicationPool);
                 xmlWriter.WriteEndElement();
                 xmlWriter.WriteEndElement();
                 xmlWriter.Close();
-                memoryStream.Position = (long)0;
+                memoryStream.Position = 0;
                 StreamReader streamReader = new StreamReader(memoryStream);
-                xPathNavigator1.AppendChild(streamReader.ReadToEnd());
+                sites.AppendChild(streamReader.ReadToEnd());
                 streamReader.Close();
                 try
                 {
@@ -564,28 +564,28 @@ namespace VelsaLia.Generator
             }
             else
             {
-                bool flag = false;
+                bool changed = false;
                 // Only attributes already present and different are overwritten, and the file is
                 // rewritten only when one of them changed.
-                XPathNavigator pathNavigator = xPathNavigator2.SelectSingleNode("application/virtualDirectory/@physicalPath");
-                if (pathNavigator != null && pathNavigator.Value != path)
+                XPathNavigator physicalPathAttribute = site.SelectSingleNode("application/virtualDirectory/@physicalPath");
+                if (physicalPathAttribute != null && physicalPathAttribute.Value != path)
                 {
-                    pathNavigator.SetValue(path);
-                    flag = true;
+                    physicalPathAttribute.SetValue(path);
+                    changed = true;
                 }
-                XPathNavigator pathNavigator1 = xPathNavigator2.SelectSingleNode("bindings/binding/@bindingInformation");
-                if (pathNavigator1 != null && pathNavigator1.Value != str)
+                XPathNavigator bindingAttribute = site.SelectSingleNode("bindings/binding/@bindingInformation");
+                if (bindingAttribute != null && bindingAttribute.Value != bindingInformation)
                 {
-                    pathNavigator1.SetValue(str);
-                    flag = true;
+                    bindingAttribute.SetValue(bindingInformation);
+                    changed = true;
                 }
-                XPathNavigator pathNavigator2 = xPathNavigator2.SelectSingleNode("applicationDefaults/@applicationPool");
-                if (pathNavigator2 != null && pathNavigator2.Value != str1)
+                XPathNavigator poolAttribute = site.SelectSingleNode("applicationDefaults/@applicationPool");
+                if (poolAttribute != null && poolAttribute.Value != applicationPool)
                 {
-                    pathNavigator2.SetValue(str1);
-                    flag = true;
+                    poolAttribute.SetValue(applicationPool);
+                    changed = true;
                 }
-                if (flag)
+                if (changed)
                 {
                     try
                     {
