@@ -29,12 +29,12 @@ namespace VelsaLia.Generator
             {
                 // An empty path means neither Program Files folder held the server; it is probed
                 // again on the next access.
-                bool num = !string.IsNullOrEmpty(ServerFileName);
-                if (!num)
+                bool enabled = !string.IsNullOrEmpty(ServerFileName);
+                if (!enabled)
                 {
                     _severFileName = null;
                 }
-                return num;
+                return enabled;
             }
         }
 
@@ -100,23 +100,22 @@ namespace VelsaLia.Generator
 
         public static void Start(string name)
         {
-            string empty = string.Empty;
+            string arguments = string.Empty;
             if (!string.IsNullOrEmpty(name))
             {
                 // Quotes are stripped so the name cannot end the quoted /site argument early.
-                empty = string.Format("/site:\"{0}\"", name.Replace("\"", string.Empty));
+                arguments = string.Format("/site:\"{0}\"", name.Replace("\"", string.Empty));
             }
-            int num1;
+            int processId;
             Process[] processesByName = Process.GetProcessesByName("iisexpress");
             // Instances are keyed by site name, with the empty string for a plain start. A
             // recorded process id still in the iisexpress list means the site is already served. A
             // stale entry is dropped before a new server is launched.
-            if (_instances.TryGetValue(name, out num1))
+            if (_instances.TryGetValue(name, out processId))
             {
-                Process[] processArray = processesByName;
-                for (int i = 0; i < (int)processArray.Length; i++)
+                for (int i = 0; i < processesByName.Length; i++)
                 {
-                    if (processArray[i].Id == num1)
+                    if (processesByName[i].Id == processId)
                     {
                         return;
                     }
@@ -127,7 +126,7 @@ namespace VelsaLia.Generator
             {
                 CreateNoWindow = true,
                 UseShellExecute = false,
-                Arguments = empty
+                Arguments = arguments
             });
             _instances.Add(name, process.Id);
         }
