@@ -627,8 +627,8 @@ namespace VelsaLia.Generator
             {
                 return;
             }
-            string str = (enable ? "windowsAuthentication" : "anonymousAuthentication");
-            bool flag = false;
+            string scheme = (enable ? "windowsAuthentication" : "anonymousAuthentication");
+            bool changed = false;
             XPathNavigator xPathNavigator = IISExpress.LoadConfiguration();
             if (xPathNavigator == null)
             {
@@ -639,22 +639,22 @@ namespace VelsaLia.Generator
             XPathNodeIterator xPathNodeIterator = xPathNavigator.Select("system.webServer/security/authentication/*[contains(name(), 'Authentication')]");
             while (xPathNodeIterator.MoveNext())
             {
-                if (xPathNodeIterator.Current.Name != str && xPathNodeIterator.Current.GetAttribute("enabled", string.Empty) == "true")
+                if (xPathNodeIterator.Current.Name != scheme && xPathNodeIterator.Current.GetAttribute("enabled", string.Empty) == "true")
                 {
                     xPathNodeIterator.Current.SelectSingleNode("@enabled").SetValue("false");
-                    flag = true;
+                    changed = true;
                 }
-                else if (xPathNodeIterator.Current.Name != str || xPathNodeIterator.Current.GetAttribute("enabled", string.Empty) != "false")
+                else if (xPathNodeIterator.Current.Name != scheme || xPathNodeIterator.Current.GetAttribute("enabled", string.Empty) != "false")
                 {
                     continue;
                 }
                 else
                 {
                     xPathNodeIterator.Current.SelectSingleNode("@enabled").SetValue("true");
-                    flag = true;
+                    changed = true;
                 }
             }
-            if (flag)
+            if (changed)
             {
                 File.WriteAllText(IISExpress.ConfigFileName, xPathNavigator.OuterXml);
             }
