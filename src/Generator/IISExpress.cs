@@ -171,18 +171,18 @@ namespace VelsaLia.Generator
             string preview = startInfo.Preview;
             if (string.IsNullOrEmpty(preview) || preview == "Browser")
             {
-                string str = string.Format("http://localhost:{0}/{1}", startInfo.Port, startInfo.RelativePath);
+                string url = string.Format("http://localhost:{0}/{1}", startInfo.Port, startInfo.RelativePath);
                 WebClient webClient = new WebClient();
-                int num = 10;
+                int attempts = 10;
                 // Polls about one second in total, 100 ms apart, so the site has a chance to
                 // answer before the browser opens. The browser opens whether or not a request
                 // succeeded.
-                while (num-- > 0)
+                while (attempts-- > 0)
                 {
                     try
                     {
-                        webClient.DownloadString(str);
-                        num = 0;
+                        webClient.DownloadString(url);
+                        attempts = 0;
                     }
                     catch (Exception)
                     {
@@ -190,7 +190,7 @@ namespace VelsaLia.Generator
                     }
                 }
                 // Mono's shell execute hands a URL to no program: there the desktop's opener takes it.
-                Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", "\"" + str + "\"") : new ProcessStartInfo(str));
+                Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", "\"" + url + "\"") : new ProcessStartInfo(url));
             }
             else if (preview == "UMA")
             {
@@ -239,20 +239,20 @@ namespace VelsaLia.Generator
             {
                 string projectDisplayName = ProjectContext.Current.ProjectDisplayName;
                 IEnumerable<FileInfo> files = (new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory))).GetFiles().Concat<FileInfo>((new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory))).GetFiles()).Distinct<FileInfo>();
-                string str = Path.Combine(ProjectBuilder.ProjectPath, "app\\touch-settings.json");
-                if (!File.Exists(str))
+                string settingsFileName = Path.Combine(ProjectBuilder.ProjectPath, "app\\touch-settings.json");
+                if (!File.Exists(settingsFileName))
                 {
-                    str = Path.Combine(ProjectBuilder.ProjectPath, "WebSite\\touch-settings.json");
+                    settingsFileName = Path.Combine(ProjectBuilder.ProjectPath, "WebSite\\touch-settings.json");
                 }
-                if (File.Exists(str))
+                if (File.Exists(settingsFileName))
                 {
                     // A client.manifest.name in touch-settings.json (under app first, then
                     // WebSite) overrides the project display name used to find the window and
                     // shortcut.
-                    string str1 = Convert.ToString(JObject.Parse(File.ReadAllText(str)).SelectToken("client.manifest.name"));
-                    if (!string.IsNullOrEmpty(str1))
+                    string manifestName = Convert.ToString(JObject.Parse(File.ReadAllText(settingsFileName)).SelectToken("client.manifest.name"));
+                    if (!string.IsNullOrEmpty(manifestName))
                     {
-                        projectDisplayName = str1;
+                        projectDisplayName = manifestName;
                     }
                 }
                 Process[] processes = Process.GetProcesses();
