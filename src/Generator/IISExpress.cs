@@ -333,13 +333,13 @@ namespace VelsaLia.Generator
 
         private static void StartPreviewW7(JObject startArgs)
         {
-            string str = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Code OnTime", "uma-launch.json");
-            string str1 = "C:\\Program Files (x86)\\Code OnTime LLC\\Cloud On Time for Windows\\UMA-W7.exe";
-            string str2 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "source\\repos\\cot\\UMA-Windows\\UMA-W7\\bin\\x86\\Debug\\UMA-W7.exe");
+            string launchFileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Code OnTime", "uma-launch.json");
+            string clientFileName = "C:\\Program Files (x86)\\Code OnTime LLC\\Cloud On Time for Windows\\UMA-W7.exe";
+            string debugFileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "source\\repos\\cot\\UMA-Windows\\UMA-W7\\bin\\x86\\Debug\\UMA-W7.exe");
             // In development mode a local debug build is preferred when it exists.
-            if (ProjectBuilder.DevelopmentMode && File.Exists(str2))
+            if (ProjectBuilder.DevelopmentMode && File.Exists(debugFileName))
             {
-                str1 = str2;
+                clientFileName = debugFileName;
             }
             Process item = null;
             try
@@ -357,7 +357,7 @@ namespace VelsaLia.Generator
                         IISExpress._umaW7PID = -1;
                     }
                 }
-                if (IISExpress._umaW7PID == -1 && File.Exists(str1))
+                if (IISExpress._umaW7PID == -1 && File.Exists(clientFileName))
                 {
                     // Adopts the first running UMA-W7 process before launching a new one. A new
                     // one is told, through its start argument, where the launch file is.
@@ -378,7 +378,7 @@ namespace VelsaLia.Generator
                     }
                     if (item == null)
                     {
-                        item = Process.Start(str1, string.Concat("start:\"", str, "\""));
+                        item = Process.Start(clientFileName, string.Concat("start:\"", launchFileName, "\""));
                     }
                     if (item != null)
                     {
@@ -387,14 +387,14 @@ namespace VelsaLia.Generator
                 }
                 if (item != null)
                 {
-                    string directoryName = Path.GetDirectoryName(str);
+                    string directoryName = Path.GetDirectoryName(launchFileName);
                     if (!Directory.Exists(directoryName))
                     {
                         Directory.CreateDirectory(directoryName);
                     }
                     // The arguments reach the client through this file, which is written before
                     // its window is brought forward.
-                    File.WriteAllText(str, startArgs.ToString());
+                    File.WriteAllText(launchFileName, startArgs.ToString());
                     Program.SetForegroundWindow(item.MainWindowHandle);
                 }
             }
