@@ -300,7 +300,7 @@ namespace VelsaLia.Generator
                 IISExpress._startGenerateTime = new DateTime?(DateTime.Now);
                 List<double> nums = null;
                 // -1 tells the client there is no timing history for this port yet.
-                double num = -1;
+                double estimate = -1;
                 if (IISExpress._generateTimes.TryGetValue(startInfo.Port, out nums) && nums.Count > 0)
                 {
                     // Trimming keeps the first ten samples in the list, so the estimate averages
@@ -309,11 +309,11 @@ namespace VelsaLia.Generator
                     {
                         nums.RemoveRange(10, nums.Count - 10);
                     }
-                    num = nums.Average();
+                    estimate = nums.Average();
                 }
                 JObject jObjects = new JObject();
                 jObjects["wait"] = new JValue(true);
-                jObjects["estimate"] = new JValue(num);
+                jObjects["estimate"] = new JValue(estimate);
                 if (startInfo.Client == "Installed")
                 {
                     IISExpress.StartInstalledApp(jObjects);
@@ -417,10 +417,9 @@ namespace VelsaLia.Generator
             }
             if (!string.IsNullOrEmpty(startInfo.RelativePath))
             {
-                string str = startInfo.RelativePath;
                 // Hyphens are dropped from the start page, e.g. "sales-report" gives
                 // "salesreport.html".
-                jObjects["start"] = new JValue(string.Concat(str.Replace("-", ""), ".html"));
+                jObjects["start"] = new JValue(string.Concat(startInfo.RelativePath.Replace("-", ""), ".html"));
             }
             return jObjects;
         }
