@@ -29,12 +29,12 @@ namespace VelsaLia.Generator
             {
                 // An empty path means neither Program Files folder held the server; it is probed
                 // again on the next access.
-                bool num = !string.IsNullOrEmpty(ServerFileName);
-                if (!num)
+                bool enabled = !string.IsNullOrEmpty(ServerFileName);
+                if (!enabled)
                 {
                     _severFileName = null;
                 }
-                return num;
+                return enabled;
             }
         }
 
@@ -100,23 +100,22 @@ namespace VelsaLia.Generator
 
         public static void Start(string name)
         {
-            string empty = string.Empty;
+            string arguments = string.Empty;
             if (!string.IsNullOrEmpty(name))
             {
                 // Quotes are stripped so the name cannot end the quoted /site argument early.
-                empty = string.Format("/site:\"{0}\"", name.Replace("\"", string.Empty));
+                arguments = string.Format("/site:\"{0}\"", name.Replace("\"", string.Empty));
             }
-            int num1;
+            int processId;
             Process[] processesByName = Process.GetProcessesByName("iisexpress");
             // Instances are keyed by site name, with the empty string for a plain start. A
             // recorded process id still in the iisexpress list means the site is already served. A
             // stale entry is dropped before a new server is launched.
-            if (_instances.TryGetValue(name, out num1))
+            if (_instances.TryGetValue(name, out processId))
             {
-                Process[] processArray = processesByName;
-                for (int i = 0; i < (int)processArray.Length; i++)
+                for (int i = 0; i < processesByName.Length; i++)
                 {
-                    if (processArray[i].Id == num1)
+                    if (processesByName[i].Id == processId)
                     {
                         return;
                     }
@@ -127,7 +126,7 @@ namespace VelsaLia.Generator
             {
                 CreateNoWindow = true,
                 UseShellExecute = false,
-                Arguments = empty
+                Arguments = arguments
             });
             _instances.Add(name, process.Id);
         }
@@ -172,18 +171,18 @@ namespace VelsaLia.Generator
             string preview = startInfo.Preview;
             if (string.IsNullOrEmpty(preview) || preview == "Browser")
             {
-                string str = string.Format("http://localhost:{0}/{1}", startInfo.Port, startInfo.RelativePath);
+                string url = string.Format("http://localhost:{0}/{1}", startInfo.Port, startInfo.RelativePath);
                 WebClient webClient = new WebClient();
-                int num = 10;
+                int attempts = 10;
                 // Polls about one second in total, 100 ms apart, so the site has a chance to
                 // answer before the browser opens. The browser opens whether or not a request
                 // succeeded.
-                while (num-- > 0)
+                while (attempts-- > 0)
                 {
                     try
                     {
-                        webClient.DownloadString(str);
-                        num = 0;
+                        webClient.DownloadString(url);
+                        attempts = 0;
                     }
                     catch (Exception)
                     {
@@ -191,7 +190,7 @@ namespace VelsaLia.Generator
                     }
                 }
                 // Mono's shell execute hands a URL to no program: there the desktop's opener takes it.
-                Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", "\"" + str + "\"") : new ProcessStartInfo(str));
+                Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", "\"" + url + "\"") : new ProcessStartInfo(url));
             }
             else if (preview == "UMA")
             {
@@ -240,20 +239,20 @@ namespace VelsaLia.Generator
             {
                 string projectDisplayName = ProjectContext.Current.ProjectDisplayName;
                 IEnumerable<FileInfo> files = (new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory))).GetFiles().Concat<FileInfo>((new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory))).GetFiles()).Distinct<FileInfo>();
-                string str = Path.Combine(ProjectBuilder.ProjectPath, "app\\touch-settings.json");
-                if (!File.Exists(str))
+                string settingsFileName = Path.Combine(ProjectBuilder.ProjectPath, "app\\touch-settings.json");
+                if (!File.Exists(settingsFileName))
                 {
-                    str = Path.Combine(ProjectBuilder.ProjectPath, "WebSite\\touch-settings.json");
+                    settingsFileName = Path.Combine(ProjectBuilder.ProjectPath, "WebSite\\touch-settings.json");
                 }
-                if (File.Exists(str))
+                if (File.Exists(settingsFileName))
                 {
                     // A client.manifest.name in touch-settings.json (under app first, then
                     // WebSite) overrides the project display name used to find the window and
                     // shortcut.
-                    string str1 = Convert.ToString(JObject.Parse(File.ReadAllText(str)).SelectToken("client.manifest.name"));
-                    if (!string.IsNullOrEmpty(str1))
+                    string manifestName = Convert.ToString(JObject.Parse(File.ReadAllText(settingsFileName)).SelectToken("client.manifest.name"));
+                    if (!string.IsNullOrEmpty(manifestName))
                     {
-                        projectDisplayName = str1;
+                        projectDisplayName = manifestName;
                     }
                 }
                 Process[] processes = Process.GetProcesses();
@@ -301,7 +300,7 @@ namespace VelsaLia.Generator
                 IISExpress._startGenerateTime = new DateTime?(DateTime.Now);
                 List<double> nums = null;
                 // -1 tells the client there is no timing history for this port yet.
-                double num = -1;
+                double estimate = -1;
                 if (IISExpress._generateTimes.TryGetValue(startInfo.Port, out nums) && nums.Count > 0)
                 {
                     // Trimming keeps the first ten samples in the list, so the estimate averages
@@ -310,11 +309,11 @@ namespace VelsaLia.Generator
                     {
                         nums.RemoveRange(10, nums.Count - 10);
                     }
-                    num = nums.Average();
+                    estimate = nums.Average();
                 }
                 JObject jObjects = new JObject();
                 jObjects["wait"] = new JValue(true);
-                jObjects["estimate"] = new JValue(num);
+                jObjects["estimate"] = new JValue(estimate);
                 if (startInfo.Client == "Installed")
                 {
                     IISExpress.StartInstalledApp(jObjects);
@@ -334,13 +333,13 @@ namespace VelsaLia.Generator
 
         private static void StartPreviewW7(JObject startArgs)
         {
-            string str = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Code OnTime", "uma-launch.json");
-            string str1 = "C:\\Program Files (x86)\\Code OnTime LLC\\Cloud On Time for Windows\\UMA-W7.exe";
-            string str2 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "source\\repos\\cot\\UMA-Windows\\UMA-W7\\bin\\x86\\Debug\\UMA-W7.exe");
+            string launchFileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Code OnTime", "uma-launch.json");
+            string clientFileName = "C:\\Program Files (x86)\\Code OnTime LLC\\Cloud On Time for Windows\\UMA-W7.exe";
+            string debugFileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "source\\repos\\cot\\UMA-Windows\\UMA-W7\\bin\\x86\\Debug\\UMA-W7.exe");
             // In development mode a local debug build is preferred when it exists.
-            if (ProjectBuilder.DevelopmentMode && File.Exists(str2))
+            if (ProjectBuilder.DevelopmentMode && File.Exists(debugFileName))
             {
-                str1 = str2;
+                clientFileName = debugFileName;
             }
             Process item = null;
             try
@@ -358,7 +357,7 @@ namespace VelsaLia.Generator
                         IISExpress._umaW7PID = -1;
                     }
                 }
-                if (IISExpress._umaW7PID == -1 && File.Exists(str1))
+                if (IISExpress._umaW7PID == -1 && File.Exists(clientFileName))
                 {
                     // Adopts the first running UMA-W7 process before launching a new one. A new
                     // one is told, through its start argument, where the launch file is.
@@ -379,7 +378,7 @@ namespace VelsaLia.Generator
                     }
                     if (item == null)
                     {
-                        item = Process.Start(str1, string.Concat("start:\"", str, "\""));
+                        item = Process.Start(clientFileName, string.Concat("start:\"", launchFileName, "\""));
                     }
                     if (item != null)
                     {
@@ -388,14 +387,14 @@ namespace VelsaLia.Generator
                 }
                 if (item != null)
                 {
-                    string directoryName = Path.GetDirectoryName(str);
+                    string directoryName = Path.GetDirectoryName(launchFileName);
                     if (!Directory.Exists(directoryName))
                     {
                         Directory.CreateDirectory(directoryName);
                     }
                     // The arguments reach the client through this file, which is written before
                     // its window is brought forward.
-                    File.WriteAllText(str, startArgs.ToString());
+                    File.WriteAllText(launchFileName, startArgs.ToString());
                     Program.SetForegroundWindow(item.MainWindowHandle);
                 }
             }
@@ -418,10 +417,9 @@ namespace VelsaLia.Generator
             }
             if (!string.IsNullOrEmpty(startInfo.RelativePath))
             {
-                string str = startInfo.RelativePath;
                 // Hyphens are dropped from the start page, e.g. "sales-report" gives
                 // "salesreport.html".
-                jObjects["start"] = new JValue(string.Concat(str.Replace("-", ""), ".html"));
+                jObjects["start"] = new JValue(string.Concat(startInfo.RelativePath.Replace("-", ""), ".html"));
             }
             return jObjects;
         }
@@ -449,7 +447,7 @@ namespace VelsaLia.Generator
         public static void Start(string name, string path, string port, string framework, bool windowsAuthentication)
         {
             XPathNavigator xPathNavigator = null;
-            XPathNavigator xPathNavigator1 = null;
+            XPathNavigator sites = null;
             if (!IISExpress.Enabled)
             {
                 return;
@@ -463,19 +461,19 @@ namespace VelsaLia.Generator
             // Up to ten attempts, one second apart, because the configuration file may be held
             // open by a running server. Authentication is switched before the file is loaded here,
             // so the load below sees the updated sign-in mode.
-            int num = 10;
-            while (num > 0)
+            int attempts = 10;
+            while (attempts > 0)
             {
                 try
                 {
                     IISExpress.EnableWindowsAuthentication(windowsAuthentication);
                     xPathNavigator = IISExpress.LoadConfiguration();
-                    xPathNavigator1 = xPathNavigator.SelectSingleNode("system.applicationHost/sites");
-                    num = 0;
+                    sites = xPathNavigator.SelectSingleNode("system.applicationHost/sites");
+                    attempts = 0;
                 }
                 catch (Exception exception)
                 {
-                    if (--num <= 0)
+                    if (--attempts <= 0)
                     {
                         MessageBox.Show(string.Concat(exception.Message, "\n", IISExpress.WhoIsLocking(IISExpress.ConfigFileName)));
                         throw exception;
@@ -487,34 +485,34 @@ namespace VelsaLia.Generator
                 }
             }
             // No sites element means nothing is registered and no server is started.
-            if (xPathNavigator1 == null)
+            if (sites == null)
             {
                 return;
             }
-            XPathNodeIterator xPathNodeIterator = xPathNavigator1.Select("site");
-            XPathNavigator xPathNavigator2 = null;
-            int num1 = 0;
+            XPathNodeIterator xPathNodeIterator = sites.Select("site");
+            XPathNavigator site = null;
+            int highestId = 0;
             // The last site whose name matches, ignoring case, is the one reused. The loop also
             // tracks the largest numeric id; non-numeric ids are ignored.
             while (xPathNodeIterator.MoveNext())
             {
                 if (xPathNodeIterator.Current.GetAttribute("name", string.Empty).Equals(name, StringComparison.CurrentCultureIgnoreCase))
                 {
-                    xPathNavigator2 = xPathNodeIterator.Current.Clone();
+                    site = xPathNodeIterator.Current.Clone();
                 }
-                int num2 = num1;
-                if (!int.TryParse(xPathNodeIterator.Current.GetAttribute("id", string.Empty), out num2) || num2 <= num1)
+                int id = highestId;
+                if (!int.TryParse(xPathNodeIterator.Current.GetAttribute("id", string.Empty), out id) || id <= highestId)
                 {
                     continue;
                 }
-                num1 = num2;
+                highestId = id;
             }
             // Binds all addresses on the port with host name localhost, e.g. port "8080" gives
             // "*:8080:localhost".
-            string str = string.Format("*:{0}:localhost", port);
+            string bindingInformation = string.Format("*:{0}:localhost", port);
             // Only "3.5" selects the CLR 2 pool; any other value, including null, selects CLR 4.
-            string str1 = (framework != "3.5" ? "Clr4IntegratedAppPool" : "Clr2IntegratedAppPool");
-            if (xPathNavigator2 == null)
+            string applicationPool = (framework != "3.5" ? "Clr4IntegratedAppPool" : "Clr2IntegratedAppPool");
+            if (site == null)
             {
                 MemoryStream memoryStream = new MemoryStream();
                 // A fragment writer emits no XML declaration, so its text can be appended as a
@@ -528,7 +526,7 @@ namespace VelsaLia.Generator
                 xmlWriter.WriteStartElement("site");
                 xmlWriter.WriteAttributeString("name", name);
                 // A new id is one past the highest id seen, e.g. ids 1, 2 and 5 give 6.
-                xmlWriter.WriteAttributeString("id", (num1 + 1).ToString());
+                xmlWriter.WriteAttributeString("id", (highestId + 1).ToString());
                 xmlWriter.WriteStartElement("application");
                 xmlWriter.WriteAttributeString("path", "/");
                 xmlWriter.WriteStartElement("virtualDirectory");
@@ -539,17 +537,17 @@ namespace VelsaLia.Generator
                 xmlWriter.WriteStartElement("bindings");
                 xmlWriter.WriteStartElement("binding");
                 xmlWriter.WriteAttributeString("protocol", "http");
-                xmlWriter.WriteAttributeString("bindingInformation", str);
+                xmlWriter.WriteAttributeString("bindingInformation", bindingInformation);
                 xmlWriter.WriteEndElement();
                 xmlWriter.WriteEndElement();
                 xmlWriter.WriteStartElement("applicationDefaults");
-                xmlWriter.WriteAttributeString("applicationPool", str1);
+                xmlWriter.WriteAttributeString("applicationPool", applicationPool);
                 xmlWriter.WriteEndElement();
                 xmlWriter.WriteEndElement();
                 xmlWriter.Close();
-                memoryStream.Position = (long)0;
+                memoryStream.Position = 0;
                 StreamReader streamReader = new StreamReader(memoryStream);
-                xPathNavigator1.AppendChild(streamReader.ReadToEnd());
+                sites.AppendChild(streamReader.ReadToEnd());
                 streamReader.Close();
                 try
                 {
@@ -564,28 +562,28 @@ namespace VelsaLia.Generator
             }
             else
             {
-                bool flag = false;
+                bool changed = false;
                 // Only attributes already present and different are overwritten, and the file is
                 // rewritten only when one of them changed.
-                XPathNavigator pathNavigator = xPathNavigator2.SelectSingleNode("application/virtualDirectory/@physicalPath");
-                if (pathNavigator != null && pathNavigator.Value != path)
+                XPathNavigator physicalPathAttribute = site.SelectSingleNode("application/virtualDirectory/@physicalPath");
+                if (physicalPathAttribute != null && physicalPathAttribute.Value != path)
                 {
-                    pathNavigator.SetValue(path);
-                    flag = true;
+                    physicalPathAttribute.SetValue(path);
+                    changed = true;
                 }
-                XPathNavigator pathNavigator1 = xPathNavigator2.SelectSingleNode("bindings/binding/@bindingInformation");
-                if (pathNavigator1 != null && pathNavigator1.Value != str)
+                XPathNavigator bindingAttribute = site.SelectSingleNode("bindings/binding/@bindingInformation");
+                if (bindingAttribute != null && bindingAttribute.Value != bindingInformation)
                 {
-                    pathNavigator1.SetValue(str);
-                    flag = true;
+                    bindingAttribute.SetValue(bindingInformation);
+                    changed = true;
                 }
-                XPathNavigator pathNavigator2 = xPathNavigator2.SelectSingleNode("applicationDefaults/@applicationPool");
-                if (pathNavigator2 != null && pathNavigator2.Value != str1)
+                XPathNavigator poolAttribute = site.SelectSingleNode("applicationDefaults/@applicationPool");
+                if (poolAttribute != null && poolAttribute.Value != applicationPool)
                 {
-                    pathNavigator2.SetValue(str1);
-                    flag = true;
+                    poolAttribute.SetValue(applicationPool);
+                    changed = true;
                 }
-                if (flag)
+                if (changed)
                 {
                     try
                     {
@@ -628,8 +626,8 @@ namespace VelsaLia.Generator
             {
                 return;
             }
-            string str = (enable ? "windowsAuthentication" : "anonymousAuthentication");
-            bool flag = false;
+            string scheme = (enable ? "windowsAuthentication" : "anonymousAuthentication");
+            bool changed = false;
             XPathNavigator xPathNavigator = IISExpress.LoadConfiguration();
             if (xPathNavigator == null)
             {
@@ -640,22 +638,22 @@ namespace VelsaLia.Generator
             XPathNodeIterator xPathNodeIterator = xPathNavigator.Select("system.webServer/security/authentication/*[contains(name(), 'Authentication')]");
             while (xPathNodeIterator.MoveNext())
             {
-                if (xPathNodeIterator.Current.Name != str && xPathNodeIterator.Current.GetAttribute("enabled", string.Empty) == "true")
+                if (xPathNodeIterator.Current.Name != scheme && xPathNodeIterator.Current.GetAttribute("enabled", string.Empty) == "true")
                 {
                     xPathNodeIterator.Current.SelectSingleNode("@enabled").SetValue("false");
-                    flag = true;
+                    changed = true;
                 }
-                else if (xPathNodeIterator.Current.Name != str || xPathNodeIterator.Current.GetAttribute("enabled", string.Empty) != "false")
+                else if (xPathNodeIterator.Current.Name != scheme || xPathNodeIterator.Current.GetAttribute("enabled", string.Empty) != "false")
                 {
                     continue;
                 }
                 else
                 {
                     xPathNodeIterator.Current.SelectSingleNode("@enabled").SetValue("true");
-                    flag = true;
+                    changed = true;
                 }
             }
-            if (flag)
+            if (changed)
             {
                 File.WriteAllText(IISExpress.ConfigFileName, xPathNavigator.OuterXml);
             }
