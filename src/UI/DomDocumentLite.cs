@@ -205,37 +205,37 @@ namespace VelsaLia.UI {
         }
 
         public static void Write(XPathNavigator navigator, XmlNamespaceManager nm, string xpath, string value) {
-            var n = navigator;
-            var m = Regex.Match(xpath, "\\/{0,1}(\\w+:){0,1}(@{0,1})([\\w\\.]+)");
-            while (m.Success) {
+            var node = navigator;
+            var step = Regex.Match(xpath, "\\/{0,1}(\\w+:){0,1}(@{0,1})([\\w\\.]+)");
+            while (step.Success) {
                 // An attribute step ends the walk; anything after it in the path is ignored.
-                if (m.Groups[2].Value == "@") {
-                    var attribute = n.SelectSingleNode("@" + m.Groups[3].Value, nm);
+                if (step.Groups[2].Value == "@") {
+                    var attribute = node.SelectSingleNode("@" + step.Groups[3].Value, nm);
                     if (attribute == null) {
-                        n.CreateAttribute(string.Empty, m.Groups[3].Value, string.Empty, value);
+                        node.CreateAttribute(string.Empty, step.Groups[3].Value, string.Empty, value);
                     }
                     else {
                         attribute.SetValue(value == null ? string.Empty : value);
                     }
                     return;
                 }
-                var p = m.Groups[1].Value + m.Groups[3].Value;
-                var x = n.SelectSingleNode(p, nm);
-                if (x == null) {
+                var name = step.Groups[1].Value + step.Groups[3].Value;
+                var child = node.SelectSingleNode(name, nm);
+                if (child == null) {
                     // The new element is created without a namespace, so a prefixed step may fail
-                    // to find it again and leave n null.
-                    n.AppendChild("<" + m.Groups[3].Value + "/>");
-                    n = n.SelectSingleNode(p, nm);
+                    // to find it again and leave node null.
+                    node.AppendChild("<" + step.Groups[3].Value + "/>");
+                    node = node.SelectSingleNode(name, nm);
                 }
                 else {
-                    n = x;
+                    node = child;
                 }
-                m = m.NextMatch();
+                step = step.NextMatch();
             }
-            // n is null only when a just-appended element could not be reselected; then nothing is
-            // written.
-            if (n != null) {
-                n.SetValue(value == null ? string.Empty : value);
+            // node is null only when a just-appended element could not be reselected; then nothing
+            // is written.
+            if (node != null) {
+                node.SetValue(value == null ? string.Empty : value);
             }
         }
 
