@@ -16,7 +16,7 @@ namespace VelsaLia.UI {
 		private NetworkCredential _credentials;
 		private bool _useSsl;
 		private int _tasksCompleted;
-		private int _tasksRemaining = 1;
+		private int _tasksTotal = 1;
 
 		public FTPPublisher(string url, string username, string password) {
 			_rootUrl = url.TrimEnd(new char[] { '/', '\\' });
@@ -51,7 +51,7 @@ namespace VelsaLia.UI {
 			var operations = manifest.Value<JArray>("operations");
 			// The manifest "size" is the progress denominator. With size 10, four completed units
 			// show as 0.4.
-			_tasksRemaining = Convert.ToInt32(manifest["size"]);
+			_tasksTotal = Convert.ToInt32(manifest["size"]);
             foreach (var operation in operations.Values<JObject>())
             {
                 // A cleared busy flag means the user cancelled, so the remaining operations are
@@ -166,9 +166,9 @@ namespace VelsaLia.UI {
 		/// </summary>
 		public bool EmptyDirectory(string path) {
 			bool ret = true;
-			string[] strings = EnumerateDirectory(path);
-			if (strings != null) {
-				foreach (string item in strings) {
+			string[] names = EnumerateDirectory(path);
+			if (names != null) {
+				foreach (string item in names) {
 					if (!ProjectContext.UIBusyStatic) {
 						return false;
 					}
@@ -274,7 +274,7 @@ namespace VelsaLia.UI {
 
 		private void TaskCompleted(int amount) {
 			_tasksCompleted += amount;
-			ProjectContext.UIProgressStatic = (float)_tasksCompleted / (float)_tasksRemaining;
+			ProjectContext.UIProgressStatic = (float)_tasksCompleted / _tasksTotal;
 		}
 	}
 }
