@@ -23,7 +23,7 @@ namespace VelsaLia.UI
         /// </summary>
         private static void CheckSettings()
         {
-            string documentsSetting = Environment.ExpandEnvironmentVariables(Convert.ToString(Properties.Settings.Default.MyDocuments));
+            string documentsSetting = Environment.ExpandEnvironmentVariables(Properties.Settings.Default.MyDocuments);
             if (String.IsNullOrEmpty(documentsSetting))
             {
                 string documentsPreviousSetting = Convert.ToString(Properties.Settings.Default.GetPreviousVersion("MyDocuments2"));
@@ -65,13 +65,10 @@ namespace VelsaLia.UI
             }
 
             // The first two characters are taken as the drive, for example "Z:" from "Z:\\x".
-            using (var path = new ManagementObjectSearcher("SELECT RemoteName FROM win32_NetworkConnection WHERE LocalName = '" + EscapeWqlValue(sFilePath.Substring(0, 2)) + "'"))
-            using (var results = path.Get())
+            using (var searcher = new ManagementObjectSearcher("SELECT RemoteName FROM win32_NetworkConnection WHERE LocalName = '" + EscapeWqlValue(sFilePath.Substring(0, 2)) + "'"))
+            using (var results = searcher.Get())
             foreach (ManagementObject queryObj in results)
             {
-                string remoteName = queryObj["RemoteName"] as string;
-
-                string result = remoteName + sFilePath.Substring(2);
                 return true;
             }
             return false;
@@ -88,14 +85,13 @@ namespace VelsaLia.UI
                 return new Uri(sFilePath).ToString();
             }
 
-            using (var path = new ManagementObjectSearcher("SELECT RemoteName FROM win32_NetworkConnection WHERE LocalName = '" + EscapeWqlValue(sFilePath.Substring(0, 2)) + "'"))
-            using (var results = path.Get())
+            using (var searcher = new ManagementObjectSearcher("SELECT RemoteName FROM win32_NetworkConnection WHERE LocalName = '" + EscapeWqlValue(sFilePath.Substring(0, 2)) + "'"))
+            using (var results = searcher.Get())
             foreach (ManagementObject queryObj in results)
             {
                     string remoteName = queryObj["RemoteName"] as string;
 
-                    string result = new Uri(remoteName + sFilePath.Substring(2)).ToString();
-                    return result;
+                    return new Uri(remoteName + sFilePath.Substring(2)).ToString();
                 }
 
             return sFilePath;
