@@ -63,9 +63,9 @@ namespace VelsaLia.UI {
         /// </summary>
         public DomNodeLite appendChild(string xml) {
             _navigator.AppendChild(xml);
-            var expression = _navigator.SelectChildren(XPathNodeType.Element);
-            if (expression.MoveNext()) {
-                return new DomNodeLite(expression.Current, _nm);
+            var children = _navigator.SelectChildren(XPathNodeType.Element);
+            if (children.MoveNext()) {
+                return new DomNodeLite(children.Current, _nm);
             }
             return null;
         }
@@ -144,11 +144,11 @@ namespace VelsaLia.UI {
                 return null;
             }
             var list = new DomDocumentLiteList();
-            var expression = _navigator.Select(xpath, _nm);
-            while (expression.MoveNext()) {
+            var nodes = _navigator.Select(xpath, _nm);
+            while (nodes.MoveNext()) {
                 // Clone keeps each node independent of the iterator, which moves on at the next
                 // MoveNext.
-                list.Add(new DomNodeLite(expression.Current.Clone(), _nm));
+                list.Add(new DomNodeLite(nodes.Current.Clone(), _nm));
             }
             return list;
         }
