@@ -773,20 +773,20 @@ namespace VelsaLia.Generator
 						string subpath = Path.GetDirectoryName(pattern);
 						string folder = Path.Combine(path, subpath);
 						// Pattern parts are split as folder and file mask.
-						string extension = Path.GetFileName(pattern);
+						string mask = Path.GetFileName(pattern);
 						if (string.IsNullOrEmpty(subpath) || Directory.Exists(folder))
 						{
-							string[] files = Directory.GetFiles(folder, extension);
+							string[] files = Directory.GetFiles(folder, mask);
 							foreach (string file in files)
 							{
-								string compExtension = Path.GetExtension(file);
-								// Stripping two extensions maps e.g. "app.debug.js" to "app.js",
-								// which is deleted as the compressed counterpart.
-								string filepath = Path.GetFileNameWithoutExtension(Path.GetFileNameWithoutExtension(file));
-								string compressed = Path.Combine(Path.GetDirectoryName(file), filepath + compExtension);
-								if (File.Exists(compressed))
+								string extension = Path.GetExtension(file);
+								// Stripping two extensions maps e.g. "app.min.js" to "app.js",
+								// the uncompressed copy, which is deleted.
+								string baseName = Path.GetFileNameWithoutExtension(Path.GetFileNameWithoutExtension(file));
+								string uncompressed = Path.Combine(Path.GetDirectoryName(file), baseName + extension);
+								if (File.Exists(uncompressed))
 								{
-									File.Delete(compressed);
+									File.Delete(uncompressed);
 								}
 							}
 						}
