@@ -158,12 +158,12 @@ namespace VelsaLia.Generator
 					if (appendNode != null)
 					{
 						string append = appendNode.Value;
-						string memory = TryReadVariable(name, "");
+						string existingValue = TryReadVariable(name, "");
 						// Append only joins onto a non-empty existing value, so the first append
 						// writes the value without a leading separator.
-						if(!string.IsNullOrEmpty(memory))
+						if(!string.IsNullOrEmpty(existingValue))
 						{
-							value = memory + append + value;
+							value = existingValue + append + value;
 						}
 					}
 
@@ -183,7 +183,6 @@ namespace VelsaLia.Generator
 							{
 								foreach (Match match in matches)
 								{
-									string field = match.Groups[1].Value;
 									string text = match.Groups[2].Value;
 									// Convert.ToInt32 rounds to even, so a 2-character value keeps
 									// 0 characters (2/4.0 = 0.5 rounds to 0).
@@ -395,8 +394,8 @@ namespace VelsaLia.Generator
 				return filename;
 			}
 
-			string unnamed = Path.GetFileNameWithoutExtension(filename);
-			if (unnamed.StartsWith("ClientLibrary."))
+			string baseName = Path.GetFileNameWithoutExtension(filename);
+			if (baseName.StartsWith("ClientLibrary."))
 			{
 				return filename;
 			}
@@ -410,19 +409,19 @@ namespace VelsaLia.Generator
 
 
 			string extension = Path.GetExtension(filename);
-			int indexOfDot = unnamed.LastIndexOf('.');
+			int indexOfDot = baseName.LastIndexOf('.');
 			// A two-letter tail such as "Strings.fr" becomes "Strings.fr_". Otherwise hyphens
 			// after the last dot become underscores, e.g. "Strings.en-US" becomes "Strings.en_US".
-			if (indexOfDot != -1 && indexOfDot == unnamed.Length - 3)
+			if (indexOfDot != -1 && indexOfDot == baseName.Length - 3)
 			{
-				unnamed += "_";
+				baseName += "_";
 			}
 			else if (indexOfDot != -1)
 			{
-				unnamed = unnamed.Substring(0, indexOfDot) + unnamed.Substring(indexOfDot).Replace("-", "_");
+				baseName = baseName.Substring(0, indexOfDot) + baseName.Substring(indexOfDot).Replace("-", "_");
 			}
 
-			return Path.Combine(dir, unnamed + extension);
+			return Path.Combine(dir, baseName + extension);
 		}
 
 
@@ -582,13 +581,13 @@ namespace VelsaLia.Generator
 					}
 				}
 			}
-			foreach (string path2 in Directory.GetDirectories(path))
+			foreach (string subfolder in Directory.GetDirectories(path))
 			{
 				// The folder name comparison is lower-case, so NoTranslationFolders entries must
 				// be lower-case.
-				if (Array.IndexOf<string>(NoTranslationFolders, Path.GetFileName(path2).ToLower()) == -1)
+				if (Array.IndexOf<string>(NoTranslationFolders, Path.GetFileName(subfolder).ToLower()) == -1)
 				{
-					InternalTranslateFolder(path2, patterns, cultures, dictionary);
+					InternalTranslateFolder(subfolder, patterns, cultures, dictionary);
 				}
 			}
 		}
@@ -708,18 +707,18 @@ namespace VelsaLia.Generator
 		/// </summary>
 		private bool DeleteSvnDirectory(string path)
 		{
-			bool removeParent = false;
+			bool keep = false;
 
 			// delete folders
 			foreach (string subpath in Directory.GetDirectories(path))
 			{
 				if (Path.GetFileName(subpath).Equals(".svn", StringComparison.InvariantCultureIgnoreCase))
 				{
-					removeParent = true;
+					keep = true;
 				}
 				else if (DeleteSvnDirectory(subpath))
 				{
-					removeParent = true;
+					keep = true;
 				}
 			}
 
@@ -736,7 +735,7 @@ namespace VelsaLia.Generator
 			}
 
 			// delete directory
-			if (!removeParent)
+			if (!keep)
 			{
 				try
 				{
@@ -747,7 +746,7 @@ namespace VelsaLia.Generator
 				}
 			}
 
-			return removeParent;
+			return keep;
 		}
 
 
