@@ -47,9 +47,9 @@ namespace VelsaLia.Generator {
 						filesToRefresh.RemoveAt(0);
 					}
 					foreach (string file in filesToRefresh) {
-						string path2 = Path.Combine(ProjectPath, file);
-						if (File.Exists(path2)) {
-							File.Delete(path2);
+						string filePath = Path.Combine(ProjectPath, file);
+						if (File.Exists(filePath)) {
+							File.Delete(filePath);
 						}
 					}
 					// Model files are wiped only when specific objects were requested, so that
@@ -65,29 +65,29 @@ namespace VelsaLia.Generator {
 								// becomes "Orders". The companion files are then found by that
 								// base name.
 								name = name.Substring(0, name.Length - ".model.xml".Length);
-								string path2 = Path.Combine(Path.GetDirectoryName(fileName), name + ".xml");
-								if (File.Exists(path2)) {
-									File.Delete(path2);
+								string filePath = Path.Combine(Path.GetDirectoryName(fileName), name + ".xml");
+								if (File.Exists(filePath)) {
+									File.Delete(filePath);
 								}
 								// A page is either ".html" or ".aspx". Only for ".aspx" is a
 								// code-behind file looked for, and ".aspx.cs" is tried before
 								// ".aspx.vb".
-								path2 = Path.Combine(dataModelPagesPath, name + ".html");
-								if (File.Exists(path2)) {
-									File.Delete(path2);
+								filePath = Path.Combine(dataModelPagesPath, name + ".html");
+								if (File.Exists(filePath)) {
+									File.Delete(filePath);
 								}
 								else {
-									path2 = Path.Combine(dataModelPagesPath, name + ".aspx");
-									if (File.Exists(path2)) {
-										File.Delete(path2);
-										path2 = Path.Combine(dataModelPagesPath, name + ".aspx.cs");
-										if (File.Exists(path2)) {
-											File.Delete(path2);
+									filePath = Path.Combine(dataModelPagesPath, name + ".aspx");
+									if (File.Exists(filePath)) {
+										File.Delete(filePath);
+										filePath = Path.Combine(dataModelPagesPath, name + ".aspx.cs");
+										if (File.Exists(filePath)) {
+											File.Delete(filePath);
 										}
 										else {
-											path2 = Path.Combine(dataModelPagesPath, name + ".aspx.vb");
-											if (File.Exists(path2)) {
-												File.Delete(path2);
+											filePath = Path.Combine(dataModelPagesPath, name + ".aspx.vb");
+											if (File.Exists(filePath)) {
+												File.Delete(filePath);
 											}
 										}
 									}
@@ -113,9 +113,9 @@ namespace VelsaLia.Generator {
 
 						BuildModeRefreshPerformed = true;
 						foreach (string file in filesToRefresh) {
-							string path2 = Path.Combine(ProjectPath, file);
-							if (File.Exists(path2)) {
-								File.Delete(path2);
+							string filePath = Path.Combine(ProjectPath, file);
+							if (File.Exists(filePath)) {
+								File.Delete(filePath);
 							}
 						}
 					}
@@ -259,17 +259,17 @@ namespace VelsaLia.Generator {
 							// ConvertName receives the name without its schema prefix.
 							name = UI.ProjectContext.ConvertName(name, true, Int32.MaxValue, null, "");
 							int uniqueCounter = 0;
-							string path2 = Path.Combine(dataModelPath, name + ".model.xml");
+							string filePath = Path.Combine(dataModelPath, name + ".model.xml");
 							// Tables whose converted names collide get numbered files. For
 							// example, "Orders.model.xml" is followed by "Orders1.model.xml" and
 							// then "Orders2.model.xml".
-							while (utilizedFileNames.Contains(path2)) {
-								path2 = Path.Combine(dataModelPath, name + (++uniqueCounter).ToString() + ".model.xml");
+							while (utilizedFileNames.Contains(filePath)) {
+								filePath = Path.Combine(dataModelPath, name + (++uniqueCounter).ToString() + ".model.xml");
 							}
 							objectNames.TryGetValue(tableName, out string mappedTableName);
 							// A model is built when neither its own file nor its mapped alias file
 							// exists, or always when a refresh was requested.
-							if ((!(File.Exists(path2)) && (String.IsNullOrEmpty(mappedTableName) || !File.Exists(Path.Combine(dataModelPath, mappedTableName + ".model.xml")))) || BuildModeRefresh) {
+							if ((!(File.Exists(filePath)) && (String.IsNullOrEmpty(mappedTableName) || !File.Exists(Path.Combine(dataModelPath, mappedTableName + ".model.xml")))) || BuildModeRefresh) {
 								Trace.WriteLine($"Building model \"{name}\" for \"{tableName}\"...");
 								string[] dataModels = UI.ProjectContext.BuildDataModels(projectProvider, new string[] { tableName }, String.IsNullOrEmpty(dataModelDepth) ? 3 : Convert.ToInt32(dataModelDepth), false);
 								if (dataModels.Length > 0) {
@@ -282,7 +282,7 @@ namespace VelsaLia.Generator {
 									if (modifiedIndex >= 0) {
 										dataModelText = dataModelText.Substring(0, modifiedIndex) + $" index=\"{modelCounter}\"" + dataModelText.Substring(modifiedIndex);
 									}
-									File.WriteAllText(path2, dataModelText, Encoding.UTF8);
+									File.WriteAllText(filePath, dataModelText, Encoding.UTF8);
 									if (!String.IsNullOrEmpty(mappedTableName)) {
 										aliases[uniqueCounter > 0 ? name + uniqueCounter : name] = mappedTableName;
 									}
@@ -291,7 +291,7 @@ namespace VelsaLia.Generator {
 							}
 							// The path is recorded even when no model was built, so that later
 							// tables with the same name still receive a new suffix.
-							utilizedFileNames.Add(path2);
+							utilizedFileNames.Add(filePath);
 						}
 					}
 					// Aliased models are moved afterwards: each file is copied to the mapped name
