@@ -732,7 +732,6 @@ namespace VelsaLia.Generator {
 				}
 				string[] themeFiles = Directory.GetFiles(Path.Combine(LibraryRoot, @"_Client\Themes"), "*.css");
 				foreach (string themeFile in themeFiles) {
-					SortedDictionary<string, string> map = new SortedDictionary<string, string>();
 					// StyleSheetBuilder.Current is a single static slot, set for each theme file
 					// and reset to null after saving. Processing must therefore stay sequential.
 					StyleSheetBuilder.Current = new StyleSheetBuilder(themeFile);
@@ -742,7 +741,6 @@ namespace VelsaLia.Generator {
 				}
 				themeFiles = Directory.GetFiles(ClientThemesPath, "*.css");
 				foreach (string themeFile in themeFiles) {
-					SortedDictionary<string, string> map = new SortedDictionary<string, string>();
 					StyleSheetBuilder.Current = new StyleSheetBuilder(themeFile);
 					ProcessStyleSheet(themeFile);
 					StyleSheetBuilder.Current.SaveTheme(target);
