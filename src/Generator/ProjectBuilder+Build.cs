@@ -425,34 +425,34 @@ namespace VelsaLia.Generator {
 								save = true;
 							}
 						}
-						XPathNodeIterator Cl = documentNav.Select("dm:columns/dm:column", nm);
+						XPathNodeIterator columnIterator = documentNav.Select("dm:columns/dm:column", nm);
 						List<XPathNavigator> deletedColumns = new List<XPathNavigator>();
-						foreach (XPathNavigator C in Cl) {
-							string columnName = C.GetAttribute("name", "");
-							string FK = C.GetAttribute("foreignKey", "");
+						foreach (XPathNavigator column in columnIterator) {
+							string columnName = column.GetAttribute("name", "");
+							string foreignKeyName = column.GetAttribute("foreignKey", "");
 							string formula = "";
-							XPathNavigator formulaNav = C.SelectSingleNode("dm:formula", nm);
+							XPathNavigator formulaNav = column.SelectSingleNode("dm:formula", nm);
 							if (formulaNav != null) {
 								formula = formulaNav.Value;
 							}
-							if (!String.IsNullOrEmpty(FK)) {
+							if (!String.IsNullOrEmpty(foreignKeyName)) {
 								// A column that refers to a key already removed during this pass
 								// is deleted as well.
-								if (fks.ContainsKey(FK) && !fks[FK].Deleted) {
-									DMForeignKey parentFK = fks[FK];
+								if (fks.ContainsKey(foreignKeyName) && !fks[foreignKeyName].Deleted) {
+									DMForeignKey parentFK = fks[foreignKeyName];
 									if (DBnav.SelectSingleNode(String.Format("/dataModel/table[{0}]/columns/column[@name='{1}']", GetTableSelector(parentFK.ParentSchema, parentFK.ParentTable), columnName), nm) == null) {
 										Trace.WriteLine(String.Format("Column '{0}' from foreign key table '{1}.{2}' not found. Removing column from data model.", columnName, parentFK.ParentSchema, parentFK.ParentTable));
-										deletedColumns.Add(C);
+										deletedColumns.Add(column);
 									}
 								}
 								else {
-									Trace.WriteLine(String.Format("Foreign Key '{0}' of column '{1}' not found. Removing column from data model.", FK, columnName));
-									deletedColumns.Add(C);
+									Trace.WriteLine(String.Format("Foreign Key '{0}' of column '{1}' not found. Removing column from data model.", foreignKeyName, columnName));
+									deletedColumns.Add(column);
 								}
 							}
 							else if (String.IsNullOrEmpty(formula) && DBtableNav.SelectSingleNode(String.Format("columns/column[@name='{0}']", columnName), nm) == null) {
 								Trace.WriteLine(String.Format("Column '{0}' not found in table '{1}.{2}'. Removing column from data model.", columnName, DM.Schema, DM.Table));
-								deletedColumns.Add(C);
+								deletedColumns.Add(column);
 							}
 						}
 						// Columns are collected first and deleted after the loop, so the iterator
@@ -518,20 +518,20 @@ namespace VelsaLia.Generator {
 				if (delete) {
 					Trace.WriteLine(String.Format("Foreign Key to '{0}.{1}' has not been matched. Removing from data model.", fk.ParentSchema, fk.ParentTable));
 					List<XPathNavigator> columns = new List<XPathNavigator>();
-					XPathNodeIterator Cl = model.Select("dm:columns/dm:column", nm);
-					while (Cl.MoveNext()) {
-						if (Cl.Current.GetAttribute("foreignKey", String.Empty) == fk.Name) {
+					XPathNodeIterator columnIterator = model.Select("dm:columns/dm:column", nm);
+					while (columnIterator.MoveNext()) {
+						if (columnIterator.Current.GetAttribute("foreignKey", String.Empty) == fk.Name) {
 							// Matching columns are cloned and deleted after the loop, because
 							// deleting during the iteration would disturb it. Alias references are
 							// only cleared, so those columns themselves are kept.
-							columns.Add(Cl.Current.Clone());
+							columns.Add(columnIterator.Current.Clone());
 						}
-						else if (Cl.Current.GetAttribute("aliasForeignKey", String.Empty) == fk.Name) {
-							XPathNavigator attNav = Cl.Current.SelectSingleNode("@aliasForeignKey", nm);
+						else if (columnIterator.Current.GetAttribute("aliasForeignKey", String.Empty) == fk.Name) {
+							XPathNavigator attNav = columnIterator.Current.SelectSingleNode("@aliasForeignKey", nm);
 							if (attNav != null) {
 								attNav.DeleteSelf();
 							}
-							attNav = Cl.Current.SelectSingleNode("@aliasColumnName", nm);
+							attNav = columnIterator.Current.SelectSingleNode("@aliasColumnName", nm);
 							if (attNav != null) {
 								attNav.DeleteSelf();
 							}
