@@ -67,18 +67,18 @@ namespace VelsaLia.Generator
 			if (Directory.Exists(projectFolder))
 			{
 				var folders = Directory.GetDirectories(projectFolder);
-				foreach (var f in folders)
+				foreach (var folder in folders)
 				{
 					// A folder holding web.config is a regenerable project and is removed whole.
 					// Any other folder is treated as backups kept for 14 days.
-					if (File.Exists(Path.Combine(f, "web.config")))
+					if (File.Exists(Path.Combine(folder, "web.config")))
 					{
 						// delete this project, because we can regenerate it
-						DeleteDirectory(f, deleteSelf: true);
+						DeleteDirectory(folder, deleteSelf: true);
 					}
 					else
 					{
-						CleanFolder(f, 14, exceptions);
+						CleanFolder(folder, 14, exceptions);
 					}
 				}
 			}
