@@ -47,9 +47,9 @@ namespace VelsaLia.Generator {
 						filesToRefresh.RemoveAt(0);
 					}
 					foreach (string file in filesToRefresh) {
-						string path2 = Path.Combine(ProjectPath, file);
-						if (File.Exists(path2)) {
-							File.Delete(path2);
+						string filePath = Path.Combine(ProjectPath, file);
+						if (File.Exists(filePath)) {
+							File.Delete(filePath);
 						}
 					}
 					// Model files are wiped only when specific objects were requested, so that
@@ -65,29 +65,29 @@ namespace VelsaLia.Generator {
 								// becomes "Orders". The companion files are then found by that
 								// base name.
 								name = name.Substring(0, name.Length - ".model.xml".Length);
-								string path2 = Path.Combine(Path.GetDirectoryName(fileName), name + ".xml");
-								if (File.Exists(path2)) {
-									File.Delete(path2);
+								string filePath = Path.Combine(Path.GetDirectoryName(fileName), name + ".xml");
+								if (File.Exists(filePath)) {
+									File.Delete(filePath);
 								}
 								// A page is either ".html" or ".aspx". Only for ".aspx" is a
 								// code-behind file looked for, and ".aspx.cs" is tried before
 								// ".aspx.vb".
-								path2 = Path.Combine(dataModelPagesPath, name + ".html");
-								if (File.Exists(path2)) {
-									File.Delete(path2);
+								filePath = Path.Combine(dataModelPagesPath, name + ".html");
+								if (File.Exists(filePath)) {
+									File.Delete(filePath);
 								}
 								else {
-									path2 = Path.Combine(dataModelPagesPath, name + ".aspx");
-									if (File.Exists(path2)) {
-										File.Delete(path2);
-										path2 = Path.Combine(dataModelPagesPath, name + ".aspx.cs");
-										if (File.Exists(path2)) {
-											File.Delete(path2);
+									filePath = Path.Combine(dataModelPagesPath, name + ".aspx");
+									if (File.Exists(filePath)) {
+										File.Delete(filePath);
+										filePath = Path.Combine(dataModelPagesPath, name + ".aspx.cs");
+										if (File.Exists(filePath)) {
+											File.Delete(filePath);
 										}
 										else {
-											path2 = Path.Combine(dataModelPagesPath, name + ".aspx.vb");
-											if (File.Exists(path2)) {
-												File.Delete(path2);
+											filePath = Path.Combine(dataModelPagesPath, name + ".aspx.vb");
+											if (File.Exists(filePath)) {
+												File.Delete(filePath);
 											}
 										}
 									}
@@ -113,9 +113,9 @@ namespace VelsaLia.Generator {
 
 						BuildModeRefreshPerformed = true;
 						foreach (string file in filesToRefresh) {
-							string path2 = Path.Combine(ProjectPath, file);
-							if (File.Exists(path2)) {
-								File.Delete(path2);
+							string filePath = Path.Combine(ProjectPath, file);
+							if (File.Exists(filePath)) {
+								File.Delete(filePath);
 							}
 						}
 					}
@@ -259,17 +259,17 @@ namespace VelsaLia.Generator {
 							// ConvertName receives the name without its schema prefix.
 							name = UI.ProjectContext.ConvertName(name, true, Int32.MaxValue, null, "");
 							int uniqueCounter = 0;
-							string path2 = Path.Combine(dataModelPath, name + ".model.xml");
+							string filePath = Path.Combine(dataModelPath, name + ".model.xml");
 							// Tables whose converted names collide get numbered files. For
 							// example, "Orders.model.xml" is followed by "Orders1.model.xml" and
 							// then "Orders2.model.xml".
-							while (utilizedFileNames.Contains(path2)) {
-								path2 = Path.Combine(dataModelPath, name + (++uniqueCounter).ToString() + ".model.xml");
+							while (utilizedFileNames.Contains(filePath)) {
+								filePath = Path.Combine(dataModelPath, name + (++uniqueCounter).ToString() + ".model.xml");
 							}
 							objectNames.TryGetValue(tableName, out string mappedTableName);
 							// A model is built when neither its own file nor its mapped alias file
 							// exists, or always when a refresh was requested.
-							if ((!(File.Exists(path2)) && (String.IsNullOrEmpty(mappedTableName) || !File.Exists(Path.Combine(dataModelPath, mappedTableName + ".model.xml")))) || BuildModeRefresh) {
+							if ((!(File.Exists(filePath)) && (String.IsNullOrEmpty(mappedTableName) || !File.Exists(Path.Combine(dataModelPath, mappedTableName + ".model.xml")))) || BuildModeRefresh) {
 								Trace.WriteLine($"Building model \"{name}\" for \"{tableName}\"...");
 								string[] dataModels = UI.ProjectContext.BuildDataModels(projectProvider, new string[] { tableName }, String.IsNullOrEmpty(dataModelDepth) ? 3 : Convert.ToInt32(dataModelDepth), false);
 								if (dataModels.Length > 0) {
@@ -282,7 +282,7 @@ namespace VelsaLia.Generator {
 									if (modifiedIndex >= 0) {
 										dataModelText = dataModelText.Substring(0, modifiedIndex) + $" index=\"{modelCounter}\"" + dataModelText.Substring(modifiedIndex);
 									}
-									File.WriteAllText(path2, dataModelText, Encoding.UTF8);
+									File.WriteAllText(filePath, dataModelText, Encoding.UTF8);
 									if (!String.IsNullOrEmpty(mappedTableName)) {
 										aliases[uniqueCounter > 0 ? name + uniqueCounter : name] = mappedTableName;
 									}
@@ -291,7 +291,7 @@ namespace VelsaLia.Generator {
 							}
 							// The path is recorded even when no model was built, so that later
 							// tables with the same name still receive a new suffix.
-							utilizedFileNames.Add(path2);
+							utilizedFileNames.Add(filePath);
 						}
 					}
 					// Aliased models are moved afterwards: each file is copied to the mapped name
@@ -425,34 +425,34 @@ namespace VelsaLia.Generator {
 								save = true;
 							}
 						}
-						XPathNodeIterator Cl = documentNav.Select("dm:columns/dm:column", nm);
+						XPathNodeIterator columnIterator = documentNav.Select("dm:columns/dm:column", nm);
 						List<XPathNavigator> deletedColumns = new List<XPathNavigator>();
-						foreach (XPathNavigator C in Cl) {
-							string columnName = C.GetAttribute("name", "");
-							string FK = C.GetAttribute("foreignKey", "");
+						foreach (XPathNavigator column in columnIterator) {
+							string columnName = column.GetAttribute("name", "");
+							string foreignKeyName = column.GetAttribute("foreignKey", "");
 							string formula = "";
-							XPathNavigator formulaNav = C.SelectSingleNode("dm:formula", nm);
+							XPathNavigator formulaNav = column.SelectSingleNode("dm:formula", nm);
 							if (formulaNav != null) {
 								formula = formulaNav.Value;
 							}
-							if (!String.IsNullOrEmpty(FK)) {
+							if (!String.IsNullOrEmpty(foreignKeyName)) {
 								// A column that refers to a key already removed during this pass
 								// is deleted as well.
-								if (fks.ContainsKey(FK) && !fks[FK].Deleted) {
-									DMForeignKey parentFK = fks[FK];
+								if (fks.ContainsKey(foreignKeyName) && !fks[foreignKeyName].Deleted) {
+									DMForeignKey parentFK = fks[foreignKeyName];
 									if (DBnav.SelectSingleNode(String.Format("/dataModel/table[{0}]/columns/column[@name='{1}']", GetTableSelector(parentFK.ParentSchema, parentFK.ParentTable), columnName), nm) == null) {
 										Trace.WriteLine(String.Format("Column '{0}' from foreign key table '{1}.{2}' not found. Removing column from data model.", columnName, parentFK.ParentSchema, parentFK.ParentTable));
-										deletedColumns.Add(C);
+										deletedColumns.Add(column);
 									}
 								}
 								else {
-									Trace.WriteLine(String.Format("Foreign Key '{0}' of column '{1}' not found. Removing column from data model.", FK, columnName));
-									deletedColumns.Add(C);
+									Trace.WriteLine(String.Format("Foreign Key '{0}' of column '{1}' not found. Removing column from data model.", foreignKeyName, columnName));
+									deletedColumns.Add(column);
 								}
 							}
 							else if (String.IsNullOrEmpty(formula) && DBtableNav.SelectSingleNode(String.Format("columns/column[@name='{0}']", columnName), nm) == null) {
 								Trace.WriteLine(String.Format("Column '{0}' not found in table '{1}.{2}'. Removing column from data model.", columnName, DM.Schema, DM.Table));
-								deletedColumns.Add(C);
+								deletedColumns.Add(column);
 							}
 						}
 						// Columns are collected first and deleted after the loop, so the iterator
@@ -518,20 +518,20 @@ namespace VelsaLia.Generator {
 				if (delete) {
 					Trace.WriteLine(String.Format("Foreign Key to '{0}.{1}' has not been matched. Removing from data model.", fk.ParentSchema, fk.ParentTable));
 					List<XPathNavigator> columns = new List<XPathNavigator>();
-					XPathNodeIterator Cl = model.Select("dm:columns/dm:column", nm);
-					while (Cl.MoveNext()) {
-						if (Cl.Current.GetAttribute("foreignKey", String.Empty) == fk.Name) {
+					XPathNodeIterator columnIterator = model.Select("dm:columns/dm:column", nm);
+					while (columnIterator.MoveNext()) {
+						if (columnIterator.Current.GetAttribute("foreignKey", String.Empty) == fk.Name) {
 							// Matching columns are cloned and deleted after the loop, because
 							// deleting during the iteration would disturb it. Alias references are
 							// only cleared, so those columns themselves are kept.
-							columns.Add(Cl.Current.Clone());
+							columns.Add(columnIterator.Current.Clone());
 						}
-						else if (Cl.Current.GetAttribute("aliasForeignKey", String.Empty) == fk.Name) {
-							XPathNavigator attNav = Cl.Current.SelectSingleNode("@aliasForeignKey", nm);
+						else if (columnIterator.Current.GetAttribute("aliasForeignKey", String.Empty) == fk.Name) {
+							XPathNavigator attNav = columnIterator.Current.SelectSingleNode("@aliasForeignKey", nm);
 							if (attNav != null) {
 								attNav.DeleteSelf();
 							}
-							attNav = Cl.Current.SelectSingleNode("@aliasColumnName", nm);
+							attNav = columnIterator.Current.SelectSingleNode("@aliasColumnName", nm);
 							if (attNav != null) {
 								attNav.DeleteSelf();
 							}
@@ -732,7 +732,6 @@ namespace VelsaLia.Generator {
 				}
 				string[] themeFiles = Directory.GetFiles(Path.Combine(LibraryRoot, @"_Client\Themes"), "*.css");
 				foreach (string themeFile in themeFiles) {
-					SortedDictionary<string, string> map = new SortedDictionary<string, string>();
 					// StyleSheetBuilder.Current is a single static slot, set for each theme file
 					// and reset to null after saving. Processing must therefore stay sequential.
 					StyleSheetBuilder.Current = new StyleSheetBuilder(themeFile);
@@ -742,7 +741,6 @@ namespace VelsaLia.Generator {
 				}
 				themeFiles = Directory.GetFiles(ClientThemesPath, "*.css");
 				foreach (string themeFile in themeFiles) {
-					SortedDictionary<string, string> map = new SortedDictionary<string, string>();
 					StyleSheetBuilder.Current = new StyleSheetBuilder(themeFile);
 					ProcessStyleSheet(themeFile);
 					StyleSheetBuilder.Current.SaveTheme(target);
