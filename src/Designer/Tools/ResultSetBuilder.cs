@@ -157,29 +157,29 @@ namespace VelsaLia.Designer.Tools
         /// </summary>
         static string CreateControllerFromDataModel(string commandText, ScriptDefines defines, string tableName, XmlDocument dataModel)
         {
-            XslCompiledTransform t = new XslCompiledTransform(ProjectBuilder.Current.EnableDebugging);
-            XsltArgumentList a;
-            XsltSettings s = new XsltSettings();
+            XslCompiledTransform businessObjectsTransform = new XslCompiledTransform(ProjectBuilder.Current.EnableDebugging);
+            XsltArgumentList businessObjectsArgs;
+            XsltSettings settings = new XsltSettings();
             // The templates are loaded with script enabled, so the same settings are reused for
             // the second transform below.
-            s.EnableScript = true;
+            settings.EnableScript = true;
             MemoryStream mem = new MemoryStream();
             string file = Path.Combine(ProjectContext.SystemRoot, "BusinessObjects.xslt");
-            t.Load(file, s, new XmlUrlResolver());
-            a = new XsltArgumentList();
+            businessObjectsTransform.Load(file, settings, new XmlUrlResolver());
+            businessObjectsArgs = new XsltArgumentList();
             // Every parameter is passed as a string except MaxNumberOfDataFieldsInGridView, which
             // is passed as an int. The templates must accept that difference.
-            a.AddParam(@"AllowBlobSupport", string.Empty, @"true");
-            a.AddParam(@"DiscoveryDepth", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$BLL_DiscoveryDepth", @"3"));
-            a.AddParam(@"LabelFormatExpression", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$BLL_LabelFormatExpression", @""));
-            a.AddParam(@"FieldsToIgnore", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$BLL_FieldsToIgnore", @""));
-            a.AddParam(@"FieldsToHide", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$BLL_FieldsToHide", @""));
-            a.AddParam(@"CustomLabels", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$BLL_CustomLabels", @""));
-            a.AddParam(@"FieldMap", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$BLL_FieldMap", @""));
-            a.AddParam(@"MaxNumberOfDataFieldsInGridView", string.Empty, 1000);
-            a.AddParam(@"DetectUnderscoreSeparatedSchema", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$DetectUnderscoreSeparatedSchema", @"false"));
-            a.AddParam(@"AllowBlobUploadOnInsert", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$AllowBlobUploadOnInsert", @"false"));
-            t.Transform(dataModel, a, mem);
+            businessObjectsArgs.AddParam(@"AllowBlobSupport", string.Empty, @"true");
+            businessObjectsArgs.AddParam(@"DiscoveryDepth", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$BLL_DiscoveryDepth", @"3"));
+            businessObjectsArgs.AddParam(@"LabelFormatExpression", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$BLL_LabelFormatExpression", @""));
+            businessObjectsArgs.AddParam(@"FieldsToIgnore", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$BLL_FieldsToIgnore", @""));
+            businessObjectsArgs.AddParam(@"FieldsToHide", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$BLL_FieldsToHide", @""));
+            businessObjectsArgs.AddParam(@"CustomLabels", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$BLL_CustomLabels", @""));
+            businessObjectsArgs.AddParam(@"FieldMap", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$BLL_FieldMap", @""));
+            businessObjectsArgs.AddParam(@"MaxNumberOfDataFieldsInGridView", string.Empty, 1000);
+            businessObjectsArgs.AddParam(@"DetectUnderscoreSeparatedSchema", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$DetectUnderscoreSeparatedSchema", @"false"));
+            businessObjectsArgs.AddParam(@"AllowBlobUploadOnInsert", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$AllowBlobUploadOnInsert", @"false"));
+            businessObjectsTransform.Transform(dataModel, businessObjectsArgs, mem);
             // The stream is rewound before each read. Without this, the dump and the second
             // transform would start at the end and see nothing.
             mem.Position = 0;
@@ -195,9 +195,9 @@ namespace VelsaLia.Designer.Tools
             XmlReader reader = XmlReader.Create(mem);
             MemoryStream mem2 = new MemoryStream();
             string dataAquariumFile = Path.Combine(ProjectBuilder.LibraryRoot, @"Data Aquarium", @"DataAquarium.xslt");
-            XslCompiledTransform t2 = new XslCompiledTransform(ProjectBuilder.Current.EnableDebugging);
+            XslCompiledTransform dataAquariumTransform = new XslCompiledTransform(ProjectBuilder.Current.EnableDebugging);
             XsltArgumentList dataAquariumArgs = new XsltArgumentList();
-            t2.Load(dataAquariumFile, s, new XmlUrlResolver());
+            dataAquariumTransform.Load(dataAquariumFile, settings, new XmlUrlResolver());
             dataAquariumArgs.AddParam(@"ReportsEnabled", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$ReportsEnabled", @"false"));
             dataAquariumArgs.AddParam(@"FactoryEnabled", string.Empty, @"true");
             dataAquariumArgs.AddParam(@"BatchEditEnabled", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$BatchEditEnabled", @"false"));
@@ -209,7 +209,7 @@ namespace VelsaLia.Designer.Tools
             dataAquariumArgs.AddParam(@"AzureFactory", string.Empty, @"false");
             dataAquariumArgs.AddParam(@"SharePointFactory", string.Empty, @"false");
             dataAquariumArgs.AddParam(@"ActionColumn", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$ActionColumn", @"false"));
-            t2.Transform(reader, dataAquariumArgs, mem2);
+            dataAquariumTransform.Transform(reader, dataAquariumArgs, mem2);
             mem2.Position = 0;
             reader.Close();
             if (ProjectBuilder.DevelopmentMode)
@@ -217,10 +217,10 @@ namespace VelsaLia.Designer.Tools
                 File.WriteAllText(Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), @"CotDataAquarium.xml"), new StreamReader(mem2).ReadToEnd());
                 mem2.Position = 0;
             }
-            XmlDocument d = new XmlDocument();
-            d.Load(mem2);
+            XmlDocument document = new XmlDocument();
+            document.Load(mem2);
             mem2.Close();
-            XPathNavigator n = d.CreateNavigator();
+            XPathNavigator n = document.CreateNavigator();
             // Walks down the first element chain until it reaches commands, then stops. The walk
             // assumes commands lies on that first-child path.
             while (n.MoveToChild(XPathNodeType.Element))
