@@ -291,7 +291,7 @@ namespace VelsaLia.Designer.Tools
                     break;
                 }
             }
-            // Second pass. It looks for dataController among the top-level elements and adds the
+            // Second pass. It walks down the first element chain to dataController and adds the
             // business rules to it.
             n.MoveToRoot();
             while (n.MoveToChild(XPathNodeType.Element))
@@ -584,8 +584,8 @@ namespace VelsaLia.Designer.Tools
             {
                 System.Windows.Forms.MessageBox.Show(ex.Message, @"ResultSet Builder Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
-            // The connection is closed outside a finally block. It is reached after the catch, but
-            // any exception thrown from the dump bypasses the catch and skips this close.
+            // The connection is closed outside a finally block. It is reached after the catch, which
+            // also takes a failure of the dump; the table read before it is then still returned.
             connection.Close();
             return resultSet;
         }
