@@ -433,16 +433,16 @@ namespace VelsaLia.Designer.Tools
                     columnList.Add(columnName);
                     XmlAttribute dataType = dataModelDocument.CreateAttribute(@"dataType");
                     Type type = null;
-                    object t = row[@"DataType"];
+                    object dataTypeValue = row[@"DataType"];
                     // DataType is a Type object in provider schema tables, but a type-name string
                     // in the table built from fields, so both forms are handled.
-                    if (t.GetType() == typeof(string))
+                    if (dataTypeValue.GetType() == typeof(string))
                     {
-                        type = Type.GetType((string)t);
+                        type = Type.GetType((string)dataTypeValue);
                     }
                     else
                     {
-                        type = (Type)t;
+                        type = (Type)dataTypeValue;
                     }
                     // Strips the System. namespace, for example System.Int32 becomes Int32 and
                     // System.Byte[] becomes Byte[].
@@ -451,8 +451,7 @@ namespace VelsaLia.Designer.Tools
                     if (row.Table.Columns.Contains(@"DataTypeName"))
                     {
                         XmlAttribute dataTypeAttribute = dataModelDocument.CreateAttribute(@"type");
-                        string dataTypeNameValue = (string)row[@"DataTypeName"];
-                        dataTypeAttribute.Value = dataTypeNameValue;
+                        dataTypeAttribute.Value = (string)row[@"DataTypeName"];
                         column.Attributes.Append(dataTypeAttribute);
                     }
                     int columnSize = 0;
@@ -565,7 +564,7 @@ namespace VelsaLia.Designer.Tools
             DbConnection connection = factory.CreateConnection();
             connection.ConnectionString = connectionString;
 
-            DataTable resultSet = null;
+            DataTable schemaTable = null;
             try
             {
                 connection.Open();
@@ -574,10 +573,10 @@ namespace VelsaLia.Designer.Tools
                 // Key information makes every provider fill the nullability and key columns
                 // that CreateDataModel reads; the script itself is not run.
                 DbDataReader reader = command.ExecuteReader(CommandBehavior.SchemaOnly | CommandBehavior.KeyInfo);
-                resultSet = reader.GetSchemaTable();
+                schemaTable = reader.GetSchemaTable();
                 if (ProjectBuilder.DevelopmentMode)
                 {
-                    resultSet.WriteXml(Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), @"CotResultSetSchema.xml"));
+                    schemaTable.WriteXml(Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), @"CotResultSetSchema.xml"));
                 }
             }
             catch (Exception ex)
@@ -587,7 +586,7 @@ namespace VelsaLia.Designer.Tools
             // The connection is closed outside a finally block. It is reached after the catch, which
             // also takes a failure of the dump; the table read before it is then still returned.
             connection.Close();
-            return resultSet;
+            return schemaTable;
         }
 
         /// <summary>
@@ -596,21 +595,21 @@ namespace VelsaLia.Designer.Tools
         /// </summary>
         static DataTable GetSchemaTableFromFields(string controllerName, XPathNavigator fields)
         {
-            DataTable resultSet = new DataTable("SchemaTable");
-            resultSet.Columns.Add("ColumnName", typeof(string));
-            resultSet.Columns.Add("ColumnSize", typeof(int));
-            resultSet.Columns.Add("DataType", typeof(string));
-            resultSet.Columns.Add("AllowDBNull", typeof(bool));
-            resultSet.Columns.Add("IsIdentity", typeof(bool));
-            resultSet.Columns.Add("IsLong", typeof(bool));
-            resultSet.Columns.Add("IsReadOnly", typeof(bool));
+            DataTable schemaTable = new DataTable("SchemaTable");
+            schemaTable.Columns.Add("ColumnName", typeof(string));
+            schemaTable.Columns.Add("ColumnSize", typeof(int));
+            schemaTable.Columns.Add("DataType", typeof(string));
+            schemaTable.Columns.Add("AllowDBNull", typeof(bool));
+            schemaTable.Columns.Add("IsIdentity", typeof(bool));
+            schemaTable.Columns.Add("IsLong", typeof(bool));
+            schemaTable.Columns.Add("IsReadOnly", typeof(bool));
             // Moves from the fields node to its first element child. The loop then stops at the
             // first sibling whose local name is not field.
             fields.MoveToChild(XPathNodeType.Element);
 
             while (fields.LocalName == @"field")
             {
-                DataRow row = resultSet.NewRow();
+                DataRow row = schemaTable.NewRow();
                 row[@"ColumnName"] = fields.GetAttribute(@"name", string.Empty);
                 string length = fields.GetAttribute(@"length", string.Empty);
                 if (!string.IsNullOrEmpty(length))
@@ -662,7 +661,7 @@ namespace VelsaLia.Designer.Tools
                 {
                     row[@"IsReadOnly"] = Convert.ToBoolean(readOnly);
                 }
-                resultSet.Rows.Add(row);
+                schemaTable.Rows.Add(row);
                 // MoveToNext also moves onto non-element siblings, such as comments or text, and
                 // those end the loop because their local name is not field.
                 if (!fields.MoveToNext())
@@ -670,7 +669,7 @@ namespace VelsaLia.Designer.Tools
                     break;
                 }
             }
-            return resultSet;
+            return schemaTable;
         }
 
         /// <summary>
