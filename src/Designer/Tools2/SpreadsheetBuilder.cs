@@ -50,8 +50,8 @@ namespace VelsaLia.Designer.Tools2 {
                 MessageBox.Show("Please wait for the current operation to complete.");
                 return false;
             }
-            string ss = Path.Combine(ProjectBuilder.Current.ReadVariable("$ProjectPath"), @"DataAquarium.Design.xlsx");
-            if (!File.Exists(ss))
+            string spreadsheet = Path.Combine(ProjectBuilder.Current.ReadVariable("$ProjectPath"), @"DataAquarium.Design.xlsx");
+            if (!File.Exists(spreadsheet))
             {
                 // Merge shows its own prompt in place of the create prompt. It is asked only when
                 // the spreadsheet has to be created first.
@@ -73,8 +73,8 @@ namespace VelsaLia.Designer.Tools2 {
                     return false;
                 }
                 // Copy without overwrite; the existence check above keeps this from throwing.
-                File.Copy(src, ss);
-                FileInfo info = new FileInfo(ss);
+                File.Copy(src, spreadsheet);
+                FileInfo info = new FileInfo(spreadsheet);
                 // File.Copy keeps the template's attributes, so a read-only template would give a
                 // read-only spreadsheet.
                 info.Attributes = FileAttributes.Normal;
@@ -83,23 +83,23 @@ namespace VelsaLia.Designer.Tools2 {
             switch (action)
             {
                 case "Start":
-                    System.Threading.ThreadPool.QueueUserWorkItem(Execute, new XlsuArgs("-e", ss, schema));
+                    System.Threading.ThreadPool.QueueUserWorkItem(Execute, new XlsuArgs("-e", spreadsheet, schema));
                     break;
                 case "Refresh":
-                    System.Threading.ThreadPool.QueueUserWorkItem(Execute, new XlsuArgs("-u", ss, schema));
+                    System.Threading.ThreadPool.QueueUserWorkItem(Execute, new XlsuArgs("-u", spreadsheet, schema));
                     break;
                 case "RefreshAndSync":
-                    System.Threading.ThreadPool.QueueUserWorkItem(Execute, new XlsuArgs("-us", ss, schema));
+                    System.Threading.ThreadPool.QueueUserWorkItem(Execute, new XlsuArgs("-us", spreadsheet, schema));
                     break;
                 case "Sync":
-                    System.Threading.ThreadPool.QueueUserWorkItem(Execute, new XlsuArgs("-s", ss, schema));
+                    System.Threading.ThreadPool.QueueUserWorkItem(Execute, new XlsuArgs("-s", spreadsheet, schema));
                     break;
                 case "Merge":
                     // The snapshot of Controllers.xml is written on this thread, so it captures
                     // the state before xlsu runs.
                     XmlBuilder xmlBuilder = XmlBuilder.Connect(Path.Combine(ProjectBuilder.Current.ReadVariable("$ProjectPath"), "Controllers.xml"));
                     File.WriteAllText(Path.Combine(ProjectBuilder.Current.ReadVariable("$ProjectPath"), "Controllers.Merge.xml"), xmlBuilder.Navigator.OuterXml);
-                    System.Threading.ThreadPool.QueueUserWorkItem(Execute, new XlsuArgs("-m", ss, schema));
+                    System.Threading.ThreadPool.QueueUserWorkItem(Execute, new XlsuArgs("-m", spreadsheet, schema));
                     break;
             }
             return true;
@@ -110,7 +110,7 @@ namespace VelsaLia.Designer.Tools2 {
         /// for the whole run and released even if the start throws.
         /// </summary>
         protected void Execute(object args) {
-            XlsuArgs xa = (XlsuArgs)args;
+            XlsuArgs xlsuArgs = (XlsuArgs)args;
             ProjectBuilder.Lock();
             try {
                 string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"xlsu.exe");
@@ -122,7 +122,7 @@ namespace VelsaLia.Designer.Tools2 {
                 p.StartInfo.FileName = exe;
                 // Redirecting standard output requires UseShellExecute to be false.
                 p.StartInfo.UseShellExecute = false;
-                p.StartInfo.Arguments = String.Format("{0} \"{1}\" \"{2}\"", xa.Action, xa.Path, xa.Schema);
+                p.StartInfo.Arguments = String.Format("{0} \"{1}\" \"{2}\"", xlsuArgs.Action, xlsuArgs.Path, xlsuArgs.Schema);
                 p.StartInfo.RedirectStandardOutput = true;
                 // Each output line is passed to the project builder on a thread-pool thread.
                 p.OutputDataReceived += new DataReceivedEventHandler(ProjectBuilder.Current.process_OutputDataReceived);
@@ -174,10 +174,10 @@ namespace VelsaLia.Designer.Tools2 {
             // The schema root's prefixes go into nm, so select expressions resolve, and onto the
             // log root.
             IDictionary<string, string> namespaces = schemaNavigator.GetNamespacesInScope(XmlNamespaceScope.ExcludeXml);
-            foreach (string ns in namespaces.Keys)
+            foreach (string prefix in namespaces.Keys)
             {
-                nm.AddNamespace(ns, namespaces[ns]);
-                tw.WriteAttributeString("xmlns", ns, null, namespaces[ns]);
+                nm.AddNamespace(prefix, namespaces[prefix]);
+                tw.WriteAttributeString("xmlns", prefix, null, namespaces[prefix]);
             }
             // Tables match by file name only; the directory of filename is ignored.
             XPathNodeIterator tableIterator = schemaNavigator.Select(String.Format("/schema/table[@file='{0}']", Path.GetFileName(filename)));
@@ -216,26 +216,26 @@ namespace VelsaLia.Designer.Tools2 {
                     foreach (System.Data.DataRow dr in dt.Rows) {
                         // Cleared per row so the logged variables are only this row's keys.
                         nm.Variables.Clear();
-                        XPathExpression e = dataNavigator.Compile(sb.ToString());
+                        XPathExpression selector = dataNavigator.Compile(sb.ToString());
                         primaryKeyIterator = tableIterator.Current.Select("fields/field[@isKey='true']");
                         while (primaryKeyIterator.MoveNext()) {
                             String name = primaryKeyIterator.Current.GetAttribute("name", String.Empty);
                             nm.AddVariable(name, dr[name]);
                         }
-                        e.SetContext(nm);
+                        selector.SetContext(nm);
 
-                        XPathNavigator n = dataNavigator.SelectSingleNode(e);
+                        XPathNavigator n = dataNavigator.SelectSingleNode(selector);
                         if (n == null) {
                             // No match: append the template under the node its select finds, take
                             // the last child as the new node, and set the "@" keys from the row.
                             XPathNavigator template = tableIterator.Current.SelectSingleNode("template");
                             if (template != null) {
-                                XPathExpression te = dataNavigator.Compile(template.GetAttribute("select", String.Empty));
-                                te.SetContext(nm);
-                                XPathNavigator ca = dataNavigator.SelectSingleNode(te);
-                                if (ca != null) {
-                                    ca.AppendChild(template.InnerXml);
-                                    n = ca.SelectSingleNode("child::*[last()]");
+                                XPathExpression templateSelect = dataNavigator.Compile(template.GetAttribute("select", String.Empty));
+                                templateSelect.SetContext(nm);
+                                XPathNavigator container = dataNavigator.SelectSingleNode(templateSelect);
+                                if (container != null) {
+                                    container.AppendChild(template.InnerXml);
+                                    n = container.SelectSingleNode("child::*[last()]");
                                     if (n != null) {
                                         primaryKeyIterator = tableIterator.Current.Select("fields/field[@isKey='true']", nm);
                                         while (primaryKeyIterator.MoveNext()) {
@@ -256,12 +256,12 @@ namespace VelsaLia.Designer.Tools2 {
                             tw.WriteStartElement("c", "urn:schemas-velsalia-com:xml-builder");
                             tw.WriteAttributeString("y", "Update");
                             tw.WriteStartElement("s", "urn:schemas-velsalia-com:xml-builder");
-                            tw.WriteAttributeString("p", e.Expression);
+                            tw.WriteAttributeString("p", selector.Expression);
                             foreach (String name in nm.Variables.Keys) {
-                                ContextVariable var = nm.Variables[name];
+                                ContextVariable variable = nm.Variables[name];
                                 tw.WriteStartElement("v", "urn:schemas-velsalia-com:xml-builder");
-                                tw.WriteAttributeString("n", var.Name);
-                                tw.WriteAttributeString("v", var.ValueAsString);
+                                tw.WriteAttributeString("n", variable.Name);
+                                tw.WriteAttributeString("v", variable.ValueAsString);
                                 tw.WriteEndElement();
                             }
                             tw.WriteEndElement();
