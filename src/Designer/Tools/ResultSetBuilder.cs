@@ -157,29 +157,29 @@ namespace VelsaLia.Designer.Tools
         /// </summary>
         static string CreateControllerFromDataModel(string commandText, ScriptDefines defines, string tableName, XmlDocument dataModel)
         {
-            XslCompiledTransform t = new XslCompiledTransform(ProjectBuilder.Current.EnableDebugging);
-            XsltArgumentList a;
-            XsltSettings s = new XsltSettings();
+            XslCompiledTransform businessObjectsTransform = new XslCompiledTransform(ProjectBuilder.Current.EnableDebugging);
+            XsltArgumentList businessObjectsArgs;
+            XsltSettings settings = new XsltSettings();
             // The templates are loaded with script enabled, so the same settings are reused for
             // the second transform below.
-            s.EnableScript = true;
+            settings.EnableScript = true;
             MemoryStream mem = new MemoryStream();
             string file = Path.Combine(ProjectContext.SystemRoot, "BusinessObjects.xslt");
-            t.Load(file, s, new XmlUrlResolver());
-            a = new XsltArgumentList();
+            businessObjectsTransform.Load(file, settings, new XmlUrlResolver());
+            businessObjectsArgs = new XsltArgumentList();
             // Every parameter is passed as a string except MaxNumberOfDataFieldsInGridView, which
             // is passed as an int. The templates must accept that difference.
-            a.AddParam(@"AllowBlobSupport", string.Empty, @"true");
-            a.AddParam(@"DiscoveryDepth", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$BLL_DiscoveryDepth", @"3"));
-            a.AddParam(@"LabelFormatExpression", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$BLL_LabelFormatExpression", @""));
-            a.AddParam(@"FieldsToIgnore", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$BLL_FieldsToIgnore", @""));
-            a.AddParam(@"FieldsToHide", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$BLL_FieldsToHide", @""));
-            a.AddParam(@"CustomLabels", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$BLL_CustomLabels", @""));
-            a.AddParam(@"FieldMap", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$BLL_FieldMap", @""));
-            a.AddParam(@"MaxNumberOfDataFieldsInGridView", string.Empty, 1000);
-            a.AddParam(@"DetectUnderscoreSeparatedSchema", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$DetectUnderscoreSeparatedSchema", @"false"));
-            a.AddParam(@"AllowBlobUploadOnInsert", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$AllowBlobUploadOnInsert", @"false"));
-            t.Transform(dataModel, a, mem);
+            businessObjectsArgs.AddParam(@"AllowBlobSupport", string.Empty, @"true");
+            businessObjectsArgs.AddParam(@"DiscoveryDepth", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$BLL_DiscoveryDepth", @"3"));
+            businessObjectsArgs.AddParam(@"LabelFormatExpression", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$BLL_LabelFormatExpression", @""));
+            businessObjectsArgs.AddParam(@"FieldsToIgnore", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$BLL_FieldsToIgnore", @""));
+            businessObjectsArgs.AddParam(@"FieldsToHide", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$BLL_FieldsToHide", @""));
+            businessObjectsArgs.AddParam(@"CustomLabels", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$BLL_CustomLabels", @""));
+            businessObjectsArgs.AddParam(@"FieldMap", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$BLL_FieldMap", @""));
+            businessObjectsArgs.AddParam(@"MaxNumberOfDataFieldsInGridView", string.Empty, 1000);
+            businessObjectsArgs.AddParam(@"DetectUnderscoreSeparatedSchema", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$DetectUnderscoreSeparatedSchema", @"false"));
+            businessObjectsArgs.AddParam(@"AllowBlobUploadOnInsert", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$AllowBlobUploadOnInsert", @"false"));
+            businessObjectsTransform.Transform(dataModel, businessObjectsArgs, mem);
             // The stream is rewound before each read. Without this, the dump and the second
             // transform would start at the end and see nothing.
             mem.Position = 0;
@@ -195,9 +195,9 @@ namespace VelsaLia.Designer.Tools
             XmlReader reader = XmlReader.Create(mem);
             MemoryStream mem2 = new MemoryStream();
             string dataAquariumFile = Path.Combine(ProjectBuilder.LibraryRoot, @"Data Aquarium", @"DataAquarium.xslt");
-            XslCompiledTransform t2 = new XslCompiledTransform(ProjectBuilder.Current.EnableDebugging);
+            XslCompiledTransform dataAquariumTransform = new XslCompiledTransform(ProjectBuilder.Current.EnableDebugging);
             XsltArgumentList dataAquariumArgs = new XsltArgumentList();
-            t2.Load(dataAquariumFile, s, new XmlUrlResolver());
+            dataAquariumTransform.Load(dataAquariumFile, settings, new XmlUrlResolver());
             dataAquariumArgs.AddParam(@"ReportsEnabled", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$ReportsEnabled", @"false"));
             dataAquariumArgs.AddParam(@"FactoryEnabled", string.Empty, @"true");
             dataAquariumArgs.AddParam(@"BatchEditEnabled", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$BatchEditEnabled", @"false"));
@@ -209,7 +209,7 @@ namespace VelsaLia.Designer.Tools
             dataAquariumArgs.AddParam(@"AzureFactory", string.Empty, @"false");
             dataAquariumArgs.AddParam(@"SharePointFactory", string.Empty, @"false");
             dataAquariumArgs.AddParam(@"ActionColumn", string.Empty, ProjectBuilder.Current.TryReadVariable(@"$ActionColumn", @"false"));
-            t2.Transform(reader, dataAquariumArgs, mem2);
+            dataAquariumTransform.Transform(reader, dataAquariumArgs, mem2);
             mem2.Position = 0;
             reader.Close();
             if (ProjectBuilder.DevelopmentMode)
@@ -217,10 +217,10 @@ namespace VelsaLia.Designer.Tools
                 File.WriteAllText(Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), @"CotDataAquarium.xml"), new StreamReader(mem2).ReadToEnd());
                 mem2.Position = 0;
             }
-            XmlDocument d = new XmlDocument();
-            d.Load(mem2);
+            XmlDocument document = new XmlDocument();
+            document.Load(mem2);
             mem2.Close();
-            XPathNavigator n = d.CreateNavigator();
+            XPathNavigator n = document.CreateNavigator();
             // Walks down the first element chain until it reaches commands, then stops. The walk
             // assumes commands lies on that first-child path.
             while (n.MoveToChild(XPathNodeType.Element))
@@ -291,7 +291,7 @@ namespace VelsaLia.Designer.Tools
                     break;
                 }
             }
-            // Second pass. It looks for dataController among the top-level elements and adds the
+            // Second pass. It walks down the first element chain to dataController and adds the
             // business rules to it.
             n.MoveToRoot();
             while (n.MoveToChild(XPathNodeType.Element))
@@ -433,16 +433,16 @@ namespace VelsaLia.Designer.Tools
                     columnList.Add(columnName);
                     XmlAttribute dataType = dataModelDocument.CreateAttribute(@"dataType");
                     Type type = null;
-                    object t = row[@"DataType"];
+                    object dataTypeValue = row[@"DataType"];
                     // DataType is a Type object in provider schema tables, but a type-name string
                     // in the table built from fields, so both forms are handled.
-                    if (t.GetType() == typeof(string))
+                    if (dataTypeValue.GetType() == typeof(string))
                     {
-                        type = Type.GetType((string)t);
+                        type = Type.GetType((string)dataTypeValue);
                     }
                     else
                     {
-                        type = (Type)t;
+                        type = (Type)dataTypeValue;
                     }
                     // Strips the System. namespace, for example System.Int32 becomes Int32 and
                     // System.Byte[] becomes Byte[].
@@ -451,8 +451,7 @@ namespace VelsaLia.Designer.Tools
                     if (row.Table.Columns.Contains(@"DataTypeName"))
                     {
                         XmlAttribute dataTypeAttribute = dataModelDocument.CreateAttribute(@"type");
-                        string dataTypeNameValue = (string)row[@"DataTypeName"];
-                        dataTypeAttribute.Value = dataTypeNameValue;
+                        dataTypeAttribute.Value = (string)row[@"DataTypeName"];
                         column.Attributes.Append(dataTypeAttribute);
                     }
                     int columnSize = 0;
@@ -565,7 +564,7 @@ namespace VelsaLia.Designer.Tools
             DbConnection connection = factory.CreateConnection();
             connection.ConnectionString = connectionString;
 
-            DataTable resultSet = null;
+            DataTable schemaTable = null;
             try
             {
                 connection.Open();
@@ -574,20 +573,20 @@ namespace VelsaLia.Designer.Tools
                 // Key information makes every provider fill the nullability and key columns
                 // that CreateDataModel reads; the script itself is not run.
                 DbDataReader reader = command.ExecuteReader(CommandBehavior.SchemaOnly | CommandBehavior.KeyInfo);
-                resultSet = reader.GetSchemaTable();
+                schemaTable = reader.GetSchemaTable();
                 if (ProjectBuilder.DevelopmentMode)
                 {
-                    resultSet.WriteXml(Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), @"CotResultSetSchema.xml"));
+                    schemaTable.WriteXml(Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), @"CotResultSetSchema.xml"));
                 }
             }
             catch (Exception ex)
             {
                 System.Windows.Forms.MessageBox.Show(ex.Message, @"ResultSet Builder Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
-            // The connection is closed outside a finally block. It is reached after the catch, but
-            // any exception thrown from the dump bypasses the catch and skips this close.
+            // The connection is closed outside a finally block. It is reached after the catch, which
+            // also takes a failure of the dump; the table read before it is then still returned.
             connection.Close();
-            return resultSet;
+            return schemaTable;
         }
 
         /// <summary>
@@ -596,21 +595,21 @@ namespace VelsaLia.Designer.Tools
         /// </summary>
         static DataTable GetSchemaTableFromFields(string controllerName, XPathNavigator fields)
         {
-            DataTable resultSet = new DataTable("SchemaTable");
-            resultSet.Columns.Add("ColumnName", typeof(string));
-            resultSet.Columns.Add("ColumnSize", typeof(int));
-            resultSet.Columns.Add("DataType", typeof(string));
-            resultSet.Columns.Add("AllowDBNull", typeof(bool));
-            resultSet.Columns.Add("IsIdentity", typeof(bool));
-            resultSet.Columns.Add("IsLong", typeof(bool));
-            resultSet.Columns.Add("IsReadOnly", typeof(bool));
+            DataTable schemaTable = new DataTable("SchemaTable");
+            schemaTable.Columns.Add("ColumnName", typeof(string));
+            schemaTable.Columns.Add("ColumnSize", typeof(int));
+            schemaTable.Columns.Add("DataType", typeof(string));
+            schemaTable.Columns.Add("AllowDBNull", typeof(bool));
+            schemaTable.Columns.Add("IsIdentity", typeof(bool));
+            schemaTable.Columns.Add("IsLong", typeof(bool));
+            schemaTable.Columns.Add("IsReadOnly", typeof(bool));
             // Moves from the fields node to its first element child. The loop then stops at the
             // first sibling whose local name is not field.
             fields.MoveToChild(XPathNodeType.Element);
 
             while (fields.LocalName == @"field")
             {
-                DataRow row = resultSet.NewRow();
+                DataRow row = schemaTable.NewRow();
                 row[@"ColumnName"] = fields.GetAttribute(@"name", string.Empty);
                 string length = fields.GetAttribute(@"length", string.Empty);
                 if (!string.IsNullOrEmpty(length))
@@ -662,7 +661,7 @@ namespace VelsaLia.Designer.Tools
                 {
                     row[@"IsReadOnly"] = Convert.ToBoolean(readOnly);
                 }
-                resultSet.Rows.Add(row);
+                schemaTable.Rows.Add(row);
                 // MoveToNext also moves onto non-element siblings, such as comments or text, and
                 // those end the loop because their local name is not field.
                 if (!fields.MoveToNext())
@@ -670,7 +669,7 @@ namespace VelsaLia.Designer.Tools
                     break;
                 }
             }
-            return resultSet;
+            return schemaTable;
         }
 
         /// <summary>
