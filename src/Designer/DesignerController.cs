@@ -64,7 +64,7 @@ namespace VelsaLia.Designer {
             SelectView(args.Controller, args.View);
             using (DbConnection cnn = CreateConnection()) {
                 DbCommand cmd = CreateCommand(cnn);
-                XPathCommand xpath = (XPathCommand)(DbCommand)cmd;
+                XPathCommand xpath = (XPathCommand)cmd;
                 // ConfigureCommand must run before the select is replaced, since it also fills
                 // namespaces and fields; its key variables are cleared so only those named in the
                 // parameters expression remain.
@@ -183,7 +183,7 @@ namespace VelsaLia.Designer {
             }
             PopulatePageFields(page);
 
-            XPathCommand cmd = (XPathCommand)(DbCommand)command;
+            XPathCommand cmd = (XPathCommand)command;
             cmd.Page = page;
             cmd.Configuration = commandConfiguration;
             cmd.Schema = _schema;
@@ -330,15 +330,15 @@ namespace VelsaLia.Designer {
         /// </summary>
         internal void ExecuteIntegrityChecks(ActionArgs args) {
             SelectView(args.Controller, args.View);
-            XPathNodeIterator existing = Configuration.Navigator.Select("/c:dataController/c:commands/c:command/c:integrity/c:action", Configuration.Resolver);
-            while (existing.MoveNext()) {
-                string commandName = existing.Current.GetAttribute("whenCommandName", String.Empty);
-                string yield = existing.Current.GetAttribute("execute", String.Empty);
-                string select = existing.Current.GetAttribute("select", String.Empty);
+            XPathNodeIterator actions = Configuration.Navigator.Select("/c:dataController/c:commands/c:command/c:integrity/c:action", Configuration.Resolver);
+            while (actions.MoveNext()) {
+                string commandName = actions.Current.GetAttribute("whenCommandName", String.Empty);
+                string yield = actions.Current.GetAttribute("execute", String.Empty);
+                string select = actions.Current.GetAttribute("select", String.Empty);
                 if (args.CommandName == commandName) {
                     using (DbConnection cnn = CreateConnection()) {
                         DbCommand cmd = CreateCommand(cnn);
-                        XPathCommand xpath = (XPathCommand)(DbCommand)cmd;
+                        XPathCommand xpath = (XPathCommand)cmd;
                         if (yield == "DeleteAll") {
                             ConfigureCommand(cmd, null, CommandConfigurationType.Update, args.Values);
                             xpath.Yield = XPathOperationYield.DeleteAll;
