@@ -47,8 +47,8 @@ namespace VelsaLia.Designer {
             // Leading underscores are skipped. Group 1 is one word: an all-caps or digit run not
             // followed by a lowercase letter, a lowercase run, or one capital followed by
             // lowercase letters.
-            for (Match m2 = Regex.Match(text, @"_*((([A-Z\d]+)(?![a-z]))|[a-z\d]+|([A-Z][a-z\d]+))", RegexOptions.Compiled); m2.Success; m2 = m2.NextMatch()) {
-                string word = m2.Groups[1].Value;
+            for (Match match = Regex.Match(text, @"_*((([A-Z\d]+)(?![a-z]))|[a-z\d]+|([A-Z][a-z\d]+))", RegexOptions.Compiled); match.Success; match = match.NextMatch()) {
+                string word = match.Groups[1].Value;
                 // Words are recased only when the whole text is one case. For example, "ORDER_ID"
                 // becomes "Order Id", while the mixed-case "OrderID" keeps its casing.
                 if (!mixedCase && Regex.IsMatch(word, "^([A-Z\\d]+|[a-z\\d]+)$$", RegexOptions.Compiled)) {
@@ -199,19 +199,19 @@ namespace VelsaLia.Designer {
             File.WriteAllText(Path.Combine(folderPath, "Controllers.xml"), builder.Navigator.OuterXml);
             doc = new XmlDocument();
             doc.Load(Path.Combine(ProjectBuilder.LibraryRoot, @"TestBench\Application.xml"));
-            XPathNavigator nav2 = doc.CreateNavigator();
+            XPathNavigator application = doc.CreateNavigator();
             nsm = new XmlNamespaceManager(doc.NameTable);
             nsm.AddNamespace("a", "urn:schemas-velsalia-com:data-aquarium-application");
             // The template is expected to contain a Home page with one data view. Its title, path
             // and controller are replaced with the selected controller.
-            XPathNavigator page = nav2.SelectSingleNode(@"//a:page[@name='Home']", nsm);
+            XPathNavigator page = application.SelectSingleNode(@"//a:page[@name='Home']", nsm);
             page.SelectSingleNode("@title").SetValue(label);
             page.SelectSingleNode("@description").SetValue($"Preview {label}");
             page.SelectSingleNode("@path").SetValue(label);
             XPathNavigator dataView = page.SelectSingleNode("a:dataViews/a:dataView", nsm);
             dataView.SelectSingleNode("@controller").SetValue(controllerName);
             dataView.SelectSingleNode("@text").SetValue(label);
-            File.WriteAllText(Path.Combine(folderPath, "Application.xml"), nav2.OuterXml);
+            File.WriteAllText(Path.Combine(folderPath, "Application.xml"), application.OuterXml);
             // Only one generation may run at a time. The flag is set here, before the worker
             // thread starts, so a second request that arrives meanwhile is refused.
             if (!UI.ProjectContext.Current.PreviewGenerationIsInProgress) {
