@@ -60,12 +60,12 @@ namespace VelsaLia.Designer
 				}
 				_logNavigator = _logDocument.CreateNavigator().SelectSingleNode("l:log", _nm);
 				// synchronizing namespaces
-				IDictionary<string, string> t = _logNavigator.GetNamespacesInScope(XmlNamespaceScope.Local);
-				foreach (string key in t.Keys)
+				IDictionary<string, string> namespaces = _logNavigator.GetNamespacesInScope(XmlNamespaceScope.Local);
+				foreach (string key in namespaces.Keys)
 				{
 					if (string.IsNullOrEmpty(_nm.LookupNamespace(key)))
 					{
-						_nm.AddNamespace(key, t[key]);
+						_nm.AddNamespace(key, namespaces[key]);
 					}
 				}
 			}
@@ -78,12 +78,12 @@ namespace VelsaLia.Designer
 
 		public static XmlBuilder FindBuilder(string name)
 		{
-			foreach (XmlBuilder h in _builders)
+			foreach (XmlBuilder builder in _builders)
 			{
 				// The match is by file name, so "Page" matches a builder for "Page.xml" only.
-				if (Path.GetFileName(h._href) == name + ".xml")
+				if (Path.GetFileName(builder._href) == name + ".xml")
 				{
-					return h;
+					return builder;
 				}
 			}
 			return null;
@@ -197,12 +197,12 @@ namespace VelsaLia.Designer
 				bool isDesktop = ProjectBuilder.Current == null || ProjectBuilder.Current.DataModelRequired;
 				XPathNavigator basePages = baseline.SelectSingleNode("/a:application/a:pages", baselineNm);
 				SortedDictionary<string, string> basePageNames = new SortedDictionary<string, string>();
-				XPathNodeIterator baseXXPage = baseline.Select("/a:application/a:pages/a:page", baselineNm);
-				while (baseXXPage.MoveNext())
+				XPathNodeIterator basePageNodes = baseline.Select("/a:application/a:pages/a:page", baselineNm);
+				while (basePageNodes.MoveNext())
 				{
-					string pageName = baseXXPage.Current.GetAttribute("name", string.Empty);
+					string pageName = basePageNodes.Current.GetAttribute("name", string.Empty);
 					int pageIndex = 0;
-					if (int.TryParse(baseXXPage.Current.GetAttribute("index", string.Empty), out pageIndex) && maxIndex < pageIndex)
+					if (int.TryParse(basePageNodes.Current.GetAttribute("index", string.Empty), out pageIndex) && maxIndex < pageIndex)
 					{
 						maxIndex = pageIndex;
 					}
@@ -212,15 +212,15 @@ namespace VelsaLia.Designer
 					}
 				}
 				SortedDictionary<string, string> newPageList = new SortedDictionary<string, string>();
-				XPathNodeIterator newXXPage = _navigator.Select("/a:application/a:pages/a:page", baselineNm);
-				while (newXXPage.MoveNext())
+				XPathNodeIterator currentPageNodes = _navigator.Select("/a:application/a:pages/a:page", baselineNm);
+				while (currentPageNodes.MoveNext())
 				{
-					string pageName = newXXPage.Current.GetAttribute("name", string.Empty);
+					string pageName = currentPageNodes.Current.GetAttribute("name", string.Empty);
 					// "AllReports" is never carried over as a new page, and a name seen twice is
 					// taken only once.
 					if (!basePageNames.ContainsKey(pageName) && !newPageList.ContainsKey(pageName) && pageName != "AllReports")
 					{
-						newPageList.Add(pageName, newXXPage.Current.OuterXml);
+						newPageList.Add(pageName, currentPageNodes.Current.OuterXml);
 					}
 				}
 				XPathNavigator node = _navigator.SelectSingleNode("/a:application/a:pages", baselineNm);
@@ -279,7 +279,7 @@ namespace VelsaLia.Designer
 				// baseline file exists for them. Then the baseline controllers without a native
 				// schema or table, other than MyProfile, are appended. Finally the revised
 				// baseline files are applied.
-				SortedDictionary<string, string> newControlerList = new SortedDictionary<string, string>();
+				SortedDictionary<string, string> baseControllerList = new SortedDictionary<string, string>();
 				SortedDictionary<string, string> revisedControllerList = new SortedDictionary<string, string>();
 				foreach (string revisedFileName in Directory.GetFiles(ProjectContext.GetDataModelsPath()))
 				{
@@ -305,35 +305,35 @@ namespace VelsaLia.Designer
 				}
 
 				baselineNm.AddNamespace("c", "urn:schemas-velsalia-com:data-aquarium");
-				XPathNodeIterator baseXXController = _navigator.Select("/c:dataControllerCollection/c:dataController", baselineNm);
-				while (baseXXController.MoveNext())
+				XPathNodeIterator currentControllers = _navigator.Select("/c:dataControllerCollection/c:dataController", baselineNm);
+				while (currentControllers.MoveNext())
 				{
-					string controllerName = baseXXController.Current.GetAttribute("name", string.Empty);
+					string controllerName = currentControllers.Current.GetAttribute("name", string.Empty);
 					XPathNavigator baseController = baseline.SelectSingleNode(string.Format("/c:dataControllerCollection/c:dataController[@name='{0}' and not (@refresh='true')]", controllerName), baselineNm);
-					if (baseController != null && !newControlerList.ContainsKey(controllerName) && !revisedControllerList.ContainsKey(controllerName))
+					if (baseController != null && !baseControllerList.ContainsKey(controllerName) && !revisedControllerList.ContainsKey(controllerName))
 					{
-						newControlerList.Add(controllerName, baseController.OuterXml);
+						baseControllerList.Add(controllerName, baseController.OuterXml);
 					}
 				}
-				foreach (string name in newControlerList.Keys)
+				foreach (string name in baseControllerList.Keys)
 				{
 					XPathNavigator node = _navigator.SelectSingleNode(string.Format("/c:dataControllerCollection/c:dataController[@name='{0}']", name), baselineNm);
 					if (node != null)
 					{
 						// avoid apppending to buildNode!!!
-						node.ReplaceSelf(newControlerList[name]);
+						node.ReplaceSelf(baseControllerList[name]);
 					}
 				}
 				// These baseline-only controllers are appended without checking whether a
 				// controller with the same name already exists.
-				XPathNodeIterator newXXController = baseline.Select("/c:dataControllerCollection/c:dataController[not(@nativeSchema) and not(@nativeTableName) and not(@name='MyProfile')]", baselineNm);
+				XPathNodeIterator baseControllers = baseline.Select("/c:dataControllerCollection/c:dataController[not(@nativeSchema) and not(@nativeTableName) and not(@name='MyProfile')]", baselineNm);
 				{
 					XPathNavigator root = _navigator.SelectSingleNode("/c:dataControllerCollection", baselineNm);
 					if (root != null)
 					{
-						while (newXXController.MoveNext())
+						while (baseControllers.MoveNext())
 						{
-							root.AppendChild(newXXController.Current.OuterXml);
+							root.AppendChild(baseControllers.Current.OuterXml);
 						}
 					}
 					foreach (KeyValuePair<string, string> revised in revisedControllerList)
