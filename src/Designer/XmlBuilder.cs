@@ -431,25 +431,24 @@ namespace VelsaLia.Designer
 				string select = (string)revisions.Current.Evaluate("string(l:s/@p)", _nm);
 				string selectExisting = (string)revisions.Current.Evaluate("string(l:s/@e)", _nm);
 				// restoring variables
-				XPathNodeIterator nsi = revisions.Current.Select("l:s/l:v", _nm);
-				while (nsi.MoveNext())
+				XPathNodeIterator variables = revisions.Current.Select("l:s/l:v", _nm);
+				while (variables.MoveNext())
 				{
-					string key = nsi.Current.GetAttribute("n", string.Empty);
-					nm.Variables.Add(key, new ContextVariable(key, nsi.Current.GetAttribute("v", string.Empty)));
+					string key = variables.Current.GetAttribute("n", string.Empty);
+					nm.Variables.Add(key, new ContextVariable(key, variables.Current.GetAttribute("v", string.Empty)));
 				}
-				XPathNodeIterator fi = revisions.Current.Select("l:d/l:f", _nm);
-				while (fi.MoveNext())
+				XPathNodeIterator fields = revisions.Current.Select("l:d/l:f", _nm);
+				while (fields.MoveNext())
 				{
-					string p = fi.Current.GetAttribute("p", string.Empty);
-					string v = fi.Current.GetAttribute("v", string.Empty);
+					string p = fields.Current.GetAttribute("p", string.Empty);
+					string v = fields.Current.GetAttribute("v", string.Empty);
 					XPathFieldValue xv = new XPathFieldValue(new FieldValue(string.Empty, v, v), p);
 					values.Add(xv);
 				}
 
-				XPathNavigator current = revisions.Current;
 				// For node-set entries the whole entry element is the template. PerformExecute
 				// takes its child elements as the node-set instructions.
-				XPathNavigator template = yield == XPathOperationYield.NodeSet ? current : revisions.Current.SelectSingleNode("l:t/*[1]", _nm);
+				XPathNavigator template = yield == XPathOperationYield.NodeSet ? revisions.Current : revisions.Current.SelectSingleNode("l:t/*[1]", _nm);
 				// Replay passes log=false. Failures are swallowed and nothing is logged again, so
 				// replay never appends to the log it reads.
 				Execute(select, nm, values, yield, template, selectExisting, false);
@@ -842,20 +841,20 @@ namespace VelsaLia.Designer
 			}
 			else if (yield == XPathOperationYield.MakeFirst)
 			{
-				XPathNavigator allprecending = node.SelectSingleNode("preceding-sibling::*[last()]");
-				if (allprecending != null)
+				XPathNavigator firstSibling = node.SelectSingleNode("preceding-sibling::*[last()]");
+				if (firstSibling != null)
 				{
-					allprecending.InsertBefore(node);
+					firstSibling.InsertBefore(node);
 					node.DeleteSelf();
 					affected++;
 				}
 			}
 			else if (yield == XPathOperationYield.MakeLast)
 			{
-				XPathNavigator allfollowing = node.SelectSingleNode("following-sibling::*[last()]");
-				if (allfollowing != null)
+				XPathNavigator lastSibling = node.SelectSingleNode("following-sibling::*[last()]");
+				if (lastSibling != null)
 				{
-					allfollowing.InsertAfter(node);
+					lastSibling.InsertAfter(node);
 					node.DeleteSelf();
 					affected++;
 				}
