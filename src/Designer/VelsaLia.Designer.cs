@@ -42,7 +42,7 @@ namespace VelsaLia.Designer {
             }
             if ((value is string)) {
                 _type = System.Xml.XPath.XPathResultType.String;
-                _value = ((string)(value));
+                _value = value;
                 return;
             }
             if ((value is System.DateTime)) {
@@ -52,7 +52,7 @@ namespace VelsaLia.Designer {
             }
             if ((value is bool)) {
                 _type = System.Xml.XPath.XPathResultType.Boolean;
-                _value = ((bool)(value));
+                _value = value;
                 return;
             }
             _type = System.Xml.XPath.XPathResultType.Number;
@@ -192,14 +192,13 @@ namespace VelsaLia.Designer {
             return space;
         }
         public override System.Xml.Xsl.IXsltContextFunction ResolveFunction(string prefix, string name, System.Xml.XPath.XPathResultType[] ArgTypes) {
-            System.Xml.Xsl.IXsltContextFunction func = null;
             switch (name) {
                 case "current":
                     return this;
                 case "join":
                     return new XPathJoinFunction();
                 default:
-                    return func;
+                    return null;
             }
         }
 
