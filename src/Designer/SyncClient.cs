@@ -171,11 +171,11 @@ namespace VelsaLia.Designer {
 
         private string GetTimeStamp(XPathNodeIterator iterator) {
             string ts = iterator.Current.GetAttribute("t", string.Empty);
-            DateTime utc;
+            DateTime time;
             // Local-time stamps are normalised to UTC round-trip format so they sort against UTC
             // stamps; text that has Z or does not parse is kept as is.
-            if (!ts.Contains("Z") && DateTime.TryParse(ts, out utc)) {
-                ts = utc.ToUniversalTime().ToString("O");
+            if (!ts.Contains("Z") && DateTime.TryParse(ts, out time)) {
+                ts = time.ToUniversalTime().ToString("O");
             }
             return ts;
         }
@@ -207,24 +207,24 @@ namespace VelsaLia.Designer {
                     XPathDocument doc = new XPathDocument(file);
                     XPathNavigator xpath = doc.CreateNavigator();
                     if (xpath.MoveToFirstChild()) {
-                        XPathNodeIterator iterator1 = xpath.Select("log[@type='Controllers']/*");
-                        XPathNodeIterator iterator2 = xpath.Select("log[@type='Application']/*");
+                        XPathNodeIterator controllerEntries = xpath.Select("log[@type='Controllers']/*");
+                        XPathNodeIterator applicationEntries = xpath.Select("log[@type='Application']/*");
 
-                        if (iterator1 != null) {
+                        if (controllerEntries != null) {
                             int i = 0;
-                            while (iterator1.MoveNext()) {
+                            while (controllerEntries.MoveNext()) {
                                 // Key is timestamp plus a 10-digit per-file sequence, e.g.
                                 // "2020-...Z c0000000003"; with the same time entries keep their
                                 // file order, but the counter restarts per file, so equal keys
                                 // from two files can interleave.
-                                controllerLog.Add(Tuple.Create<string, string>(GetTimeStamp(iterator1) + String.Format(" c{0:D10}", i++), iterator1.Current.OuterXml));
+                                controllerLog.Add(Tuple.Create<string, string>(GetTimeStamp(controllerEntries) + String.Format(" c{0:D10}", i++), controllerEntries.Current.OuterXml));
                             }
                         }
 
-                        if (iterator2 != null) {
+                        if (applicationEntries != null) {
                             int j = 0;
-                            while (iterator2.MoveNext()) {
-                                applicationLog.Add(Tuple.Create<string, string>(GetTimeStamp(iterator2) + String.Format(" a{0:D10}", j++), iterator2.Current.OuterXml));
+                            while (applicationEntries.MoveNext()) {
+                                applicationLog.Add(Tuple.Create<string, string>(GetTimeStamp(applicationEntries) + String.Format(" a{0:D10}", j++), applicationEntries.Current.OuterXml));
                             }
                         }
                     }
