@@ -75,9 +75,8 @@ namespace VelsaLia.Designer.Tools {
             // Keeps the browser url up to its page file name, then inserts _explorerNode at the
             // first "?" of the given url and appends _ObjectTitle. A url without "?" gets no
             // _explorerNode.
-            string result = Regex.Match(ProjectContext.Current.MainForm.Browser.Url.ToString(), @"(.+?)\w+\.htm?")
+            return Regex.Match(ProjectContext.Current.MainForm.Browser.Url.ToString(), @"(.+?)\w+\.htm?")
                 .Groups[1].Value + url.Replace("?", string.Format("?_explorerNode={0}&", name)) + string.Format("&_ObjectTitle={0}", title);
-            return result;
         }
 
         private static string _currentUrl;
@@ -355,13 +354,11 @@ namespace VelsaLia.Designer.Tools {
 
         public static bool IsClipboardAction(string name) {
             // A substring match: any name containing Cut, Copy or Paste counts, such as "CopyAll".
-            bool isClipboardAction = Regex.IsMatch(name, "Cut|Copy|Paste");
-            return isClipboardAction;
+            return Regex.IsMatch(name, "Cut|Copy|Paste");
         }
 
         public static bool IsHierarchyAction(string name) {
-            bool isClipboardAction = Regex.IsMatch(name, "Rename|Delete|Clone");
-            return isClipboardAction;
+            return Regex.IsMatch(name, "Rename|Delete|Clone");
         }
 
         static void ContextMenuStrip_Opening(object sender, CancelEventArgs e) {
@@ -615,7 +612,7 @@ namespace VelsaLia.Designer.Tools {
         }
 
         static void treeView_DragLeave(object sender, System.EventArgs e) {
-            MyTreeView treeView = (MyTreeView)(object)sender;
+            MyTreeView treeView = (MyTreeView)sender;
             treeView.ClearLastDropNode();
         }
 
@@ -632,7 +629,7 @@ namespace VelsaLia.Designer.Tools {
         static void treeView_DragOver(object sender, System.Windows.Forms.DragEventArgs e) {
             if (e.Data.GetDataPresent(typeof(TreeNode))) {
                 DropAction = DragDropAction.None;
-                MyTreeView targetTree = (MyTreeView)(object)sender;
+                MyTreeView targetTree = (MyTreeView)sender;
                 TreeNode selNode = (TreeNode)e.Data.GetData(typeof(TreeNode));
                 Point pt = targetTree.PointToClient(new Point(e.X, e.Y));
                 TreeNode targetNode = targetTree.GetNodeAt(pt);
@@ -732,7 +729,7 @@ namespace VelsaLia.Designer.Tools {
                 paths.Add(((ExplorerNode)tn.Tag).NodeSetPath);
                 logicalPaths.Add(((ExplorerNode)tn.Tag).NodeSetLogicalPath);
             }
-            ExecuteNodeSetAction(targetExplorerNode.Controller, actionName, ((ExplorerNode)target.Tag).NodeSetPath, paths, ((ExplorerNode)target.Tag).NodeSetLogicalPath, logicalPaths);
+            ExecuteNodeSetAction(targetExplorerNode.Controller, actionName, targetExplorerNode.NodeSetPath, paths, targetExplorerNode.NodeSetLogicalPath, logicalPaths);
         }
 
         public static int ExecuteNodeSetAction(string controllerName, string actionName, string targetPath, string arguments, string logicalTargetPath, string logicalArguments) {
@@ -740,8 +737,7 @@ namespace VelsaLia.Designer.Tools {
             paths.Add(arguments);
             List<string> logicalPaths = new List<string>();
             logicalPaths.Add(logicalArguments);
-            int result = ExecuteNodeSetAction(controllerName, actionName, targetPath, paths, logicalTargetPath, logicalPaths);
-            return result;
+            return ExecuteNodeSetAction(controllerName, actionName, targetPath, paths, logicalTargetPath, logicalPaths);
         }
 
         public static int ExecuteNodeSetAction(string controllerName, string actionName, string targetPath, List<string> pathList, string logicalTargetPath, List<string> logicalPathList) {
@@ -1028,8 +1024,7 @@ namespace VelsaLia.Designer.Tools {
         public static XPathNavigator SelectSingleNode(XPathNavigator navigator, string xpath, params object[] args) {
             if (navigator == null)
                 navigator = Explorer.Configuration;
-            var result = navigator.SelectSingleNode(string.Format(xpath, args), NamespaceManager);
-            return result;
+            return navigator.SelectSingleNode(string.Format(xpath, args), NamespaceManager);
         }
 
         public static XPathNodeIterator Select(string xpath, params object[] args) {
@@ -1039,8 +1034,7 @@ namespace VelsaLia.Designer.Tools {
         public static XPathNodeIterator Select(XPathNavigator navigator, string xpath, params object[] args) {
             if (navigator == null)
                 navigator = Explorer.Configuration;
-            var result = navigator.Select(string.Format(xpath, args), NamespaceManager);
-            return result;
+            return navigator.Select(string.Format(xpath, args), NamespaceManager);
         }
 
         public static void PopulateTab(TabControl tabControl) {
@@ -1141,17 +1135,17 @@ namespace VelsaLia.Designer.Tools {
             foreach (Control control in controls) {
                 // Tree views are found at any depth inside the tab control; other controls are
                 // searched recursively.
-                TreeView treeView = control as MyTreeView;
+                MyTreeView treeView = control as MyTreeView;
                 if (treeView != null) {
                     if (begin) {
-                        ((MyTreeView)treeView).StopPainting = true;
-                        ((MyTreeView)treeView).SaveScrollPos();
+                        treeView.StopPainting = true;
+                        treeView.SaveScrollPos();
                         treeView.BeginUpdate();
                     }
                     else {
                         treeView.EndUpdate();
-                        ((MyTreeView)treeView).RestoreScrollPos();
-                        ((MyTreeView)treeView).StopPainting = false;
+                        treeView.RestoreScrollPos();
+                        treeView.StopPainting = false;
                     }
                 }
                 else {
@@ -1174,8 +1168,7 @@ namespace VelsaLia.Designer.Tools {
                     pageNode = pageNode.Parent;
                 }
                 if (pageNode != null) {
-                    ExplorerNode pageExplorerNode = (ExplorerNode)pageNode.Tag;
-                    return pageExplorerNode;
+                    return (ExplorerNode)pageNode.Tag;
                 }
                 return null;
             }
@@ -1428,8 +1421,7 @@ namespace VelsaLia.Designer.Tools {
             // The match evaluator reads the url from this static field, so this call is not
             // reentrant and must run on the UI thread only.
             _currentUrl = url;
-            string result = Regex.Replace(argument, @"\{((?'Scope'\w+)\.)?(?'Name'\w+)\}", new MatchEvaluator(DoReplaceSyncToken));
-            return result;
+            return Regex.Replace(argument, @"\{((?'Scope'\w+)\.)?(?'Name'\w+)\}", new MatchEvaluator(DoReplaceSyncToken));
         }
 
         private static string DoReplaceSyncToken(Match m) {
@@ -1482,8 +1474,7 @@ namespace VelsaLia.Designer.Tools {
 
             // Fallback for unscoped or "Url" tokens: {Name} takes the value of "Name=" up to the
             // next non-word character, e.g. "&id=42&" gives "42".
-            string value2 = Regex.Match(_currentUrl, string.Format(@"\W{0}=(.*?)\W", name)).Groups[1].Value;
-            return value2;
+            return Regex.Match(_currentUrl, string.Format(@"\W{0}=(.*?)\W", name)).Groups[1].Value;
         }
 
         private static string GetSyncTokenValue(string input, string name, string scope) {
