@@ -643,7 +643,7 @@ namespace VelsaLia.Designer.Tools {
                         targetTree.StartDragging(targetNode);
                         Rectangle rc = targetNode.Bounds;
                         // The drop area reaches 20 pixels left of the label to include the icon.
-                        Rectangle rc2 = new Rectangle(targetNode.Bounds.X - 20, rc.Y, rc.Width + 20, rc.Height);
+                        Rectangle rc2 = new Rectangle(targetNode.Bounds.X - ExplorerNode.NodeBoundsLeftGap, rc.Y, rc.Width + ExplorerNode.NodeBoundsLeftGap, rc.Height);
                         if (rc2.Contains(pt) && targetNode != selNode) {
                             e.Effect = DragDropEffects.Move;
                             DropAction = DragDropAction.Move;
@@ -884,7 +884,7 @@ namespace VelsaLia.Designer.Tools {
                     e.SuppressKeyPress = true;
                     // Shift+F10 opens the context menu just below the selected node, 20 pixels to
                     // the left to cover the icon.
-                    treeView.ContextMenuStrip.Show(treeView, new Point(selectedNode.Bounds.X - 20, selectedNode.Bounds.Y + selectedNode.Bounds.Height), ToolStripDropDownDirection.BelowRight);
+                    treeView.ContextMenuStrip.Show(treeView, new Point(selectedNode.Bounds.X - ExplorerNode.NodeBoundsLeftGap, selectedNode.Bounds.Y + selectedNode.Bounds.Height), ToolStripDropDownDirection.BelowRight);
                     treeView.ContextMenuStrip.Show();
                     return;
                 }
@@ -924,7 +924,7 @@ namespace VelsaLia.Designer.Tools {
 
         static void treeView_NodeMouseDoubleClick(object sender, TreeNodeMouseClickEventArgs e) {
             MyTreeView treeView = (MyTreeView)sender;
-            Rectangle rc = new Rectangle(e.Node.Bounds.X - 20, e.Node.Bounds.Y, e.Node.Bounds.Width + 20, e.Node.Bounds.Height);
+            Rectangle rc = new Rectangle(e.Node.Bounds.X - ExplorerNode.NodeBoundsLeftGap, e.Node.Bounds.Y, e.Node.Bounds.Width + ExplorerNode.NodeBoundsLeftGap, e.Node.Bounds.Height);
             if (rc.Contains(e.Location)) {
                 treeView.ClearSelection();
                 ExplorerNode.ExecuteAction(e.Node);
@@ -973,7 +973,7 @@ namespace VelsaLia.Designer.Tools {
 
                 Rectangle rc = node.Bounds;
                 // The tooltip area starts 20 pixels left of the label to include the icon.
-                Rectangle rc3 = new Rectangle(rc.Left - 20, rc.Top, rc.Width + 20, rc.Height);
+                Rectangle rc3 = new Rectangle(rc.Left - ExplorerNode.NodeBoundsLeftGap, rc.Top, rc.Width + ExplorerNode.NodeBoundsLeftGap, rc.Height);
                 // A tooltip is shown only when the label does not fit in the visible tree area,
                 // less the vertical scroll bar.
                 if (!rc2.Contains(node.Bounds) && rc3.Contains(e.Location)) {
