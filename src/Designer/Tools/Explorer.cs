@@ -102,8 +102,8 @@ namespace VelsaLia.Designer.Tools {
                     imageList.Images.Add(Path.GetFileName(file), Image.FromFile(file));
                 }
 
-                using (Bitmap bmp2 = new Bitmap(16, 16)) {
-                    using (Graphics gfx = Graphics.FromImage(bmp2)) {
+                using (Bitmap checkerboard = new Bitmap(16, 16)) {
+                    using (Graphics gfx = Graphics.FromImage(checkerboard)) {
                         gfx.Clear(Color.Transparent);
                     }
 
@@ -111,9 +111,9 @@ namespace VelsaLia.Designer.Tools {
                     // columns of odd rows, the rest transparent, so overlaying it half-dims an
                     // icon.
                     int i = 0;
-                    for (int j = 0; j < bmp2.Height; ++j) {
-                        for (int k = 0; k < bmp2.Width / 2; ++k) {
-                            bmp2.SetPixel(i, j, Color.White);
+                    for (int j = 0; j < checkerboard.Height; ++j) {
+                        for (int k = 0; k < checkerboard.Width / 2; ++k) {
+                            checkerboard.SetPixel(i, j, Color.White);
                             i += 2;
                         }
                         if (j % 2 == 0) {
@@ -124,7 +124,7 @@ namespace VelsaLia.Designer.Tools {
                         }
                     }
 
-                    TextureBrush brush = new TextureBrush(bmp2);
+                    TextureBrush brush = new TextureBrush(checkerboard);
                     foreach (var file in files) {
                         string name = Path.GetFileName(file);
                         // Every icon except those matched here gets an "Altered_" copy covered by
@@ -133,8 +133,8 @@ namespace VelsaLia.Designer.Tools {
                             // The bytes are read into memory first so the image being drawn on is
                             // not tied to a lock on the file.
                             using (Image image = Image.FromStream(new MemoryStream(File.ReadAllBytes(file)))) {
-                                using (Graphics gfx2 = Graphics.FromImage(image)) {
-                                    gfx2.FillRectangle(brush, new Rectangle(0, 0, image.Width, image.Height));
+                                using (Graphics imageGraphics = Graphics.FromImage(image)) {
+                                    imageGraphics.FillRectangle(brush, new Rectangle(0, 0, image.Width, image.Height));
                                     imageList.Images.Add("Altered_" + name, image);
                                 }
                             }
@@ -341,12 +341,12 @@ namespace VelsaLia.Designer.Tools {
                 treeView.ContextMenuStrip.Show(treeView, e.Location);
             }
             else {
-                TreeNode dropNode = treeView.GetNodeAt(e.Location);
-                if (dropNode != null) {
-                    Rectangle rc = dropNode.Bounds;
+                TreeNode clickedNode = treeView.GetNodeAt(e.Location);
+                if (clickedNode != null) {
+                    Rectangle rc = clickedNode.Bounds;
                     // A left click at the far right edge of the label selects the node.
                     if (e.Location.X >= rc.Left + rc.Width - 1) {
-                        treeView.SelectedNode = dropNode;
+                        treeView.SelectedNode = clickedNode;
                     }
                 }
             }
@@ -643,8 +643,8 @@ namespace VelsaLia.Designer.Tools {
                         targetTree.StartDragging(targetNode);
                         Rectangle rc = targetNode.Bounds;
                         // The drop area reaches 20 pixels left of the label to include the icon.
-                        Rectangle rc2 = new Rectangle(targetNode.Bounds.X - ExplorerNode.NodeBoundsLeftGap, rc.Y, rc.Width + ExplorerNode.NodeBoundsLeftGap, rc.Height);
-                        if (rc2.Contains(pt) && targetNode != selNode) {
+                        Rectangle dropArea = new Rectangle(targetNode.Bounds.X - ExplorerNode.NodeBoundsLeftGap, rc.Y, rc.Width + ExplorerNode.NodeBoundsLeftGap, rc.Height);
+                        if (dropArea.Contains(pt) && targetNode != selNode) {
                             e.Effect = DragDropEffects.Move;
                             DropAction = DragDropAction.Move;
                             // Bit 8 of KeyState is the Ctrl key; it turns a move into a copy when
@@ -659,7 +659,7 @@ namespace VelsaLia.Designer.Tools {
                                 // Outside the label, a node of the same kind is placed after the
                                 // target when the pointer is at or past the right edge, otherwise
                                 // before it.
-                                if (rc2.Right < pt.X + 1) {
+                                if (dropArea.Right < pt.X + 1) {
                                     DropAction = DragDropAction.After;
                                 }
                                 else {
@@ -964,19 +964,19 @@ namespace VelsaLia.Designer.Tools {
             }
             TreeNode node = treeView.GetNodeAt(e.X, e.Y);
             if (node != null && !treeView.MustLooseFocus) {
-                Rectangle rc2 = treeView.Bounds;
+                Rectangle visibleArea = treeView.Bounds;
                 int style = GetWindowLong(treeView.Handle, GWL_STYLE);
 
                 if ((style & WS_VSCROLL) != 0) {
-                    rc2.Size = new Size(rc2.Width - SystemInformation.VerticalScrollBarWidth, rc2.Height);
+                    visibleArea.Size = new Size(visibleArea.Width - SystemInformation.VerticalScrollBarWidth, visibleArea.Height);
                 }
 
                 Rectangle rc = node.Bounds;
                 // The tooltip area starts 20 pixels left of the label to include the icon.
-                Rectangle rc3 = new Rectangle(rc.Left - ExplorerNode.NodeBoundsLeftGap, rc.Top, rc.Width + ExplorerNode.NodeBoundsLeftGap, rc.Height);
+                Rectangle hoverArea = new Rectangle(rc.Left - ExplorerNode.NodeBoundsLeftGap, rc.Top, rc.Width + ExplorerNode.NodeBoundsLeftGap, rc.Height);
                 // A tooltip is shown only when the label does not fit in the visible tree area,
                 // less the vertical scroll bar.
-                if (!rc2.Contains(node.Bounds) && rc3.Contains(e.Location)) {
+                if (!visibleArea.Contains(node.Bounds) && hoverArea.Contains(e.Location)) {
                     string s = tt.GetToolTip(treeView);
                     if (node.Text != s) {
                         Rectangle screenRc = treeView.RectangleToScreen(rc);
