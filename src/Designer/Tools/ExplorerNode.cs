@@ -166,21 +166,21 @@ namespace VelsaLia.Designer.Tools {
                     pageRequest.Filter = filters.ToArray();
                 }
                 VelsaLia.Data.ViewPage viewPage = dataController.GetPage(queryController, queryView, pageRequest);
-                Formatter nte = new Formatter(viewPage, text);
-                Formatter nae = new Formatter(viewPage, alternativeText);
-                Formatter ntie = new Formatter(viewPage, title);
-                Formatter nspe = String.IsNullOrEmpty(nodeSetPath) ? null : new Formatter(viewPage, nodeSetPath);
-                Formatter nsle = String.IsNullOrEmpty(nodeSetLogicalPath) ? null : new Formatter(viewPage, nodeSetLogicalPath);
+                Formatter textFormatter = new Formatter(viewPage, text);
+                Formatter alternativeTextFormatter = new Formatter(viewPage, alternativeText);
+                Formatter titleFormatter = new Formatter(viewPage, title);
+                Formatter nodeSetPathFormatter = String.IsNullOrEmpty(nodeSetPath) ? null : new Formatter(viewPage, nodeSetPath);
+                Formatter nodeSetLogicalPathFormatter = String.IsNullOrEmpty(nodeSetLogicalPath) ? null : new Formatter(viewPage, nodeSetLogicalPath);
                 // -1 means no expandWhen column, and the child state then comes from hasNode
                 // alone.
                 int expandWhenQueryFieldIndex = String.IsNullOrEmpty(queryExpandWhen) ? -1 : viewPage.Fields.IndexOf(viewPage.FindField(queryExpandWhen));
                 List<int> querykeyFieldIndices = null;
                 foreach (object[] row in viewPage.Rows) {
                     string resolvedImageUrl = ResolveImageUrl(imageUrl, viewPage, row);
-                    ExplorerNode e = new ExplorerNode(enodeName, nte.Format(row), ntie.Format(row), style, queryController, queryView, nspe == null ? null : nspe.Format(row), nsle == null ? null : nsle.Format(row), drop);
+                    ExplorerNode explorerNode = new ExplorerNode(enodeName, textFormatter.Format(row), titleFormatter.Format(row), style, queryController, queryView, nodeSetPathFormatter == null ? null : nodeSetPathFormatter.Format(row), nodeSetLogicalPathFormatter == null ? null : nodeSetLogicalPathFormatter.Format(row), drop);
                     // Text that formats to empty falls back to alternativeText.
-                    if (String.IsNullOrEmpty(e.Text)) {
-                        e.Text = nae.Format(row);
+                    if (String.IsNullOrEmpty(explorerNode.Text)) {
+                        explorerNode.Text = alternativeTextFormatter.Format(row);
                     }
                     bool state = hasNode;
                     if (hasNode && expandWhenQueryFieldIndex != -1) {
@@ -188,8 +188,8 @@ namespace VelsaLia.Designer.Tools {
                         // configuration defines child nodes at all.
                         state = (row[expandWhenQueryFieldIndex] != null);
                     }
-                    TreeNode node1 = new TreeNode(e.Text, treeView.ImageList.Images.IndexOfKey(resolvedImageUrl), treeView.ImageList.Images.IndexOfKey(resolvedImageUrl), state ? ExpandableNodeCollection() : EmptyNodeCollection);
-                    treeNodes.Add(node1);
+                    TreeNode treeNode = new TreeNode(explorerNode.Text, treeView.ImageList.Images.IndexOfKey(resolvedImageUrl), treeView.ImageList.Images.IndexOfKey(resolvedImageUrl), state ? ExpandableNodeCollection() : EmptyNodeCollection);
+                    treeNodes.Add(treeNode);
                     // Key column positions are resolved once, from the first row, and reused for
                     // every row of the same page.
                     if (querykeyFieldIndices == null) {
@@ -201,16 +201,16 @@ namespace VelsaLia.Designer.Tools {
                     for (int i = 0; i < key.Length; i++) {
                         // Key names come from the query attribute in order. SortedDictionary.Add
                         // throws when a name repeats in the list.
-                        e.Key.Add(key[i], row[querykeyFieldIndices[i]]);
+                        explorerNode.Key.Add(key[i], row[querykeyFieldIndices[i]]);
                     }
-                    node1.Tag = e;
+                    treeNode.Tag = explorerNode;
                 }
                 // Hierarchy nodes are first all added flat, then regrouped by path. The list is a
                 // copy because regrouping moves nodes out of treeNodes.
                 if (style == "Hierarchy") {
                     List<TreeNode> nodes = new List<TreeNode>();
-                    foreach (TreeNode node1 in treeNodes) {
-                        nodes.Add(node1);
+                    foreach (TreeNode treeNode in treeNodes) {
+                        nodes.Add(treeNode);
                     }
                     CreateNodeHierarchy(nodes, null, enodeName);
                 }
@@ -222,19 +222,19 @@ namespace VelsaLia.Designer.Tools {
                 if (String.IsNullOrEmpty(controller)) {
                     controller = parentNode.Controller;
                 }
-                ExplorerNode e = new ExplorerNode(enodeName, parentNode.Format(text), parentNode.Format(title), style, controller, null, String.IsNullOrEmpty(nodeSetPath) ? null : parentNode.Format(nodeSetPath), String.IsNullOrEmpty(nodeSetLogicalPath) ? null : parentNode.Format(nodeSetLogicalPath), drop);
+                ExplorerNode explorerNode = new ExplorerNode(enodeName, parentNode.Format(text), parentNode.Format(title), style, controller, null, String.IsNullOrEmpty(nodeSetPath) ? null : parentNode.Format(nodeSetPath), String.IsNullOrEmpty(nodeSetLogicalPath) ? null : parentNode.Format(nodeSetLogicalPath), drop);
                 // The parent's key dictionary is shared, not copied, so both nodes see the same
                 // values.
-                e.Key = parentNode.Key;
+                explorerNode.Key = parentNode.Key;
                 bool state = hasNode;
                 if (!String.IsNullOrEmpty(expandWhen)) {
                     // Indexing a key that is missing throws, so expandWhen must name a key the
                     // parent has.
                     state = (parentNode.Key[expandWhen] != null);
                 }
-                TreeNode node1 = new TreeNode(e.Text, treeView.ImageList.Images.IndexOfKey(imageUrl), treeView.ImageList.Images.IndexOfKey(selectedImageUrl), state ? ExpandableNodeCollection() : EmptyNodeCollection);
-                treeNodes.Add(node1);
-                node1.Tag = e;
+                TreeNode treeNode = new TreeNode(explorerNode.Text, treeView.ImageList.Images.IndexOfKey(imageUrl), treeView.ImageList.Images.IndexOfKey(selectedImageUrl), state ? ExpandableNodeCollection() : EmptyNodeCollection);
+                treeNodes.Add(treeNode);
+                treeNode.Tag = explorerNode;
             }
             treeView.EndUpdate();
         }
