@@ -318,14 +318,14 @@ namespace VelsaLia.Designer.Tools {
                 }
             }
             else {
-                string pp = NodeSet.NormalizePagePath(((ExplorerNode)parent.Tag).Text, false);
+                string parentPath = NodeSet.NormalizePagePath(((ExplorerNode)parent.Tag).Text, false);
                 while (index < nodes.Count) {
                     TreeNode n = nodes[index];
                     ExplorerNode en = (ExplorerNode)n.Tag;
                     string enPath = NodeSet.NormalizePagePath(en.Text, false);
                     // A match is any path starting with the parent's path. Claimed nodes leave the
                     // list, so deeper ones are taken by the nearest level first.
-                    if (enPath.StartsWith(pp) && en.SupportsHierarchy) {
+                    if (enPath.StartsWith(parentPath) && en.SupportsHierarchy) {
                         parent.Expand();
                         n.Remove();
                         parent.Nodes.Add(n);
@@ -333,7 +333,7 @@ namespace VelsaLia.Designer.Tools {
                         // Only the first segment after the parent's prefix is shown. For parent
                         // "Home" and child "Home|Sub|Item", the text becomes "Sub" once the prefix
                         // is cut.
-                        string[] paths = enPath.Substring(pp.Length).Split('|');
+                        string[] paths = enPath.Substring(parentPath.Length).Split('|');
                         n.Text = paths[0];
                         CreateNodeHierarchy(nodes, n, name);
                         ForceExpandChildNodes(n);
@@ -923,7 +923,6 @@ namespace VelsaLia.Designer.Tools {
         }
 
         void ExecuteNavigateAction(TreeNode node, String argument) {
-            ExplorerNode en = (ExplorerNode)node.Tag;
             argument = Format(argument, node);
             String url = ExpandWithMandatoryParameters(argument);
             VelsaLia.UI.ProjectContext.Current.MainForm.Browser.Navigate(url);
@@ -1118,10 +1117,10 @@ namespace VelsaLia.Designer.Tools {
                 String fieldName = m.Groups["FieldName"].Value;
                 String fieldValue = m.Groups["Value"].Value;
                 String index = m.Groups["Index"].Value;
-                List<TreeNode> normalizedNodes = new List<TreeNode>();
+                List<TreeNode> matchedNodes = new List<TreeNode>();
                 if (path.StartsWith("/*")) {
                     path = path.Substring(2);
-                    FindTreeNodeAnywhere(nodes, name, fieldName, fieldValue, normalizedNodes);
+                    FindTreeNodeAnywhere(nodes, name, fieldName, fieldValue, matchedNodes);
                 }
                 else {
                     TreeNode node = null;
@@ -1140,11 +1139,10 @@ namespace VelsaLia.Designer.Tools {
                         node = FindTreeNode(nodes, name, fieldName, fieldValue);
                     }
                     if (node != null) {
-                        normalizedNodes.Add(node);
+                        matchedNodes.Add(node);
                     }
                 }
-                foreach (TreeNode n in normalizedNodes) {
-                    ExplorerNode en = (ExplorerNode)n.Tag;
+                foreach (TreeNode n in matchedNodes) {
                     // A match shorter than the path means more segments follow. Otherwise this
                     // node is the target.
                     if (m.Length < path.Length) {
