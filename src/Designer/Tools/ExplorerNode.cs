@@ -459,14 +459,14 @@ namespace VelsaLia.Designer.Tools {
                 String path = null;
                 if (argument == "Handler") {
                     String customHandlerPath = String.Format(@"{0}\{1}\custom\Rules\{2}\{3}.{4}", builder.ReadVariable("$ProjectPath"), ns, this.Key["Controller"], this.Key["Handler"], builder.ReadVariable("$CodeExtension"));
-                    String customHandler = String.Format(@"{0}\{1}\Rules\{2}.{3}", builder.ReadVariable("$ProjectPath"), ns, this.Key["Handler"], builder.ReadVariable("$CodeExtension"));
+                    String generatedHandlerPath = String.Format(@"{0}\{1}\Rules\{2}.{3}", builder.ReadVariable("$ProjectPath"), ns, this.Key["Handler"], builder.ReadVariable("$CodeExtension"));
                     // A custom copy of a file wins over the generated one.
                     if (File.Exists(customHandlerPath)) {
                         path = customHandlerPath;
                     }
                     else
-                        if (File.Exists(customHandler)) {
-                            path = customHandler;
+                        if (File.Exists(generatedHandlerPath)) {
+                            path = generatedHandlerPath;
                         }
                         else if (!String.IsNullOrEmpty(Convert.ToString(Key["Handler"]))) {
                             path = null;
@@ -474,13 +474,13 @@ namespace VelsaLia.Designer.Tools {
                         }
                         else if (builder.ReadVariable("$BLL_SharedBusinessRules") == "true") {
                             customHandlerPath = String.Format(@"{0}\{1}\custom\Rules\SharedBusinessRules.{2}", builder.ReadVariable("$ProjectPath"), ns, builder.ReadVariable("$CodeExtension"));
-                            customHandler = String.Format(@"{0}\{1}\Rules\SharedBusinessRules.{2}", builder.ReadVariable("$ProjectPath"), ns, builder.ReadVariable("$CodeExtension"));
+                            generatedHandlerPath = String.Format(@"{0}\{1}\Rules\SharedBusinessRules.{2}", builder.ReadVariable("$ProjectPath"), ns, builder.ReadVariable("$CodeExtension"));
                             if (File.Exists(customHandlerPath)) {
                                 path = customHandlerPath;
                             }
                             else
-                                if (File.Exists(customHandler)) {
-                                    path = customHandler;
+                                if (File.Exists(generatedHandlerPath)) {
+                                    path = generatedHandlerPath;
                                 }
                                 else {
                                     path = null;
@@ -492,13 +492,13 @@ namespace VelsaLia.Designer.Tools {
                     // The custom code file sits in a folder named after the controller and repeats
                     // that name in the file name.
                     String customHandlerPath = String.Format(@"{0}\{1}\custom\Rules\{2}\{2}.{3}.{4}", builder.ReadVariable("$ProjectPath"), ns, this.Key["Controller"], this.Key["RuleId"], builder.ReadVariable("$CodeExtension"));
-                    String customHandler = String.Format(@"{0}\{1}\Rules\{2}.{3}.{4}", builder.ReadVariable("$ProjectPath"), ns, this.Key["Controller"], this.Key["RuleId"], builder.ReadVariable("$CodeExtension"));
+                    String generatedHandlerPath = String.Format(@"{0}\{1}\Rules\{2}.{3}.{4}", builder.ReadVariable("$ProjectPath"), ns, this.Key["Controller"], this.Key["RuleId"], builder.ReadVariable("$CodeExtension"));
                     if (File.Exists(customHandlerPath)) {
                         path = customHandlerPath;
                     }
                     else
-                        if (File.Exists(customHandler)) {
-                            path = customHandler;
+                        if (File.Exists(generatedHandlerPath)) {
+                            path = generatedHandlerPath;
                         }
                         else {
                             path = null;
