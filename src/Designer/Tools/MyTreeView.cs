@@ -230,11 +230,11 @@ namespace VelsaLia.Designer.Tools
         {
             RestoreScrollPos(false);
         }
-        public void RestoreScrollPos(bool verticaOnly)
+        public void RestoreScrollPos(bool horizontalOnly)
         {
             // With the flag set, the saved Y is replaced by the current Y, so only the horizontal
             // position changes. The replaced Y stays saved for later restores.
-            if (verticaOnly)
+            if (horizontalOnly)
             {
                 Point p = GetScrollPosition();
                 _currentScrollPos.Y = p.Y;
@@ -334,9 +334,9 @@ namespace VelsaLia.Designer.Tools
             // with the same Name as the first selected node, so a selection only holds one kind. A
             // Tag of any other type throws.
             if (_selection.Count == 0) return true;
-            ExplorerNode node2 = (ExplorerNode)node.Tag;
-            ExplorerNode node1 = (ExplorerNode)_selection[0].Tag;
-            return node2.Name == node1.Name;
+            ExplorerNode explorerNode = (ExplorerNode)node.Tag;
+            ExplorerNode firstSelected = (ExplorerNode)_selection[0].Tag;
+            return explorerNode.Name == firstSelected.Name;
         }
 
         public void AddToSelection(TreeNode node)
