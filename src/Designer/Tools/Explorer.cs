@@ -75,9 +75,8 @@ namespace VelsaLia.Designer.Tools {
             // Keeps the browser url up to its page file name, then inserts _explorerNode at the
             // first "?" of the given url and appends _ObjectTitle. A url without "?" gets no
             // _explorerNode.
-            string result = Regex.Match(ProjectContext.Current.MainForm.Browser.Url.ToString(), @"(.+?)\w+\.htm?")
+            return Regex.Match(ProjectContext.Current.MainForm.Browser.Url.ToString(), @"(.+?)\w+\.htm?")
                 .Groups[1].Value + url.Replace("?", string.Format("?_explorerNode={0}&", name)) + string.Format("&_ObjectTitle={0}", title);
-            return result;
         }
 
         private static string _currentUrl;
@@ -103,8 +102,8 @@ namespace VelsaLia.Designer.Tools {
                     imageList.Images.Add(Path.GetFileName(file), Image.FromFile(file));
                 }
 
-                using (Bitmap bmp2 = new Bitmap(16, 16)) {
-                    using (Graphics gfx = Graphics.FromImage(bmp2)) {
+                using (Bitmap checkerboard = new Bitmap(16, 16)) {
+                    using (Graphics gfx = Graphics.FromImage(checkerboard)) {
                         gfx.Clear(Color.Transparent);
                     }
 
@@ -112,9 +111,9 @@ namespace VelsaLia.Designer.Tools {
                     // columns of odd rows, the rest transparent, so overlaying it half-dims an
                     // icon.
                     int i = 0;
-                    for (int j = 0; j < bmp2.Height; ++j) {
-                        for (int k = 0; k < bmp2.Width / 2; ++k) {
-                            bmp2.SetPixel(i, j, Color.White);
+                    for (int j = 0; j < checkerboard.Height; ++j) {
+                        for (int k = 0; k < checkerboard.Width / 2; ++k) {
+                            checkerboard.SetPixel(i, j, Color.White);
                             i += 2;
                         }
                         if (j % 2 == 0) {
@@ -125,7 +124,7 @@ namespace VelsaLia.Designer.Tools {
                         }
                     }
 
-                    TextureBrush brush = new TextureBrush(bmp2);
+                    TextureBrush brush = new TextureBrush(checkerboard);
                     foreach (var file in files) {
                         string name = Path.GetFileName(file);
                         // Every icon except those matched here gets an "Altered_" copy covered by
@@ -134,8 +133,8 @@ namespace VelsaLia.Designer.Tools {
                             // The bytes are read into memory first so the image being drawn on is
                             // not tied to a lock on the file.
                             using (Image image = Image.FromStream(new MemoryStream(File.ReadAllBytes(file)))) {
-                                using (Graphics gfx2 = Graphics.FromImage(image)) {
-                                    gfx2.FillRectangle(brush, new Rectangle(0, 0, image.Width, image.Height));
+                                using (Graphics imageGraphics = Graphics.FromImage(image)) {
+                                    imageGraphics.FillRectangle(brush, new Rectangle(0, 0, image.Width, image.Height));
                                     imageList.Images.Add("Altered_" + name, image);
                                 }
                             }
@@ -342,12 +341,12 @@ namespace VelsaLia.Designer.Tools {
                 treeView.ContextMenuStrip.Show(treeView, e.Location);
             }
             else {
-                TreeNode dropNode = treeView.GetNodeAt(e.Location);
-                if (dropNode != null) {
-                    Rectangle rc = dropNode.Bounds;
+                TreeNode clickedNode = treeView.GetNodeAt(e.Location);
+                if (clickedNode != null) {
+                    Rectangle rc = clickedNode.Bounds;
                     // A left click at the far right edge of the label selects the node.
                     if (e.Location.X >= rc.Left + rc.Width - 1) {
-                        treeView.SelectedNode = dropNode;
+                        treeView.SelectedNode = clickedNode;
                     }
                 }
             }
@@ -355,13 +354,11 @@ namespace VelsaLia.Designer.Tools {
 
         public static bool IsClipboardAction(string name) {
             // A substring match: any name containing Cut, Copy or Paste counts, such as "CopyAll".
-            bool isClipboardAction = Regex.IsMatch(name, "Cut|Copy|Paste");
-            return isClipboardAction;
+            return Regex.IsMatch(name, "Cut|Copy|Paste");
         }
 
         public static bool IsHierarchyAction(string name) {
-            bool isClipboardAction = Regex.IsMatch(name, "Rename|Delete|Clone");
-            return isClipboardAction;
+            return Regex.IsMatch(name, "Rename|Delete|Clone");
         }
 
         static void ContextMenuStrip_Opening(object sender, CancelEventArgs e) {
@@ -615,7 +612,7 @@ namespace VelsaLia.Designer.Tools {
         }
 
         static void treeView_DragLeave(object sender, System.EventArgs e) {
-            MyTreeView treeView = (MyTreeView)(object)sender;
+            MyTreeView treeView = (MyTreeView)sender;
             treeView.ClearLastDropNode();
         }
 
@@ -632,7 +629,7 @@ namespace VelsaLia.Designer.Tools {
         static void treeView_DragOver(object sender, System.Windows.Forms.DragEventArgs e) {
             if (e.Data.GetDataPresent(typeof(TreeNode))) {
                 DropAction = DragDropAction.None;
-                MyTreeView targetTree = (MyTreeView)(object)sender;
+                MyTreeView targetTree = (MyTreeView)sender;
                 TreeNode selNode = (TreeNode)e.Data.GetData(typeof(TreeNode));
                 Point pt = targetTree.PointToClient(new Point(e.X, e.Y));
                 TreeNode targetNode = targetTree.GetNodeAt(pt);
@@ -646,8 +643,8 @@ namespace VelsaLia.Designer.Tools {
                         targetTree.StartDragging(targetNode);
                         Rectangle rc = targetNode.Bounds;
                         // The drop area reaches 20 pixels left of the label to include the icon.
-                        Rectangle rc2 = new Rectangle(targetNode.Bounds.X - 20, rc.Y, rc.Width + 20, rc.Height);
-                        if (rc2.Contains(pt) && targetNode != selNode) {
+                        Rectangle dropArea = new Rectangle(targetNode.Bounds.X - ExplorerNode.NodeBoundsLeftGap, rc.Y, rc.Width + ExplorerNode.NodeBoundsLeftGap, rc.Height);
+                        if (dropArea.Contains(pt) && targetNode != selNode) {
                             e.Effect = DragDropEffects.Move;
                             DropAction = DragDropAction.Move;
                             // Bit 8 of KeyState is the Ctrl key; it turns a move into a copy when
@@ -662,7 +659,7 @@ namespace VelsaLia.Designer.Tools {
                                 // Outside the label, a node of the same kind is placed after the
                                 // target when the pointer is at or past the right edge, otherwise
                                 // before it.
-                                if (rc2.Right < pt.X + 1) {
+                                if (dropArea.Right < pt.X + 1) {
                                     DropAction = DragDropAction.After;
                                 }
                                 else {
@@ -732,7 +729,7 @@ namespace VelsaLia.Designer.Tools {
                 paths.Add(((ExplorerNode)tn.Tag).NodeSetPath);
                 logicalPaths.Add(((ExplorerNode)tn.Tag).NodeSetLogicalPath);
             }
-            ExecuteNodeSetAction(targetExplorerNode.Controller, actionName, ((ExplorerNode)target.Tag).NodeSetPath, paths, ((ExplorerNode)target.Tag).NodeSetLogicalPath, logicalPaths);
+            ExecuteNodeSetAction(targetExplorerNode.Controller, actionName, targetExplorerNode.NodeSetPath, paths, targetExplorerNode.NodeSetLogicalPath, logicalPaths);
         }
 
         public static int ExecuteNodeSetAction(string controllerName, string actionName, string targetPath, string arguments, string logicalTargetPath, string logicalArguments) {
@@ -740,8 +737,7 @@ namespace VelsaLia.Designer.Tools {
             paths.Add(arguments);
             List<string> logicalPaths = new List<string>();
             logicalPaths.Add(logicalArguments);
-            int result = ExecuteNodeSetAction(controllerName, actionName, targetPath, paths, logicalTargetPath, logicalPaths);
-            return result;
+            return ExecuteNodeSetAction(controllerName, actionName, targetPath, paths, logicalTargetPath, logicalPaths);
         }
 
         public static int ExecuteNodeSetAction(string controllerName, string actionName, string targetPath, List<string> pathList, string logicalTargetPath, List<string> logicalPathList) {
@@ -888,7 +884,7 @@ namespace VelsaLia.Designer.Tools {
                     e.SuppressKeyPress = true;
                     // Shift+F10 opens the context menu just below the selected node, 20 pixels to
                     // the left to cover the icon.
-                    treeView.ContextMenuStrip.Show(treeView, new Point(selectedNode.Bounds.X - 20, selectedNode.Bounds.Y + selectedNode.Bounds.Height), ToolStripDropDownDirection.BelowRight);
+                    treeView.ContextMenuStrip.Show(treeView, new Point(selectedNode.Bounds.X - ExplorerNode.NodeBoundsLeftGap, selectedNode.Bounds.Y + selectedNode.Bounds.Height), ToolStripDropDownDirection.BelowRight);
                     treeView.ContextMenuStrip.Show();
                     return;
                 }
@@ -928,7 +924,7 @@ namespace VelsaLia.Designer.Tools {
 
         static void treeView_NodeMouseDoubleClick(object sender, TreeNodeMouseClickEventArgs e) {
             MyTreeView treeView = (MyTreeView)sender;
-            Rectangle rc = new Rectangle(e.Node.Bounds.X - 20, e.Node.Bounds.Y, e.Node.Bounds.Width + 20, e.Node.Bounds.Height);
+            Rectangle rc = new Rectangle(e.Node.Bounds.X - ExplorerNode.NodeBoundsLeftGap, e.Node.Bounds.Y, e.Node.Bounds.Width + ExplorerNode.NodeBoundsLeftGap, e.Node.Bounds.Height);
             if (rc.Contains(e.Location)) {
                 treeView.ClearSelection();
                 ExplorerNode.ExecuteAction(e.Node);
@@ -968,19 +964,19 @@ namespace VelsaLia.Designer.Tools {
             }
             TreeNode node = treeView.GetNodeAt(e.X, e.Y);
             if (node != null && !treeView.MustLooseFocus) {
-                Rectangle rc2 = treeView.Bounds;
+                Rectangle visibleArea = treeView.Bounds;
                 int style = GetWindowLong(treeView.Handle, GWL_STYLE);
 
                 if ((style & WS_VSCROLL) != 0) {
-                    rc2.Size = new Size(rc2.Width - SystemInformation.VerticalScrollBarWidth, rc2.Height);
+                    visibleArea.Size = new Size(visibleArea.Width - SystemInformation.VerticalScrollBarWidth, visibleArea.Height);
                 }
 
                 Rectangle rc = node.Bounds;
                 // The tooltip area starts 20 pixels left of the label to include the icon.
-                Rectangle rc3 = new Rectangle(rc.Left - 20, rc.Top, rc.Width + 20, rc.Height);
+                Rectangle hoverArea = new Rectangle(rc.Left - ExplorerNode.NodeBoundsLeftGap, rc.Top, rc.Width + ExplorerNode.NodeBoundsLeftGap, rc.Height);
                 // A tooltip is shown only when the label does not fit in the visible tree area,
                 // less the vertical scroll bar.
-                if (!rc2.Contains(node.Bounds) && rc3.Contains(e.Location)) {
+                if (!visibleArea.Contains(node.Bounds) && hoverArea.Contains(e.Location)) {
                     string s = tt.GetToolTip(treeView);
                     if (node.Text != s) {
                         Rectangle screenRc = treeView.RectangleToScreen(rc);
@@ -1028,8 +1024,7 @@ namespace VelsaLia.Designer.Tools {
         public static XPathNavigator SelectSingleNode(XPathNavigator navigator, string xpath, params object[] args) {
             if (navigator == null)
                 navigator = Explorer.Configuration;
-            var result = navigator.SelectSingleNode(string.Format(xpath, args), NamespaceManager);
-            return result;
+            return navigator.SelectSingleNode(string.Format(xpath, args), NamespaceManager);
         }
 
         public static XPathNodeIterator Select(string xpath, params object[] args) {
@@ -1039,8 +1034,7 @@ namespace VelsaLia.Designer.Tools {
         public static XPathNodeIterator Select(XPathNavigator navigator, string xpath, params object[] args) {
             if (navigator == null)
                 navigator = Explorer.Configuration;
-            var result = navigator.Select(string.Format(xpath, args), NamespaceManager);
-            return result;
+            return navigator.Select(string.Format(xpath, args), NamespaceManager);
         }
 
         public static void PopulateTab(TabControl tabControl) {
@@ -1141,17 +1135,17 @@ namespace VelsaLia.Designer.Tools {
             foreach (Control control in controls) {
                 // Tree views are found at any depth inside the tab control; other controls are
                 // searched recursively.
-                TreeView treeView = control as MyTreeView;
+                MyTreeView treeView = control as MyTreeView;
                 if (treeView != null) {
                     if (begin) {
-                        ((MyTreeView)treeView).StopPainting = true;
-                        ((MyTreeView)treeView).SaveScrollPos();
+                        treeView.StopPainting = true;
+                        treeView.SaveScrollPos();
                         treeView.BeginUpdate();
                     }
                     else {
                         treeView.EndUpdate();
-                        ((MyTreeView)treeView).RestoreScrollPos();
-                        ((MyTreeView)treeView).StopPainting = false;
+                        treeView.RestoreScrollPos();
+                        treeView.StopPainting = false;
                     }
                 }
                 else {
@@ -1174,8 +1168,7 @@ namespace VelsaLia.Designer.Tools {
                     pageNode = pageNode.Parent;
                 }
                 if (pageNode != null) {
-                    ExplorerNode pageExplorerNode = (ExplorerNode)pageNode.Tag;
-                    return pageExplorerNode;
+                    return (ExplorerNode)pageNode.Tag;
                 }
                 return null;
             }
@@ -1428,8 +1421,7 @@ namespace VelsaLia.Designer.Tools {
             // The match evaluator reads the url from this static field, so this call is not
             // reentrant and must run on the UI thread only.
             _currentUrl = url;
-            string result = Regex.Replace(argument, @"\{((?'Scope'\w+)\.)?(?'Name'\w+)\}", new MatchEvaluator(DoReplaceSyncToken));
-            return result;
+            return Regex.Replace(argument, @"\{((?'Scope'\w+)\.)?(?'Name'\w+)\}", new MatchEvaluator(DoReplaceSyncToken));
         }
 
         private static string DoReplaceSyncToken(Match m) {
@@ -1482,8 +1474,7 @@ namespace VelsaLia.Designer.Tools {
 
             // Fallback for unscoped or "Url" tokens: {Name} takes the value of "Name=" up to the
             // next non-word character, e.g. "&id=42&" gives "42".
-            string value2 = Regex.Match(_currentUrl, string.Format(@"\W{0}=(.*?)\W", name)).Groups[1].Value;
-            return value2;
+            return Regex.Match(_currentUrl, string.Format(@"\W{0}=(.*?)\W", name)).Groups[1].Value;
         }
 
         private static string GetSyncTokenValue(string input, string name, string scope) {

@@ -166,21 +166,21 @@ namespace VelsaLia.Designer.Tools {
                     pageRequest.Filter = filters.ToArray();
                 }
                 VelsaLia.Data.ViewPage viewPage = dataController.GetPage(queryController, queryView, pageRequest);
-                Formatter nte = new Formatter(viewPage, text);
-                Formatter nae = new Formatter(viewPage, alternativeText);
-                Formatter ntie = new Formatter(viewPage, title);
-                Formatter nspe = String.IsNullOrEmpty(nodeSetPath) ? null : new Formatter(viewPage, nodeSetPath);
-                Formatter nsle = String.IsNullOrEmpty(nodeSetLogicalPath) ? null : new Formatter(viewPage, nodeSetLogicalPath);
+                Formatter textFormatter = new Formatter(viewPage, text);
+                Formatter alternativeTextFormatter = new Formatter(viewPage, alternativeText);
+                Formatter titleFormatter = new Formatter(viewPage, title);
+                Formatter nodeSetPathFormatter = String.IsNullOrEmpty(nodeSetPath) ? null : new Formatter(viewPage, nodeSetPath);
+                Formatter nodeSetLogicalPathFormatter = String.IsNullOrEmpty(nodeSetLogicalPath) ? null : new Formatter(viewPage, nodeSetLogicalPath);
                 // -1 means no expandWhen column, and the child state then comes from hasNode
                 // alone.
                 int expandWhenQueryFieldIndex = String.IsNullOrEmpty(queryExpandWhen) ? -1 : viewPage.Fields.IndexOf(viewPage.FindField(queryExpandWhen));
                 List<int> querykeyFieldIndices = null;
                 foreach (object[] row in viewPage.Rows) {
                     string resolvedImageUrl = ResolveImageUrl(imageUrl, viewPage, row);
-                    ExplorerNode e = new ExplorerNode(enodeName, nte.Format(row), ntie.Format(row), style, queryController, queryView, nspe == null ? null : nspe.Format(row), nsle == null ? null : nsle.Format(row), drop);
+                    ExplorerNode explorerNode = new ExplorerNode(enodeName, textFormatter.Format(row), titleFormatter.Format(row), style, queryController, queryView, nodeSetPathFormatter == null ? null : nodeSetPathFormatter.Format(row), nodeSetLogicalPathFormatter == null ? null : nodeSetLogicalPathFormatter.Format(row), drop);
                     // Text that formats to empty falls back to alternativeText.
-                    if (String.IsNullOrEmpty(e.Text)) {
-                        e.Text = nae.Format(row);
+                    if (String.IsNullOrEmpty(explorerNode.Text)) {
+                        explorerNode.Text = alternativeTextFormatter.Format(row);
                     }
                     bool state = hasNode;
                     if (hasNode && expandWhenQueryFieldIndex != -1) {
@@ -188,8 +188,8 @@ namespace VelsaLia.Designer.Tools {
                         // configuration defines child nodes at all.
                         state = (row[expandWhenQueryFieldIndex] != null);
                     }
-                    TreeNode node1 = new TreeNode(e.Text, treeView.ImageList.Images.IndexOfKey(resolvedImageUrl), treeView.ImageList.Images.IndexOfKey(resolvedImageUrl), state ? ExpandableNodeCollection() : EmptyNodeCollection);
-                    treeNodes.Add(node1);
+                    TreeNode treeNode = new TreeNode(explorerNode.Text, treeView.ImageList.Images.IndexOfKey(resolvedImageUrl), treeView.ImageList.Images.IndexOfKey(resolvedImageUrl), state ? ExpandableNodeCollection() : EmptyNodeCollection);
+                    treeNodes.Add(treeNode);
                     // Key column positions are resolved once, from the first row, and reused for
                     // every row of the same page.
                     if (querykeyFieldIndices == null) {
@@ -201,16 +201,16 @@ namespace VelsaLia.Designer.Tools {
                     for (int i = 0; i < key.Length; i++) {
                         // Key names come from the query attribute in order. SortedDictionary.Add
                         // throws when a name repeats in the list.
-                        e.Key.Add(key[i], row[querykeyFieldIndices[i]]);
+                        explorerNode.Key.Add(key[i], row[querykeyFieldIndices[i]]);
                     }
-                    node1.Tag = e;
+                    treeNode.Tag = explorerNode;
                 }
                 // Hierarchy nodes are first all added flat, then regrouped by path. The list is a
                 // copy because regrouping moves nodes out of treeNodes.
                 if (style == "Hierarchy") {
                     List<TreeNode> nodes = new List<TreeNode>();
-                    foreach (TreeNode node1 in treeNodes) {
-                        nodes.Add(node1);
+                    foreach (TreeNode treeNode in treeNodes) {
+                        nodes.Add(treeNode);
                     }
                     CreateNodeHierarchy(nodes, null, enodeName);
                 }
@@ -222,19 +222,19 @@ namespace VelsaLia.Designer.Tools {
                 if (String.IsNullOrEmpty(controller)) {
                     controller = parentNode.Controller;
                 }
-                ExplorerNode e = new ExplorerNode(enodeName, parentNode.Format(text), parentNode.Format(title), style, controller, null, String.IsNullOrEmpty(nodeSetPath) ? null : parentNode.Format(nodeSetPath), String.IsNullOrEmpty(nodeSetLogicalPath) ? null : parentNode.Format(nodeSetLogicalPath), drop);
+                ExplorerNode explorerNode = new ExplorerNode(enodeName, parentNode.Format(text), parentNode.Format(title), style, controller, null, String.IsNullOrEmpty(nodeSetPath) ? null : parentNode.Format(nodeSetPath), String.IsNullOrEmpty(nodeSetLogicalPath) ? null : parentNode.Format(nodeSetLogicalPath), drop);
                 // The parent's key dictionary is shared, not copied, so both nodes see the same
                 // values.
-                e.Key = parentNode.Key;
+                explorerNode.Key = parentNode.Key;
                 bool state = hasNode;
                 if (!String.IsNullOrEmpty(expandWhen)) {
                     // Indexing a key that is missing throws, so expandWhen must name a key the
                     // parent has.
                     state = (parentNode.Key[expandWhen] != null);
                 }
-                TreeNode node1 = new TreeNode(e.Text, treeView.ImageList.Images.IndexOfKey(imageUrl), treeView.ImageList.Images.IndexOfKey(selectedImageUrl), state ? ExpandableNodeCollection() : EmptyNodeCollection);
-                treeNodes.Add(node1);
-                node1.Tag = e;
+                TreeNode treeNode = new TreeNode(explorerNode.Text, treeView.ImageList.Images.IndexOfKey(imageUrl), treeView.ImageList.Images.IndexOfKey(selectedImageUrl), state ? ExpandableNodeCollection() : EmptyNodeCollection);
+                treeNodes.Add(treeNode);
+                treeNode.Tag = explorerNode;
             }
             treeView.EndUpdate();
         }
@@ -318,14 +318,14 @@ namespace VelsaLia.Designer.Tools {
                 }
             }
             else {
-                string pp = NodeSet.NormalizePagePath(((ExplorerNode)parent.Tag).Text, false);
+                string parentPath = NodeSet.NormalizePagePath(((ExplorerNode)parent.Tag).Text, false);
                 while (index < nodes.Count) {
                     TreeNode n = nodes[index];
                     ExplorerNode en = (ExplorerNode)n.Tag;
                     string enPath = NodeSet.NormalizePagePath(en.Text, false);
                     // A match is any path starting with the parent's path. Claimed nodes leave the
                     // list, so deeper ones are taken by the nearest level first.
-                    if (enPath.StartsWith(pp) && en.SupportsHierarchy) {
+                    if (enPath.StartsWith(parentPath) && en.SupportsHierarchy) {
                         parent.Expand();
                         n.Remove();
                         parent.Nodes.Add(n);
@@ -333,7 +333,7 @@ namespace VelsaLia.Designer.Tools {
                         // Only the first segment after the parent's prefix is shown. For parent
                         // "Home" and child "Home|Sub|Item", the text becomes "Sub" once the prefix
                         // is cut.
-                        string[] paths = enPath.Substring(pp.Length).Split('|');
+                        string[] paths = enPath.Substring(parentPath.Length).Split('|');
                         n.Text = paths[0];
                         CreateNodeHierarchy(nodes, n, name);
                         ForceExpandChildNodes(n);
@@ -459,14 +459,14 @@ namespace VelsaLia.Designer.Tools {
                 String path = null;
                 if (argument == "Handler") {
                     String customHandlerPath = String.Format(@"{0}\{1}\custom\Rules\{2}\{3}.{4}", builder.ReadVariable("$ProjectPath"), ns, this.Key["Controller"], this.Key["Handler"], builder.ReadVariable("$CodeExtension"));
-                    String customHandler = String.Format(@"{0}\{1}\Rules\{2}.{3}", builder.ReadVariable("$ProjectPath"), ns, this.Key["Handler"], builder.ReadVariable("$CodeExtension"));
+                    String generatedHandlerPath = String.Format(@"{0}\{1}\Rules\{2}.{3}", builder.ReadVariable("$ProjectPath"), ns, this.Key["Handler"], builder.ReadVariable("$CodeExtension"));
                     // A custom copy of a file wins over the generated one.
                     if (File.Exists(customHandlerPath)) {
                         path = customHandlerPath;
                     }
                     else
-                        if (File.Exists(customHandler)) {
-                            path = customHandler;
+                        if (File.Exists(generatedHandlerPath)) {
+                            path = generatedHandlerPath;
                         }
                         else if (!String.IsNullOrEmpty(Convert.ToString(Key["Handler"]))) {
                             path = null;
@@ -474,13 +474,13 @@ namespace VelsaLia.Designer.Tools {
                         }
                         else if (builder.ReadVariable("$BLL_SharedBusinessRules") == "true") {
                             customHandlerPath = String.Format(@"{0}\{1}\custom\Rules\SharedBusinessRules.{2}", builder.ReadVariable("$ProjectPath"), ns, builder.ReadVariable("$CodeExtension"));
-                            customHandler = String.Format(@"{0}\{1}\Rules\SharedBusinessRules.{2}", builder.ReadVariable("$ProjectPath"), ns, builder.ReadVariable("$CodeExtension"));
+                            generatedHandlerPath = String.Format(@"{0}\{1}\Rules\SharedBusinessRules.{2}", builder.ReadVariable("$ProjectPath"), ns, builder.ReadVariable("$CodeExtension"));
                             if (File.Exists(customHandlerPath)) {
                                 path = customHandlerPath;
                             }
                             else
-                                if (File.Exists(customHandler)) {
-                                    path = customHandler;
+                                if (File.Exists(generatedHandlerPath)) {
+                                    path = generatedHandlerPath;
                                 }
                                 else {
                                     path = null;
@@ -492,13 +492,13 @@ namespace VelsaLia.Designer.Tools {
                     // The custom code file sits in a folder named after the controller and repeats
                     // that name in the file name.
                     String customHandlerPath = String.Format(@"{0}\{1}\custom\Rules\{2}\{2}.{3}.{4}", builder.ReadVariable("$ProjectPath"), ns, this.Key["Controller"], this.Key["RuleId"], builder.ReadVariable("$CodeExtension"));
-                    String customHandler = String.Format(@"{0}\{1}\Rules\{2}.{3}.{4}", builder.ReadVariable("$ProjectPath"), ns, this.Key["Controller"], this.Key["RuleId"], builder.ReadVariable("$CodeExtension"));
+                    String generatedHandlerPath = String.Format(@"{0}\{1}\Rules\{2}.{3}.{4}", builder.ReadVariable("$ProjectPath"), ns, this.Key["Controller"], this.Key["RuleId"], builder.ReadVariable("$CodeExtension"));
                     if (File.Exists(customHandlerPath)) {
                         path = customHandlerPath;
                     }
                     else
-                        if (File.Exists(customHandler)) {
-                            path = customHandler;
+                        if (File.Exists(generatedHandlerPath)) {
+                            path = generatedHandlerPath;
                         }
                         else {
                             path = null;
@@ -923,7 +923,6 @@ namespace VelsaLia.Designer.Tools {
         }
 
         void ExecuteNavigateAction(TreeNode node, String argument) {
-            ExplorerNode en = (ExplorerNode)node.Tag;
             argument = Format(argument, node);
             String url = ExpandWithMandatoryParameters(argument);
             VelsaLia.UI.ProjectContext.Current.MainForm.Browser.Navigate(url);
@@ -1118,10 +1117,10 @@ namespace VelsaLia.Designer.Tools {
                 String fieldName = m.Groups["FieldName"].Value;
                 String fieldValue = m.Groups["Value"].Value;
                 String index = m.Groups["Index"].Value;
-                List<TreeNode> normalizedNodes = new List<TreeNode>();
+                List<TreeNode> matchedNodes = new List<TreeNode>();
                 if (path.StartsWith("/*")) {
                     path = path.Substring(2);
-                    FindTreeNodeAnywhere(nodes, name, fieldName, fieldValue, normalizedNodes);
+                    FindTreeNodeAnywhere(nodes, name, fieldName, fieldValue, matchedNodes);
                 }
                 else {
                     TreeNode node = null;
@@ -1140,11 +1139,10 @@ namespace VelsaLia.Designer.Tools {
                         node = FindTreeNode(nodes, name, fieldName, fieldValue);
                     }
                     if (node != null) {
-                        normalizedNodes.Add(node);
+                        matchedNodes.Add(node);
                     }
                 }
-                foreach (TreeNode n in normalizedNodes) {
-                    ExplorerNode en = (ExplorerNode)n.Tag;
+                foreach (TreeNode n in matchedNodes) {
                     // A match shorter than the path means more segments follow. Otherwise this
                     // node is the target.
                     if (m.Length < path.Length) {
