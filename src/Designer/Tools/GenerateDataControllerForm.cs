@@ -18,8 +18,9 @@ namespace VelsaLia.Designer.Tools
 
     /// <summary>
     /// Defines a data controller from a SQL script: the user enters the script and chooses the
-    /// business rules, and OK runs the script against the project's database. The form closes
-    /// only when a definition was made; errors are shown by ResultSetBuilder and keep it open.
+    /// business rules, and OK reads the script's columns from the project's database without
+    /// running it. The form closes only when a definition was made; errors are shown by
+    /// ResultSetBuilder and keep it open.
     /// </summary>
     public class GenerateDataControllerForm : Form
     {
