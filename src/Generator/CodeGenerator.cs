@@ -1595,7 +1595,7 @@ namespace VelsaLia.Generator {
 			return name;
 		}
 
-		private static Regex _regexVB01 = new Regex("'-+([\\s\\S]*)?'-+\\s+", RegexOptions.Compiled);
+		private static Regex _regexVB01 = new Regex("\\A'-+([\\s\\S]*?)'-+\\s+", RegexOptions.Compiled);
 		private static Regex _regexVB02 = new Regex("Option Strict Off\\s+Option Explicit On\\s+", RegexOptions.Compiled);
 		private static Regex _regexVB03 = new Regex("\\s_\\r\\n\\s+(\\<|\\>|\\=|\\!|Or|And)", RegexOptions.Compiled);
 		private static Regex _regexVB04 = new Regex("\\(false = ", RegexOptions.Compiled);

@@ -92,6 +92,7 @@ namespace VelsaLia.Tests
             string code = File.ReadAllText(output);
             Assert.StartsWith("Imports System\r\n", code);
             Assert.Contains("Private mCount As Integer = 0\r\n", code);
+            Assert.Contains("'--- add the values ---\r\n", code);
             Assert.Contains("For Each v in values\r\n                total = (total + v)\r\n            Next\r\n", code);
             Assert.Contains("SyncLock Me.mSyncRoot\r\n", code);
             Assert.Contains("End SyncLock\r\n", code);
